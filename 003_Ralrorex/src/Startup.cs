@@ -15,7 +15,6 @@ using Microsoft.Extensions.Hosting;
 using NLog;
 using Ralrorex.Areas.Identity;
 using Ralrorex.Core;
-using Ralrorex.Core.BD;
 using Ralrorex.Data;
 using Ralrorex.HAL;
 using System;

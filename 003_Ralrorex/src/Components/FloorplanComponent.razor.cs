@@ -17,6 +17,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Size = System.Drawing.Size;
+using Action = System.Action;
 
 namespace Ralrorex.Components
 {

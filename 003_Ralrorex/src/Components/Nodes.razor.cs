@@ -153,7 +153,7 @@ namespace Ralrorex.Components
             }
         }
 
-        private void BuildPanelButton(RenderTreeBuilder builder, int sequence, string text, Action onClick)
+        private void BuildPanelButton(RenderTreeBuilder builder, int sequence, string text, System.Action onClick)
         {
             // A region gives each helper its own sequence-number space, so the inner numbering can
             // start at 0 in every call.

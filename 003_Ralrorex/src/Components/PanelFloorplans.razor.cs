@@ -18,6 +18,7 @@ using NLog;
 using Ralrorex.Core;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Identity;
+using Action = System.Action;
 
 namespace Ralrorex.Components
 {

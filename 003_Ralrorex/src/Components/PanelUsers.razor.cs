@@ -467,7 +467,7 @@ namespace Ralrorex.Components
             builder.CloseComponent();
         }
 
-        private void BuildFooter(RenderTreeBuilder builder, string confirmText, Color confirmColor, bool disabled, Action confirm, Action cancel)
+        private void BuildFooter(RenderTreeBuilder builder, string confirmText, Color confirmColor, bool disabled, System.Action confirm, System.Action cancel)
         {
             builder.OpenComponent<Button>(0);
             builder.AddAttribute(1, "Disabled", disabled);

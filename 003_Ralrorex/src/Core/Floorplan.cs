@@ -17,10 +17,10 @@ namespace Ralrorex.Core
         /// These are plain delegate fields, not events. Assigning with = drops earlier handlers,
         /// and any holder can invoke them.
         /// </summary>
-        public Action NodesAdded;
-        public Action NodesRemoved;
-        public Action GroupsAdded;
-        public Action GroupsRemoved;
+        public System.Action NodesAdded;
+        public System.Action NodesRemoved;
+        public System.Action GroupsAdded;
+        public System.Action GroupsRemoved;
 
         // Nodes and Groups which are displayed on the floorplan
         public List<NodeLocation> Nodes { get; set; }

@@ -7,7 +7,7 @@ namespace Ralrorex.Core
 {
     public class PushButtonPanel
     {
-        public Action OrderChanged;
+        public System.Action OrderChanged;
         public Action<PushButtonGroup> ButtonGroupAdded;
         public Action<PushButtonGroup> ButtonGroupRemoved;
         public event EventHandler ButtonAdded;

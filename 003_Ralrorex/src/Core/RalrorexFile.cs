@@ -46,7 +46,7 @@ namespace Ralrorex.Core
         /// </summary>
         public string FileName => GUID + "." + Type;
 
-        public event Action FileChanged;
+        public event System.Action FileChanged;
 
         /// <summary>
         /// Assigns the fields directly, so FileChanged is not raised while the file is being built.

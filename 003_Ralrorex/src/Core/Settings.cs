@@ -13,13 +13,13 @@ namespace Ralrorex.Core
         private bool serviceMode = false;
         private bool pauseAutoRegulation = false;
 
-        public event Action BlockGatewaysCommunicationChanged;
-        public event Action ServiceModeChanged;
-        public event Action LanguageChanged;
-        public event Action PauseAutoRegulationChanged;
-        public event Action GuestAllowedChanged;
-        public event Action StartupPageChanged;
-        public event Action StartupObjChanged;
+        public event System.Action BlockGatewaysCommunicationChanged;
+        public event System.Action ServiceModeChanged;
+        public event System.Action LanguageChanged;
+        public event System.Action PauseAutoRegulationChanged;
+        public event System.Action GuestAllowedChanged;
+        public event System.Action StartupPageChanged;
+        public event System.Action StartupObjChanged;
 
 
         private bool guestAllowed = true;

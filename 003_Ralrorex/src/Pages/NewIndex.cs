@@ -14,6 +14,7 @@ using Ralrorex.Components;
 using System.IO;
 using System.Data.SqlTypes;
 using Ralrorex.Core;
+using Action = System.Action;
 
 namespace Ralrorex.Pages
 {

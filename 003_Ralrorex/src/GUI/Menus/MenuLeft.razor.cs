@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
 using Ralrorex.Core;
-using Ralrorex.Core.Context;
+using static Ralrorex.Core.Context;
 
 namespace Ralrorex.GUI.Menus
 {

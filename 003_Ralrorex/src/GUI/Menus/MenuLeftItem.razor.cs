@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components.Web;
 using NLog;
 
 using Ralrorex.Core;
-using Ralrorex.Core.Context;
+using static Ralrorex.Core.Context;
 
 namespace Ralrorex.GUI.Menus
 {

@@ -8,6 +8,7 @@ using Ralrorex.GUI.Panels.Floorplans;
 using Ralrorex.GUI.Shared;
 using System;
 using System.Security.Claims;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Menus
 {

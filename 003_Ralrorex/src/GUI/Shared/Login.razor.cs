@@ -13,6 +13,7 @@ using System;
 using System.Security.Claims;
 using System.Web;
 using IdentityUser = JBlazor.IdentityUser;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Shared
 {

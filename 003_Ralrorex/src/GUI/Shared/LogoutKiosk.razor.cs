@@ -11,6 +11,7 @@ using System.Timers;
 using System.Web;
 using Timer = System.Timers.Timer;
 using IdentityUser = JBlazor.IdentityUser;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Shared
 {

@@ -13,7 +13,7 @@ namespace Ralrorex.GUI.Shared
         [Parameter]
         public RenderFragment ChildContent { get; set; }
         [Parameter]
-        public Action OnClick { get; set; }
+        public System.Action OnClick { get; set; }
         [Parameter]
         public string RalrorexIcon { get; set; }
         public enum Style { Blue, Red, Gray, Green, Orange, Inactive }

@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Linq;
 using Ralrorex.Core;
 using Microsoft.JSInterop;
-using Ralrorex.Core.Context;
+using static Ralrorex.Core.Context;
 using Action = Ralrorex.Core.Context.Action;
 
 namespace Ralrorex.GUI.Panels.Buttons

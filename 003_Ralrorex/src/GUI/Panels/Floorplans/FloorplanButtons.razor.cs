@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Ralrorex.Core;
 using Ralrorex.GUI.Shared;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -2,6 +2,7 @@ using System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Ralrorex.Core;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -8,6 +8,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Security.Claims;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -7,6 +7,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.Security.Claims;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Ralrorex.Core;
 using System;
 using System.Drawing;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralrorex.GUI.Shared;
 using Ralrorex.GUI.Panels.Nodes;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Groups {
     /// <summary>

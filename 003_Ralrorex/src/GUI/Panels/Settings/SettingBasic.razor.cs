@@ -11,6 +11,7 @@ using System.IO;
 using System.IO.Compression;
 using Blazorise;
 using Ralrorex.GUI.Shared;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Settings
 {

@@ -7,6 +7,7 @@ using Ralrorex.Core;
 using Ralrorex.GUI.Shared;
 using System;
 using System.Collections.Generic;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Settings
 {

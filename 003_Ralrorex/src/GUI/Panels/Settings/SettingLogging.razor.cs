@@ -8,6 +8,7 @@ using Ralrorex.GUI.Shared;
 using System;
 using System.IO;
 using System.Linq;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Settings
 {

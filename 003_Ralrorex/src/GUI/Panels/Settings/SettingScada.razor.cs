@@ -10,6 +10,7 @@ using Ralrorex.GUI.Shared;
 using Ralrorex.Integration;
 using Ralrorex.Scada;
 using NLog;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Settings
 {

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using IdentityUser = JBlazor.IdentityUser;
+using Action = System.Action;
 
 namespace Ralrorex.GUI.Panels.Users
 {
