@@ -207,7 +207,7 @@ namespace Ralrorex.Components
                 modal.OpenComponent<ModalBackdrop>(3);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(4);
-                modal.AddAttribute(5, "IsCentered", "true");
+                modal.AddAttribute(5, "IsCentered", true);
                 modal.AddAttribute(6, "Size", ModalSize.ExtraLarge);
                 modal.AddAttribute(7, "ChildContent", (RenderFragment)(content =>
                 {
@@ -260,7 +260,7 @@ namespace Ralrorex.Components
                 modal.OpenComponent<ModalBackdrop>(2);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(3);
-                modal.AddAttribute(4, "IsCentered", "true");
+                modal.AddAttribute(4, "IsCentered", true);
                 modal.AddAttribute(5, "ChildContent", (RenderFragment)(content =>
                 {
                     content.OpenComponent<ModalHeader>(6);

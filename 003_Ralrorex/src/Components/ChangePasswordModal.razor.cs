@@ -77,7 +77,7 @@ namespace Ralrorex.Components
                 modal.CloseComponent();
                 modal.AddMarkupContent(3, "\r\n ");
                 modal.OpenComponent<ModalContent>(4);
-                modal.AddAttribute(5, "IsCentered", "true");
+                modal.AddAttribute(5, "IsCentered", true);
                 modal.AddAttribute(6, "Class", "login");
                 modal.AddAttribute(7, "ChildContent", (RenderFragment)(content =>
                 {

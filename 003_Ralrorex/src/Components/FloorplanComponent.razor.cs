@@ -373,7 +373,7 @@ namespace Ralrorex.Components
                 modal.OpenComponent<ModalBackdrop>(2);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(3);
-                modal.AddAttribute(4, "IsCentered", "true");
+                modal.AddAttribute(4, "IsCentered", true);
                 modal.AddAttribute(5, "Size", ModalSize.ExtraLarge);
                 modal.AddAttribute(6, "ChildContent", (RenderFragment)(content =>
                 {

@@ -689,7 +689,7 @@ namespace Ralrorex.Components
 				modal.CloseComponent();
 				modal.AddMarkupContent(344, "\r\n ");
 				modal.OpenComponent<ModalContent>(345);
-				modal.AddAttribute(346, "IsCentered", "true");
+				modal.AddAttribute(346, "IsCentered", true);
 				modal.AddAttribute(347, "ChildContent", (RenderFragment)(content =>
 				{
 					content.OpenComponent<ModalHeader>(348);
@@ -775,7 +775,7 @@ namespace Ralrorex.Components
 				modal.CloseComponent();
 				modal.AddMarkupContent(393, "\r\n ");
 				modal.OpenComponent<ModalContent>(394);
-				modal.AddAttribute(395, "IsCentered", "true");
+				modal.AddAttribute(395, "IsCentered", true);
 				modal.AddAttribute(396, "ChildContent", (RenderFragment)(content =>
 				{
 					content.OpenComponent<ModalHeader>(397);
@@ -875,7 +875,7 @@ namespace Ralrorex.Components
 				modal.CloseComponent();
 				modal.AddMarkupContent(451, "\r\n ");
 				modal.OpenComponent<ModalContent>(452);
-				modal.AddAttribute(453, "IsCentered", "true");
+				modal.AddAttribute(453, "IsCentered", true);
 				modal.AddAttribute(454, "ChildContent", (RenderFragment)(content =>
 				{
 					content.OpenComponent<ModalHeader>(455);
@@ -959,7 +959,7 @@ namespace Ralrorex.Components
 				modal.CloseComponent();
 				modal.AddMarkupContent(497, "\r\n ");
 				modal.OpenComponent<ModalContent>(498);
-				modal.AddAttribute(499, "IsCentered", "true");
+				modal.AddAttribute(499, "IsCentered", true);
 				modal.AddAttribute(500, "ChildContent", (RenderFragment)(content =>
 				{
 					content.OpenComponent<ModalHeader>(501);
@@ -1075,7 +1075,7 @@ namespace Ralrorex.Components
 					modal.CloseComponent();
 					modal.AddMarkupContent(565, "\r\n   ");
 					modal.OpenComponent<ModalContent>(566);
-					modal.AddAttribute(567, "IsCentered", "true");
+					modal.AddAttribute(567, "IsCentered", true);
 					modal.AddAttribute(568, "ChildContent", (RenderFragment)(content =>
 					{
 						content.OpenComponent<ModalHeader>(569);
@@ -1205,7 +1205,7 @@ namespace Ralrorex.Components
 				modal.CloseComponent();
 				modal.AddMarkupContent(642, "\r\n ");
 				modal.OpenComponent<ModalContent>(643);
-				modal.AddAttribute(644, "IsCentered", "true");
+				modal.AddAttribute(644, "IsCentered", true);
 				modal.AddAttribute(645, "Style", "color:black;");
 				modal.AddAttribute(646, "ChildContent", (RenderFragment)(content =>
 				{

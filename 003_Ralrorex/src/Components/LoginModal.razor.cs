@@ -55,7 +55,7 @@ namespace Ralrorex.Components
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(3, "\r\n ");
                 __builder2.OpenComponent<Blazorise.ModalContent>(4);
-                __builder2.AddAttribute(5, "IsCentered", ((System.String)(string)"true"));
+                __builder2.AddAttribute(5, "IsCentered", true);
                 __builder2.AddAttribute(6, "Class", ((System.String)(string)"login"));
                 __builder2.AddAttribute(7, "ChildContent", (RenderFragment)((__builder3) =>
                 {

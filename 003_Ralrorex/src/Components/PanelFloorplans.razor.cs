@@ -236,7 +236,7 @@ namespace Ralrorex.Components
                 modalBuilder.OpenComponent<ModalBackdrop>(3);
                 modalBuilder.CloseComponent();
                 modalBuilder.OpenComponent<ModalContent>(4);
-                modalBuilder.AddAttribute(5, "IsCentered", "true");
+                modalBuilder.AddAttribute(5, "IsCentered", true);
                 modalBuilder.AddAttribute(6, "Size", ModalSize.ExtraLarge);
                 modalBuilder.AddAttribute(7, "ChildContent", (RenderFragment)(contentBuilder =>
                 {
@@ -335,7 +335,7 @@ namespace Ralrorex.Components
                 modalBuilder.OpenComponent<ModalBackdrop>(2);
                 modalBuilder.CloseComponent();
                 modalBuilder.OpenComponent<ModalContent>(3);
-                modalBuilder.AddAttribute(4, "IsCentered", "true");
+                modalBuilder.AddAttribute(4, "IsCentered", true);
                 modalBuilder.AddAttribute(5, "ChildContent", (RenderFragment)(contentBuilder =>
                 {
                     contentBuilder.OpenComponent<ModalHeader>(6);

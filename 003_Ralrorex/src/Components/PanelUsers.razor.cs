@@ -430,7 +430,7 @@ namespace Ralrorex.Components
                 modalBuilder.OpenComponent<ModalBackdrop>(0);
                 modalBuilder.CloseComponent();
                 modalBuilder.OpenComponent<ModalContent>(1);
-                modalBuilder.AddAttribute(2, "IsCentered", "true");
+                modalBuilder.AddAttribute(2, "IsCentered", true);
                 // When the value is null the attribute is skipped, but sequence 3 stays reserved,
                 // so the numbers after it do not shift between renders.
                 if (contentClass != null)

@@ -83,7 +83,7 @@ namespace Ralrorex.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(4, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(5);
-        __builder2.AddAttribute(6, "IsCentered", "true");
+        __builder2.AddAttribute(6, "IsCentered", true);
         __builder2.AddAttribute(7, "Size", ModalSize.ExtraLarge);
         __builder2.AddAttribute(8, "ChildContent", (RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(9);
@@ -165,7 +165,7 @@ namespace Ralrorex.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(45, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(46);
-        __builder2.AddAttribute(47, "IsCentered", "true");
+        __builder2.AddAttribute(47, "IsCentered", true);
         __builder2.AddAttribute(48, "ChildContent", (RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(49);
           __builder3.AddAttribute(50, "ChildContent", (RenderFragment)((__builder4) => {
@@ -219,7 +219,7 @@ namespace Ralrorex.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(79, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(80);
-        __builder2.AddAttribute(81, "IsCentered", "true");
+        __builder2.AddAttribute(81, "IsCentered", true);
         __builder2.AddAttribute(82, "Size", ModalSize.ExtraLarge);
         __builder2.AddAttribute(83, "ChildContent", (RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(84);
