@@ -18,7 +18,7 @@ namespace Ralrorex.GUI.Menus
     /// </summary>
     public class MenuTop : ComponentBase, IDisposable
     {
-        private ChangePassword changePassword;
+        private Ralrorex.Components.ChangePasswordModal changePassword;
 
         [Parameter] public Login LoginModal { get; set; }
         [Inject] private GuiTextManager guiTextManager { get; set; }
@@ -322,8 +322,8 @@ namespace Ralrorex.GUI.Menus
             builder.AddMarkupContent(117, "\r\n\r\n");
 
             // Rendered on every pass so the reference above is always available to the dropdown.
-            builder.OpenComponent<ChangePassword>(118);
-            builder.AddComponentReferenceCapture(119, value => changePassword = (ChangePassword)value);
+            builder.OpenComponent<Ralrorex.Components.ChangePasswordModal>(118);
+            builder.AddComponentReferenceCapture(119, value => changePassword = (Ralrorex.Components.ChangePasswordModal)value);
             builder.CloseComponent();
         }
 

@@ -397,7 +397,7 @@ namespace Ralrorex.GUI.Shared
                 }
                 catch (Exception ex)
                 {
-                    notificationState.AddNotification("Uložení akce selhalo", NotificationStyle.Danger, 2000);
+                    notificationState.AddNotification("Uložení akce selhalo", NotificationStyle.Error, 2000);
                     NLog.LogManager.GetCurrentClassLogger().Error("ActionAdd.Save(): " + ex.Message + ";");
                 }
             }

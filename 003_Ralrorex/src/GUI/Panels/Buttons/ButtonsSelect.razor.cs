@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Claims;
 
-using Blazorise;
 
 
 namespace Ralrorex.GUI.Panels.Buttons

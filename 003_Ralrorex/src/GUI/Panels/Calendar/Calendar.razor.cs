@@ -93,6 +93,7 @@ namespace Ralrorex.GUI.Panels.Calendar
             if (selectedEvent != null)
             {
                 selectedEvent.Name = eventName;
+                selectedEvent.StartTime = selectedEvent.StartTime.Date.Add(new TimeSpan(eventTime.Hours, eventTime.Minutes, 0));
                 selectedEvent.EndTime = new DateTime(eventEndTime.Year, eventEndTime.Month, eventEndTime.Day, eventTime.Hours, eventTime.Minutes,
                     0);
                 selectedEvent.IsPeriodic = dayRepeat || weekRepeat;
@@ -198,8 +199,8 @@ namespace Ralrorex.GUI.Panels.Calendar
             eventName = calendarEvent.Name;
             // Daily repeat needs this exact Days string. Any other string counts as weekly, and
             // the day checkboxes below test each day with Contains.
-            dayRepeat = calendarEvent.Days == "d0|d1|d2|d3|d4|d5|d6" && calendarEvent.IsPeriodic;
-            weekRepeat = calendarEvent.Days != "d0|d1|d2|d3|d4|d5|d6" && calendarEvent.IsPeriodic;
+            dayRepeat = calendarEvent.Days == "d1|d2|d3|d4|d5|d6|d0" && calendarEvent.IsPeriodic;
+            weekRepeat = calendarEvent.Days != "d1|d2|d3|d4|d5|d6|d0" && calendarEvent.IsPeriodic;
             createEvent = false;
             eventEndTime = calendarEvent.EndTime.Date;
             days = new Dictionary<int, bool>() { { 1, calendarEvent.Days.Contains("d1") }, { 2, calendarEvent.Days.Contains("d2") }, { 3, calendarEvent.Days.Contains("d3") }, { 4, calendarEvent.Days.Contains("d4") }, { 5, calendarEvent.Days.Contains("d5") }, { 6, calendarEvent.Days.Contains("d6") }, { 0, calendarEvent.Days.Contains("d0") } };
@@ -291,9 +292,10 @@ namespace Ralrorex.GUI.Panels.Calendar
             int daysOffset = DayOfWeek.Thursday - jan1.DayOfWeek;
             DateTime firstThursday = jan1.AddDays(daysOffset);
             var cal = System.Globalization.CultureInfo.CurrentCulture.Calendar;
-            int firstWeek = GetIso8601WeekOfYear(jan1);
+            int firstWeek = GetIso8601WeekOfYear(firstThursday);
             int weekNum = weekOfYear;
-            // If January 1 is in week 1, firstThursday is already week 1's Thursday. For example,
+            // If firstThursday is in week 1 (always so when January 1 falls on Monday to Thursday
+            // or on a Sunday), it is already week 1's Thursday. For example,
             // if January 1 is a Thursday, week 1 gives offset 0 and the result is the Monday three
             // days earlier.
             if (firstWeek == 1)

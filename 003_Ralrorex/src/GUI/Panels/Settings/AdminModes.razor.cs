@@ -3,7 +3,6 @@ using System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Blazorise;
 using JBlazor;
 using Ralrorex.Core;
 

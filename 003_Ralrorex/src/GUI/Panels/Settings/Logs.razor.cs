@@ -6,7 +6,6 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Blazorise;
 using JBlazor;
 using Ralrorex.Core;
 

@@ -229,7 +229,7 @@ namespace Ralrorex.GUI.Panels.Settings
             StateHasChanged();
             notificationState.AddNotification("Zahajuji vytváření zálohy dat...", NotificationStyle.Info, 2000);
 
-            string datetime = DateTime.Now.ToString("yyyyMMdd_hhmmss");
+            string datetime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string filename = "backup-data_" + datetime + ".zip";
             string zipFile = Path.Combine(pathConfig.BackupFolder, filename);
             string sourceDir = Path.Combine(pathConfig.BackupFolder, "temp-backup-data_" + datetime);
@@ -281,7 +281,7 @@ namespace Ralrorex.GUI.Panels.Settings
         private async void HistLoaded(string report)
         {
             await System.Threading.Tasks.Task.Delay(1);
-            string datetime = DateTime.Now.ToString("yyyyMMdd_hhmmss");
+            string datetime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string filename = "report_" + datetime + ".csv";
             string tempFolder = Path.Combine(pathConfig.WebRootFolder, "temp");
             string tempFile = Path.Combine(tempFolder, filename);
@@ -327,7 +327,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 {
                     if (Directory.Exists(backupPath))
                     {
-                        controlPanel.Backup(Path.Combine(backupPath, "backup-data_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".zip"));
+                        controlPanel.Backup(Path.Combine(backupPath, "backup-data_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip"));
                     }
                     else
                     {
@@ -341,7 +341,7 @@ namespace Ralrorex.GUI.Panels.Settings
                         backupPath = backupPath + ".zip";
                     }
 
-                    controlPanel.Backup(Path.Combine(backupPath, "backup-data_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".zip"));
+                    controlPanel.Backup(backupPath);
                 }
             }
             catch (Exception e)

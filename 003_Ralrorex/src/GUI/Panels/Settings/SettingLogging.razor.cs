@@ -331,25 +331,25 @@ namespace Ralrorex.GUI.Panels.Settings
     private void SendTestMailInfo()
     {
       logger.Info(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " INFO");
-      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " INFO", NotificationStyle.Information, 2000);
+      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " INFO", NotificationStyle.Info, 2000);
     }
 
     private void SendTestMailWarn()
     {
       logger.Warn(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " WARNING");
-      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " WARNING", NotificationStyle.Information, 2000);
+      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " WARNING", NotificationStyle.Info, 2000);
     }
 
     private void SendTestMailError()
     {
       logger.Error(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " ERROR");
-      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " ERROR", NotificationStyle.Information, 2000);
+      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " ERROR", NotificationStyle.Info, 2000);
     }
 
     private void SendTestMailFatal()
     {
       logger.Fatal(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " FATAL");
-      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " FATAL", NotificationStyle.Information, 2000);
+      notificationState.AddNotification(guiTextManager.GetTextFirstUpper(266, controlPanel.Settings.Language) + " FATAL", NotificationStyle.Info, 2000);
     }
 
     private void ShowLog()
@@ -397,7 +397,7 @@ namespace Ralrorex.GUI.Panels.Settings
         // messages and the debug line below then go through the saved settings.
         logger = nLogConfig.ConfigureNLog();
 
-        notificationState.AddNotification(guiTextManager.GetTextFirstUpper(290, controlPanel.Settings.Language), NotificationStyle.Information, 2000);
+        notificationState.AddNotification(guiTextManager.GetTextFirstUpper(290, controlPanel.Settings.Language), NotificationStyle.Info, 2000);
         logger.Debug("Logging settings saved");
       }
       catch (Exception ex)

@@ -5,10 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 using System;
 using Ralrorex.Core;
 using Microsoft.AspNetCore.Identity;
-using Ralrorex.Database;
 using Ralrorex.GUI.Shared;
-using Ralrorex.Integration;
-using Ralrorex.Scada;
 using NLog;
 using Action = System.Action;
 

@@ -6,16 +6,9 @@ using System.Drawing.Imaging;
 using Ralrorex.Core;
 using Microsoft.AspNetCore.Hosting;
 using static JBlazor.NotificationState;
-using Ralrorex.SchedulerCore;
-using Ralrorex.SchedulerCore.Enums;
-using Blazorise;
-using Ralrorex.Database;
 using Ralrorex.GUI.Shared;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
-using Ralrorex.Integration;
-using Ralrorex.Integration.V2M;
-using Ralrorex.Scada;
 
 namespace Ralrorex.GUI.Panels.Settings
 {

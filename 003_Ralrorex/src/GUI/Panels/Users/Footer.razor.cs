@@ -135,8 +135,8 @@ namespace Ralrorex.GUI.Panels.Users
             builder.CloseElement();
             builder.CloseElement();
 
-            builder.OpenComponent<ChangePassword>(68);
-            builder.AddComponentReferenceCapture(69, value => modalChangePassword = (ChangePassword)value);
+            builder.OpenComponent<Ralrorex.Components.ChangePasswordModal>(68);
+            builder.AddComponentReferenceCapture(69, value => modalChangePassword = (Ralrorex.Components.ChangePasswordModal)value);
             builder.CloseComponent();
 
             // add user
@@ -722,7 +722,7 @@ namespace Ralrorex.GUI.Panels.Users
         /// These fields are set by component reference capture during rendering, so they are null
         /// until the first render has finished. They are used only from event handlers.
         /// </summary>
-        private ChangePassword modalChangePassword;
+        private Ralrorex.Components.ChangePasswordModal modalChangePassword;
         private NewModal modalAddUser;
         private NewModal modalEditUser;
         private NewModal modalEditUserExtension;
@@ -894,18 +894,18 @@ namespace Ralrorex.GUI.Panels.Users
                             modalAddUser.Hide();
                         }
                         else
-                            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(310, controlPanel.Settings.Language).Replace("|0|", "'" + userName + "'"), NotificationStyle.Danger, 2000);
+                            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(310, controlPanel.Settings.Language).Replace("|0|", "'" + userName + "'"), NotificationStyle.Error, 2000);
                     }
                     else
                         notificationState.AddNotification(guiTextManager.GetTextFirstUpper(311, controlPanel.Settings.Language).Replace("|0|", "'" + userName + "'"), NotificationStyle.Warning, 2000);
                 }
                 else
-                    notificationState.AddNotification(guiTextManager.GetTextFirstUpper(163, controlPanel.Settings.Language), NotificationStyle.Danger, 2000);
+                    notificationState.AddNotification(guiTextManager.GetTextFirstUpper(163, controlPanel.Settings.Language), NotificationStyle.Error, 2000);
             }
             catch (Exception ex)
             {
                 logger.Error("PanelUsers.CreateUser(): " + ex.Message);
-                notificationState.AddNotification(guiTextManager.GetTextFirstUpper(312, controlPanel.Settings.Language), NotificationStyle.Danger, 2000);
+                notificationState.AddNotification(guiTextManager.GetTextFirstUpper(312, controlPanel.Settings.Language), NotificationStyle.Error, 2000);
             }
             // The list is reloaded after every attempt, including failures and exceptions.
             await GetUsers();
@@ -948,7 +948,7 @@ namespace Ralrorex.GUI.Panels.Users
                 catch (Exception e)
                 {
                     logger.Error("PanelUsers.SaveUser(): " + e.Message);
-                    notificationState.AddNotification(guiTextManager.GetTextFirstUpper(312, controlPanel.Settings.Language).Replace("|0|", "'" + selectedUser.UserName + "'"), NotificationStyle.Danger, 2000);
+                    notificationState.AddNotification(guiTextManager.GetTextFirstUpper(312, controlPanel.Settings.Language).Replace("|0|", "'" + selectedUser.UserName + "'"), NotificationStyle.Error, 2000);
                 }
                 await GetUsers();
             }
