@@ -70,12 +70,15 @@ namespace Ralrorex.GUI.Panels.Buttons
                 content.CloseElement();
 
                 content.OpenElement(60, "div");
-                content.AddAttribute(61, "class", "_new-form-label");
-                content.AddContent(62, GetText(17));
+                content.AddAttribute(61, "class", "_new-form-wrapper");
+                content.OpenElement(62, "div");
+                content.AddAttribute(63, "class", "_new-form-label");
+                content.AddContent(64, GetText(17));
                 content.CloseElement();
-                content.OpenComponent<Ralrorex.Components.ActionsManager>(63);
-                content.AddAttribute(64, "Actions", actions);
+                content.OpenComponent<Ralrorex.Components.ActionsManager>(65);
+                content.AddAttribute(66, "Actions", actions);
                 content.CloseComponent();
+                content.CloseElement();
 
                 content.OpenElement(70, "div");
                 content.AddAttribute(71, "class", "_new-modal-buttons");
