@@ -304,10 +304,16 @@ namespace Ralrorex.Data
 
         /// <summary>
         /// Returns before the node is written. The database write happens later on
-        /// bgNodesSavingWorker.
+        /// bgNodesSavingWorker. A node not yet in the database (Id 0) is written at once, so new
+        /// nodes do not collide on the key 0 and the caller has the new Id on return.
         /// </summary>
         public void SaveNode(Node node)
         {
+            if (node.Id == 0)
+            {
+                SaveNodeInternal(node);
+                return;
+            }
             bool addSuccess = false;
             // A node already waiting in the queue is not added again. The entry stored first is
             // the one that gets saved.
@@ -327,13 +333,15 @@ namespace Ralrorex.Data
                         break;
                     }
                 }
+            }
 
-                // RunWorkerAsync throws when the worker is already running, so it is started only
-                // when idle. A running worker picks the new entry up through its Count check.
-                if (!bgNodesSavingWorker.IsBusy)
-                {
-                    bgNodesSavingWorker.RunWorkerAsync();
-                }
+            // RunWorkerAsync throws when the worker is already running, so it is started only
+            // when idle. A running worker picks the new entry up through its Count check. It is
+            // started even when the Id was already queued, so an entry left by a failed save is
+            // retried.
+            if (!bgNodesSavingWorker.IsBusy)
+            {
+                bgNodesSavingWorker.RunWorkerAsync();
             }
         }
 
@@ -383,7 +391,7 @@ namespace Ralrorex.Data
                 }
             }
 
-            // Unlike SaveNode, this runs even when the Id was already queued, so the worker is
+            // This runs even when the Id was already queued, so the worker is
             // restarted if it stopped with entries left. Any exception from starting it is
             // swallowed.
             if (userExtensionsToSave.Count > 0 && !bgUserExtensionsSavingWorker.IsBusy)
