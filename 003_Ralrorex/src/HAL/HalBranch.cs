@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace Ralrorex.HAL
@@ -58,8 +59,10 @@ namespace Ralrorex.HAL
 
         /// <summary>
         /// Runs after each command. It reports the command finished, then optimizes what is left
-        /// and starts the next one, so the queue drains one command per worker run.
+        /// and starts the next one, so the queue drains one command per worker run. It and
+        /// AddCommand run on different threads, so both hold this branch's lock.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (commandInProcess != null)
@@ -295,19 +298,22 @@ namespace Ralrorex.HAL
             }
         }
 
-        private async Task GatewayGetBondedNodes(Gateway gateway)
+        private async Task GatewayGetBondedNodes(Gateway gateway, int bondingAddress = 0)
         {
             try
             {
                 byte[] PDATA = await halWebSocket.ReqLoadBondedNodes(gateway, 1338, 5000);
                 logger.Debug($"HalManager.GatewayGetBondedNodes({gateway.IPAddress}): PDATA OK");
                 // Each returned address is queued as a Node-scope unbond with a plain int object,
-                // which InternalDoWork routes to NodeUnbond(int). An empty list queues nothing.
-                List<int> addressesForUnbond = gateway.LoadBondedNodesForUnbond(PDATA);
+                // which InternalDoWork routes to NodeUnbond(int). An empty list queues nothing. The
+                // address being bonded is not in Nodes until its bond is reported, so it is kept.
+                List<int> addressesForUnbond = gateway.LoadBondedNodesForUnbond(PDATA).FindAll(a => a != bondingAddress);
                 logger.Debug($"HalManager.GatewayGetBondedNodes({gateway.IPAddress}): addressesForUnbond loaded -> {addressesForUnbond.Count} nodes");
 
                 foreach (int address in addressesForUnbond)
                     AddCommand(new HalCommand(HalCommandScope.Node, CommandName.COORDINATOR_UNBOND_NODE, address));
+                if (bondingAddress == 0)
+                    gateway.OnBondedNodesLoaded();
             }
             catch (Exception ex)
             {
@@ -481,7 +487,7 @@ namespace Ralrorex.HAL
         {
             try
             {
-                gateway.SetWaitingAll(NodeType.Ralrorex_PowerSwitch);
+                gateway.SetWaitingAll(NodeType.Ralrorex_DaliBridge);
                 List<VeltaVoRawResponse> response;
                 response = await halWebSocket.ReqDaliBridgesSetState(gateway, 1338, GetTimeout(), gateway.GetDaliBridgeBitmaps());
                 // Only the first response's PDATA is read. An empty list reads nothing but still
@@ -500,7 +506,7 @@ namespace Ralrorex.HAL
         {
             try
             {
-                gateway.SetWaitingAll(NodeType.Ralrorex_PowerSwitch);
+                gateway.SetWaitingAll(NodeType.Ralrorex_DaliBridge);
                 VeltaVoRawResponse response;
                 response = await halWebSocket.ReqDaliBridgesGetState(gateway, 1338, GetTimeout());
                 if (response != null)
@@ -655,11 +661,11 @@ namespace Ralrorex.HAL
                 {
                     logger.Debug($"Processing GET_HWPID on COORDINATOR_BOND_NODE_VIA_BUTTON on gateway {node.Gateway.Name} ({node.Gateway.IPAddress}) - 1st attempt");
                     // The HWPID is read up to three times. Before the second try the bonded list
-                    // is reloaded inline, which may queue unbond commands behind this one.
+                    // is reloaded inline, which may queue unbond commands for other addresses.
                     byte[] PDATA = await halWebSocket.ReqNodeHWPID(node.Gateway, 1338, GetTimeout(), node.Number);
                     if (PDATA == null)
                     {
-                        await GatewayGetBondedNodes(Gateway);
+                        await GatewayGetBondedNodes(Gateway, node.Number);
                         logger.Debug($"Processing GET_HWPID on COORDINATOR_BOND_NODE_VIA_BUTTON on gateway {node.Gateway.Name} ({node.Gateway.IPAddress}) - 2nd attempt");
                         PDATA = await halWebSocket.ReqNodeHWPID(node.Gateway, 1338, GetTimeout(), node.Number);
                     }
@@ -718,7 +724,7 @@ namespace Ralrorex.HAL
                                 // case that stores PDATA in node.HWPID.
                                 if (PDATA[0] == 0x2F && PDATA[1] == 0x6E || 
                                     PDATA[0] == 0x0F && PDATA[1] == 0x6E ||
-                                    PDATA[0] == 0x05 && PDATA[1] == 0x08)
+                                    PDATA[0] == 0x04 && PDATA[1] == 0x08)
                                 {
                                     node.HWPID = PDATA;
                                     node.Gateway.OnNodeBonded(true, node, "Prvek úspěšně nabondován.");
@@ -1002,6 +1008,7 @@ namespace Ralrorex.HAL
         /// Přidání příkazu do dané brány
         /// </summary>
         /// <param name="halCommand">HalCommand obsahující název příkazu a instanci objektu</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddCommand(HalCommand halCommand)
         {
             // This is raised before the queue is optimized, so listeners also see commands that
@@ -1021,7 +1028,7 @@ namespace Ralrorex.HAL
             // The worker is started here only when idle. While it runs, RunWorkerCompleted takes
             // each next command, so commands run one at a time. bgWorkerFree is cleared before
             // RunWorkerAsync and set again only when the completion handler finds the queue empty.
-            if (bgWorkerFree || !backgroundWorker.IsBusy)
+            if (bgWorkerFree)
             {
                 if (commandsQueue.Count > 0)
                 {

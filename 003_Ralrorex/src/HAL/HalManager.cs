@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Ralrorex.Core;
 using NLog;
@@ -13,7 +14,7 @@ namespace Ralrorex.HAL
     {
         // Logging service.
         private Logger logger = LogManager.GetCurrentClassLogger();
-        private Dictionary<int, HalBranch> branches;
+        private ConcurrentDictionary<int, HalBranch> branches;
         /// <summary>
         /// While true, AddCommand and InitializeGateways drop every command without logging.
         /// </summary>
@@ -24,7 +25,7 @@ namespace Ralrorex.HAL
 
         public HalManager()
         {
-            this.branches = new Dictionary<int, HalBranch>();
+            this.branches = new ConcurrentDictionary<int, HalBranch>();
         }
 
         public void AddCommand(HalCommand halCommand)
@@ -150,17 +151,19 @@ namespace Ralrorex.HAL
 
         /// <summary>
         /// Must run before indexing branches by gateway Id, or that lookup throws. Subscribes only
-        /// when the branch is first created, so events are not raised twice.
+        /// when the branch is first created, so events are not raised twice. A branch is added only
+        /// once subscribed; when two threads create one for the same gateway, the second one added
+        /// is dropped unused.
         /// </summary>
         private void CheckBranch(Gateway gateway)
         {
             if (!this.branches.ContainsKey(gateway.Id))
             {
                 HalBranch branch = new HalBranch(gateway);
-                this.branches.Add(gateway.Id, branch);
                 branch.CommandAdded += this.HalBranch_CommandAdded;
                 branch.CommandStarted += this.HalBranch_CommandStarted;
                 branch.CommandFinished += this.HalBranch_CommandFinished;
+                this.branches.TryAdd(gateway.Id, branch);
             }
         }
 

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NLog;
 using Ralrorex.Core;
-using static Ralrorex.HAL.HalResponses;
 
 namespace Ralrorex.HAL
 {
