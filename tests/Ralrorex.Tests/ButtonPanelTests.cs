@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Ralrorex.Core;
+using Xunit;
+using Buttons = Ralrorex.GUI.Panels.Buttons.Buttons;
+
+namespace Ralrorex.Tests
+{
+    public class ButtonPanelTests : PanelContext
+    {
+        private readonly Group group = new Group("Hall", "", PowerState.OFF, 100);
+        private readonly PushButtonPanel panel = new PushButtonPanel("Panel", 5, "");
+
+        /// <summary>
+        /// A panel with one pair; the upper button switches the group on.
+        /// </summary>
+        public ButtonPanelTests()
+        {
+            ControlPanel.AddGroup(group);
+            var upper = new PushButton(panel, "Hall|On|", 0, 0, "", true, "");
+            var on = new Core.Action(ActionType.GROUP_SET);
+            on.Parameters.Add(new ActionParameter("IdGroup", group.Id.ToString(), on));
+            on.Parameters.Add(new ActionParameter("PowerState", "1", on));
+            upper.Actions.Add(on);
+            panel.AddButtonGroup(new PushButtonGroup(Guid.NewGuid(), panel, upper, new PushButton(panel, "Hall|Off|", 0, 0, "", true, ""), 0));
+            ControlPanel.AddButtonPanel(panel);
+        }
+
+        [Fact]
+        public void PressingAButtonRunsItsActions()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.Find(".buttons-button-uppper").MouseDown();
+
+            Assert.Equal(PowerState.ON, group.Power);
+        }
+
+        [Fact]
+        public void EditedButtonIsSavedWithItsLabelsAndStyle()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.InvokeAsync(() => Device.Context.RaiseAction(Context.Action.ButtonsStartEdit));
+            buttons.Find(".buttons-button-edit-wrapper").Click();
+            buttons.Find(".upper-edit").Click();
+            var inputs = buttons.FindAll("._new-text-input");
+            inputs[0].Input("Lamp");
+            inputs[1].Input("Dim");
+            inputs[2].Input("Hall");
+            buttons.Find("._new-modal .switch").Click();
+            ClickButton(buttons, 196);
+
+            PushButton saved = Db.LoadButtonPanels().Single().ButtonGroups.Values.Single().UpperButton;
+            Assert.Equal("Lamp|Dim|Hall", saved.Name);
+            Assert.Equal("interactive", saved.Style);
+            Assert.Equal(ActionType.GROUP_SET, saved.Actions.Single().ActionType);
+            Assert.Equal("Lamp", buttons.Find(".buttons-button-name").TextContent);
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Xunit;
+using Settings = Ralrorex.GUI.Panels.Settings.Settings;
+
+namespace Ralrorex.Tests
+{
+    public class SettingsPanelTests : PanelContext
+    {
+        [Fact]
+        public void ChosenLanguageIsSaved()
+        {
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[2].Click();
+            settings.Find(".language .ralrorex-select > div").Click();
+            settings.FindAll(".language .drop-down > div").First(d => d.TextContent.Trim() == "EN").Click();
+            ClickButton(settings, 329);
+
+            Assert.Equal("EN", ControlPanel.Settings.Language);
+            Assert.Equal("EN", Db.LoadSettings().Language);
+        }
+
+        /// <summary>
+        /// A folder gets a zip named with the 24-hour time; a path naming a file becomes that
+        /// file with ".zip".
+        /// </summary>
+        [Fact]
+        public void BackupGoesIntoAFolderOrToTheNamedFile()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Root, "usb")).FullName;
+            File.WriteAllText(Path.Combine(folder, "mybackup"), "");
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[1].Click();
+
+            settings.Find(".backup-path input").Input(folder);
+            ClickButton(settings, 253);
+            WaitFor(() => Directory.GetFiles(folder, "backup-data_*.zip").Length == 1);
+            string name = Path.GetFileNameWithoutExtension(Directory.GetFiles(folder, "backup-data_*.zip")[0]);
+            DateTime stamp = DateTime.ParseExact(name.Substring("backup-data_".Length), "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+            Assert.True(Math.Abs((DateTime.Now - stamp).TotalMinutes) < 5);
+
+            settings.Find(".backup-path input").Input(Path.Combine(folder, "mybackup"));
+            ClickButton(settings, 253);
+            WaitFor(() => File.Exists(Path.Combine(folder, "mybackup.zip")));
+        }
+    }
+}
