@@ -26,6 +26,7 @@ namespace Ralrorex.Tests
             upper.Actions.Add(on);
             panel.AddButtonGroup(new PushButtonGroup(Guid.NewGuid(), panel, upper, new PushButton(panel, "Hall|Off|", 0, 0, "", true, ""), 0));
             ControlPanel.AddButtonPanel(panel);
+            panel.ButtonGroupsRepairIds();
         }
 
         [Fact]
@@ -35,6 +36,25 @@ namespace Ralrorex.Tests
             buttons.Find(".buttons-button-uppper").MouseDown();
 
             Assert.Equal(PowerState.ON, group.Power);
+        }
+
+        /// <summary>
+        /// A pair added after the first one and the first one deleted: the one left is saved
+        /// with order 0.
+        /// </summary>
+        [Fact]
+        public void AddedAndDeletedPairsKeepTheOrderSaved()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.InvokeAsync(() => Device.Context.RaiseAction(Context.Action.ButtonsStartEdit));
+            buttons.Find(".buttons-new-button").Click();
+            buttons.FindAll(".buttons-button-edit-wrapper")[0].Click();
+            buttons.Find(".del").Click();
+            ClickButton(buttons, 29);
+
+            PushButtonGroup left = Db.LoadButtonPanels().Single().ButtonGroups.Values.Single();
+            Assert.Equal("*****|***|*****", left.UpperButton.Name);
+            Assert.Equal(0, left.Order);
         }
 
         [Fact]

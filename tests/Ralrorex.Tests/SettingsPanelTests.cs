@@ -24,6 +24,18 @@ namespace Ralrorex.Tests
             Assert.Equal("EN", Db.LoadSettings().Language);
         }
 
+        [Fact]
+        public void HistoryReportIsPublishedForDownload()
+        {
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[1].Click();
+            ClickButton(settings, 254);
+
+            WaitFor(() => Directory.Exists(Path.Combine(PathConfig.WebRootFolder, "temp")) && Directory.GetFiles(Path.Combine(PathConfig.WebRootFolder, "temp"), "report_*.csv").Length == 1);
+            settings.WaitForAssertion(() => JSInterop.VerifyInvoke("downloadFile"));
+            settings.WaitForAssertion(() => Assert.DoesNotContain("_new-disabled", settings.FindAll("._new-button")[1].ClassName));
+        }
+
         /// <summary>
         /// A folder gets a zip named with the 24-hour time; a path naming a file becomes that
         /// file with ".zip".

@@ -77,7 +77,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 			{
 				// Detaches from the previous group first, so that group's changes stop
 				// re-rendering this tile.
-				if (buttonGroup != null)
+				if (buttonGroup != null && buttonGroup != value)
 				{
 					buttonGroup.ButtonChanged -= ButtonGroup_ButtonChanged;
 				}
@@ -619,7 +619,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 		/// <summary>
 		/// Groups after this one move down by one, so orders stay contiguous. Deleting order 2 from
 		/// 0..4 turns 3 and 4 into 2 and 3. The group is then removed from the panel and deleted
-		/// through the control panel.
+		/// through the control panel, and the panel is saved with the new orders.
 		/// </summary>
 		private void Delete()
 		{
@@ -631,6 +631,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 			confirmRemove.Hide();
 			ButtonGroup.PushButtonPanel.RemoveButtonGroup(ButtonGroup);
 			controlPanel.DeleteButtonGroup(ButtonGroup);
+			controlPanel.SaveButtonPanel(ButtonGroup.PushButtonPanel);
 			StateHasChanged();
 		}
 

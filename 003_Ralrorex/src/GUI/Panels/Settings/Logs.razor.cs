@@ -47,7 +47,7 @@ namespace Ralrorex.GUI.Panels.Settings
         content.CloseElement();
         content.OpenElement(8, "div");
         content.AddAttribute(9, "class", "storno");
-        content.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => this.modalLog.Hide()));
+        content.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Hide));
         content.AddMarkupContent(11, "×");
         content.CloseElement();
         content.CloseElement();

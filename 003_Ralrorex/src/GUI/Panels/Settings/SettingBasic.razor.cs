@@ -306,7 +306,8 @@ namespace Ralrorex.GUI.Panels.Settings
             await js.InvokeVoidAsync("downloadFile", new object[2] { filename, "temp/" + filename });
 
             cantReport = false;
-            StateHasChanged();
+            // HistoryLoaded comes from the control panel's worker thread.
+            await InvokeAsync(StateHasChanged);
         }
         private void BackupSystemPath()
         {
