@@ -13,16 +13,26 @@ namespace Ralrorex.Tests
         [Fact]
         public void EventCreatedOnADayIsSavedAndMarksTheDay()
         {
+            var hall = new Group("Hall", "", PowerState.OFF, 100);
+            ControlPanel.AddGroup(hall);
             IRenderedComponent<IComponent> calendar = RenderPanel<Calendar>();
             calendar.Find(".calendar-day.today").Click();
             calendar.FindAll(".add-event-button")[8].Click();
             calendar.Find("._new-text-input").Input("Lights on");
+            calendar.FindAll(".grid-actions-item").First(d => d.TextContent == "Přidat akci").Click();
+            calendar.Find(".ralrorex-select[style*='z-index:5'] > div").Click();
+            calendar.FindAll(".drop-down > div").First(d => d.TextContent.Trim() == "GROUP_SET").Click();
+            calendar.Find("._new-form-object-selector").Click();
+            calendar.FindAll(".item-row").First(r => r.TextContent.Contains("Hall")).Click();
+            calendar.Find(".action-state-wrapper .switch").Click();
+            ClickButton(calendar, 8);
             ClickButton(calendar, 328);
 
             Assert.Equal("Lights on", Assert.Single(ControlPanel.GetCalendarEvents(DateTime.Today, 8)).Name);
             CalendarEvent saved = Assert.Single(Db.LoadCalendar());
             Assert.Equal(DateTime.Today.AddHours(8), saved.StartTime);
             Assert.False(saved.IsPeriodic);
+            Assert.Equal("IdGroup: " + hall.Id + ", PowerState: 1", saved.Actions.Single().GetParameters());
             Assert.Contains("has-events", calendar.Find(".calendar-day.today").ClassName);
         }
 

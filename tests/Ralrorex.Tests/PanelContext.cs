@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using Bunit;
 using JBlazor;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Server;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -38,7 +40,7 @@ namespace Ralrorex.Tests
             Db = new DbManager(dbFile);
             Services.AddLogging();
             Services.AddDbContext<IdentitySqlContext>(o => o.UseSqlite("Data Source=" + dbFile));
-            Services.AddIdentity<IdentityUser, IdentityUserRole>().AddEntityFrameworkStores<IdentitySqlContext>();
+            Services.AddIdentity<IdentityUser, IdentityUserRole>().AddDefaultTokenProviders().AddEntityFrameworkStores<IdentitySqlContext>();
             using (ServiceProvider provider = ((IServiceCollection)Services).BuildServiceProvider())
             {
                 provider.GetRequiredService<IdentitySqlContext>().GetService<IRelationalDatabaseCreator>().CreateTables();
@@ -54,6 +56,8 @@ namespace Ralrorex.Tests
             Services.AddSingleton(new NlogConfig());
             Services.AddSingleton(new NotificationState());
             Services.AddSingleton(new BrowserResizeService());
+            Services.AddSingleton<IHostEnvironmentAuthenticationStateProvider>(new ServerAuthenticationStateProvider());
+            AddAuthorization();
             JSInterop.Mode = JSRuntimeMode.Loose;
         }
 
