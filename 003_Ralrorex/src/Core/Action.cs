@@ -33,6 +33,24 @@ namespace Ralrorex.Core
         }
 
         /// <summary>
+        /// Name of the node (IdNode, looked up among the gateways' nodes) or group (IdGroup) the
+        /// action targets; "" when there is none.
+        /// </summary>
+        public string GetName(ControlPanel controlPanel)
+        {
+            ActionParameter idNode = Parameters.Find(p => p.Name == "IdNode");
+            if (idNode != null)
+            {
+                Node node = controlPanel.Gateways.SelectMany(g => g.Nodes).FirstOrDefault(n => n.Id.ToString() == idNode.Value);
+                return node != null ? node.Name : "";
+            }
+
+            ActionParameter idGroup = Parameters.Find(p => p.Name == "IdGroup");
+            Group group = idGroup != null ? controlPanel.Groups.Find(g => g.Id.ToString() == idGroup.Value) : null;
+            return group != null ? group.Name : "";
+        }
+
+        /// <summary>
         /// Parameters as "Name: Value" joined by ", ".
         /// </summary>
         public string GetParameters()
