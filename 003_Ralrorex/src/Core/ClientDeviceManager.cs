@@ -12,6 +12,11 @@ namespace Ralrorex.Core
         private ConcurrentDictionary<string, ClientDevice> clientDevices = new ConcurrentDictionary<string, ClientDevice>();
         private UserExtensionManager userExtensionManager;
 
+        /// <summary>
+        /// Set by Startup once the ControlPanel exists (it needs this manager to be built).
+        /// </summary>
+        public ControlPanel ControlPanel { get; set; }
+
         public ClientDeviceManager(DbManager dbManager, UserExtensionManager userExtensionManager)
         {
             this.userExtensionManager = userExtensionManager;

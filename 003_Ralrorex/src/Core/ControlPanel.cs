@@ -256,10 +256,6 @@ namespace Ralrorex.Core
         public void SaveNode(Node node)
         {
             dbManager.SaveNode(node);
-            foreach (NodePushButton button in node.Buttons.Values)
-            {
-                dbManager.SaveButton(button);
-            }
             if (node.Type == NodeType.Ralrorex_DaliBridge && sentFadeTimes.TryGetValue(node, out int fadeTime) && fadeTime != node.FadeTime)
             {
                 sentFadeTimes[node] = node.FadeTime;
@@ -452,16 +448,6 @@ namespace Ralrorex.Core
         public void SaveFloorplan(Floorplan floorplan)
         {
             dbManager.SaveFloorplan(floorplan);
-            foreach (NodeLocation nodeLocation in floorplan.Nodes)
-            {
-                dbManager.RemoveFromFloorplan(floorplan, nodeLocation);
-                dbManager.AddToFloorplan(floorplan, nodeLocation);
-            }
-            foreach (GroupLocation groupLocation in floorplan.Groups)
-            {
-                dbManager.RemoveFromFloorplan(floorplan, groupLocation);
-                dbManager.AddToFloorplan(floorplan, groupLocation);
-            }
             PublishFile(floorplan.File, Path.Combine("data", "plans"));
             FloorplanSaved?.Invoke(floorplan);
         }
@@ -590,7 +576,8 @@ namespace Ralrorex.Core
         }
 
         /// <summary>
-        /// Runs the actions of each active event whose time has come today, once per occurrence.
+        /// Runs the actions of each active event whose time has come today, once per occurrence
+        /// (the time it ran is saved with it).
         /// </summary>
         private void RunDueCalendarEvents(DateTime now)
         {
@@ -600,6 +587,7 @@ namespace Ralrorex.Core
                 if (calendarEvent.IsActive && occurrence <= now && calendarEvent.lastTimePerformed < occurrence && OccursOn(calendarEvent, now.Date))
                 {
                     calendarEvent.lastTimePerformed = now;
+                    dbManager.SaveCalendarEvent(calendarEvent);
                     ExecuteActions(calendarEvent.Actions.OrderBy(a => a.Order).ToList());
                 }
             }

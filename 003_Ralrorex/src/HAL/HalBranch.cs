@@ -425,8 +425,10 @@ namespace Ralrorex.HAL
                 if (response != null)
                 {
                     // A null response still reports to listeners, with false and an empty byte
-                    // array.
+                    // array. An answer marks the gateway connected, as the other reads do, so it
+                    // is polled at its RefreshTimeout rather than the 30 s of a lost gateway.
                     gateway.OnGetPushButtonState(true, response.PDATA);
+                    gateway.OnGetValuesFromHALSucceeded();
                 }
                 else
                     gateway.OnGetPushButtonState(false, new byte[] { });
