@@ -106,8 +106,8 @@ namespace Ralrorex.Core
 
         }
         /// <summary>
-        /// ScreenFiles holds "|"-separated entries. Entries containing the file Id followed by ":"
-        /// are dropped. An empty ScreenFiles splits to one empty entry and stays empty.
+        /// ScreenFiles holds "|"-separated entries. Entries starting with the file Id followed by ":"
+        /// are dropped (so removing file 1 keeps "11:c"). An empty ScreenFiles splits to one empty entry and stays empty.
         /// </summary>
         public void RemoveFile(RalrorexFile file)
         {
@@ -116,7 +116,7 @@ namespace Ralrorex.Core
 
             foreach (var f in files)
             {
-                if (!f.Contains(file.Id.ToString() + ":"))
+                if (!f.StartsWith(file.Id.ToString() + ":"))
                     fs.Add(f);
             }
 
