@@ -54,9 +54,9 @@ namespace Ralrorex.Data
         }
 
         /// <summary>
-        /// Drains the node queue on a worker thread. Each entry is saved first and removed
-        /// afterwards, so while a save runs its Id stays in the dictionary and SaveNode calls for
-        /// that Id add nothing. The loop ends once the dictionary is empty.
+        /// Drains the node queue on a worker thread. Each entry is removed before it is saved, so
+        /// a SaveNode call for that Id during the save queues it again. A save that throws puts
+        /// its entry back for the next SaveNode call. The loop ends once the dictionary is empty.
         /// </summary>
         private void BgNodesSavingWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -65,7 +65,6 @@ namespace Ralrorex.Data
                 // ConcurrentDictionary gives no ordering, so nodes are saved in an unspecified
                 // order rather than the order SaveNode received them.
                 KeyValuePair<int, Core.Node> kvp = nodesToSave.First();
-                SaveNodeInternal(kvp.Value);
 
                 bool removeSuccess = false;
                 int loopEscapeCounter = 0;
@@ -85,19 +84,27 @@ namespace Ralrorex.Data
                         break;
                     }
                 }
+                try
+                {
+                    SaveNodeInternal(kvp.Value);
+                }
+                catch
+                {
+                    nodesToSave.TryAdd(kvp.Key, kvp.Value);
+                    throw;
+                }
             }
         }
 
         /// <summary>
-        /// Same drain pattern as the node worker: save, then remove the exact pair, with removal
-        /// retried up to tryLoopLimit.
+        /// Same drain pattern as the node worker: remove the exact pair, with removal retried up
+        /// to tryLoopLimit, then save it.
         /// </summary>
         private void BgUserExtensionsSavingWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             while (userExtensionsToSave.Count > 0)
             {
                 KeyValuePair<int, Core.UserExtension> kvp = userExtensionsToSave.First();
-                SaveUserExtensionInternal(kvp.Value);
 
                 bool removeSuccess = false;
                 int loopEscapeCounter = 0;
@@ -111,6 +118,15 @@ namespace Ralrorex.Data
                         logger.Warn($"Couldn't remove UserExtension({kvp.Value.UserName}) from saving queue ({tryLoopLimit} attempts)");
                         break;
                     }
+                }
+                try
+                {
+                    SaveUserExtensionInternal(kvp.Value);
+                }
+                catch
+                {
+                    userExtensionsToSave.TryAdd(kvp.Key, kvp.Value);
+                    throw;
                 }
             }
         }
