@@ -75,7 +75,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
         {
             // The filter context is fixed here from Groups; a later change of Groups does not
             // rebuild the filter.
-            this.filter = new Core.Filter(this.Groups ? Filter.Context.Group : Filter.Context.Node, true);
+            this.filter = new Core.Filter(this.Groups ? Filter.Context.FloorplanGroups : Filter.Context.FloorplanItems, true);
         }
 
         #region PRIVATE_METHODS

@@ -164,8 +164,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 // A decode failure leaves the size at zero.
                 try
                 {
-                    System.Drawing.Image imagem = System.Drawing.Image.FromStream(fs);
-                    ret = new SizeF(Convert.ToSingle(imagem.Width), Convert.ToSingle(imagem.Height));
+                    using SkiaSharp.SKCodec codec = SkiaSharp.SKCodec.Create(fs);
+                    ret = new SizeF(Convert.ToSingle(codec.Info.Width), Convert.ToSingle(codec.Info.Height));
                 }
                 catch (Exception) {}
             }

@@ -25,7 +25,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
         public bool Groups { get; set; }
 
         [Parameter]
-        public Floorplan Floorplan { get; set; }
+        public Core.Floorplan Floorplan { get; set; }
 
         [Parameter]
         public FloorplanBackground FloorplanBackground { get; set; }

@@ -24,7 +24,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
         {
             // The filter is built once from Group at init, so a later change to the Group
             // parameter does not switch its context.
-            filter = new Filter(Group ? Filter.Context.GROUP : Filter.Context.SENSOR, true);
+            filter = new Filter(Group ? Filter.Context.FloorplanGroups : Filter.Context.FloorplanItems, true);
         }
 
         private void Collapse()

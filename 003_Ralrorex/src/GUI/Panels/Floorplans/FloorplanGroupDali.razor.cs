@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Ralrorex.Core;
-using Ralrorex.Core.Monitors;
 using System;
 using System.Drawing;
 using System.Globalization;
@@ -68,7 +67,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder.CloseElement();
             }
             __builder.OpenElement(25, "div");
-            __builder.AddAttribute(26, "class", "floorplan-group-icon node-on\r\n       style=" + this.GetIconStyle(false));
+            __builder.AddAttribute(26, "class", "floorplan-group-icon node-on");
+            __builder.AddAttribute(26, "style", this.GetIconStyle(false));
             __builder.AddAttribute(27, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action<MouseEventArgs>(this.Div_MouseDown)));
             __builder.AddEventStopPropagationAttribute(28, "onmousedown", true);
             __builder.AddAttribute(29, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(this.Div_MouseUp)));

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Ralrorex.Core;
-using Ralrorex.Core.Monitors;
 using System;
 using System.Drawing;
 using System.Globalization;

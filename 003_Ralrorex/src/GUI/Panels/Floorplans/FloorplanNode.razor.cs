@@ -73,7 +73,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 // mode, although edit mode still shows them with the default icon.
                 if ((this.NodeLocation.Node.Type == Core.NodeType.Ralrorex_PowerSwitch))
                 {
-                    if ((this.NodeLocation.Node.ConnectedDevice == Core.Device.Device_Switch) || (this.NodeLocation.Node.ConnectedDevice == Core.Device.UNKNOWN))
+                    if ((this.NodeLocation.Node.ConnectedDevice == Core.Device.LIGHT) || (this.NodeLocation.Node.ConnectedDevice == Core.Device.UNKNOWN))
                     {
                         __builder.OpenComponent<FloorplanNodeLight>(23);
                         __builder.AddAttribute(24, "Node", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Core.Node>(this.NodeLocation.Node));
@@ -111,7 +111,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.AddAttribute(41, "Description", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(this.ShowDescription));
                     __builder.CloseComponent();
                 }
-                else if (this.NodeLocation.Node.Type == Core.NodeType.Microrisc_DigitalInput)
+                else if (this.NodeLocation.Node.Type == Core.NodeType.Ralrorex_Luxmeter)
                 {//Light sensor
                     __builder.OpenComponent<FloorplanNodeLux>(42);
                     __builder.AddAttribute(43, "Node", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Core.Node>(this.NodeLocation.Node));
@@ -338,7 +338,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
         /// </summary>
         private string GetIcon()
         {
-            if ((this.NodeLocation.Node.Type == Core.NodeType.Microrisc_DigitalInput))
+            if ((this.NodeLocation.Node.Type == Core.NodeType.Ralrorex_Luxmeter))
             {
                 return "m";
             }

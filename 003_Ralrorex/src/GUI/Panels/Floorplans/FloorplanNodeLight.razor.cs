@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using JBlazor;
 using NLog;
 using Ralrorex.Core;
-using Ralrorex.GUI.Util;
 
 namespace Ralrorex.GUI.Panels.Floorplans
 {

@@ -53,7 +53,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
 
     private string actualName = "";
 
-    private Floorplan selectedFloorplan = null;
+    private Core.Floorplan selectedFloorplan = null;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -127,7 +127,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
       });
     }
 
-    private void Select(Floorplan floorplan)
+    private void Select(Core.Floorplan floorplan)
     {
       if (clientDevice != null)
       {
@@ -164,7 +164,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
       });
     }
 
-    private void ControlPanel_FloorplanAdded(Floorplan floorplan)
+    private void ControlPanel_FloorplanAdded(Core.Floorplan floorplan)
     {
       // A newly added floor plan becomes this device's selection.
       clientDevice.Context.SelectedFloorplanId = floorplan.Id;
@@ -176,7 +176,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
       });
     }
 
-    private void ControlPanel_FloorplanRemoved(Floorplan floorplan)
+    private void ControlPanel_FloorplanRemoved(Core.Floorplan floorplan)
     {
       SelectFloorplan();
 
@@ -186,7 +186,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
       });
     }
 
-    private void ControlPanel_FloorplanSaved(Floorplan floorplan)
+    private void ControlPanel_FloorplanSaved(Core.Floorplan floorplan)
     {
       // A save may rename the plan, so only the cached name is refreshed and the selection is
       // kept.

@@ -724,7 +724,7 @@ namespace Ralrorex.GUI.Panels.Groups {
             this.controlPanel.RemoveGroup(group);
             // The group is removed before the notification, which is shown with a duration of
             // 2000.
-            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(245, controlPanel.Settings.Language), NotificationStyle.PRIMARY, 2000);
+            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(245, controlPanel.Settings.Language), NotificationStyle.Info, 2000);
             modalRemoveGroup.Hide();
         }
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Blazorise;
 using Ralrorex;
 using Ralrorex.Shared;
 using System;
@@ -131,6 +130,7 @@ namespace Ralrorex.GUI.Panels.Groups
         {
             controlPanel.GroupAdded -= ControlPanel_GroupAdded;
             controlPanel.GroupRemoved -= ControlPanel_GroupRemoved;
+            ClientDevice = null;
         }
 
         [Inject] NotificationState notificationState { get; set; }

@@ -209,7 +209,7 @@ namespace Ralrorex.GUI.Panels.Nodes
                     builder.CloseElement();
                 }
 
-                if (node.Type == NodeType.Ralrorex_LightSensor)
+                if (node.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     builder.OpenElement(43, "div");
                     builder.AddAttribute(44, "class", "lux-value");
@@ -235,7 +235,7 @@ namespace Ralrorex.GUI.Panels.Nodes
 
                 builder.OpenElement(52, "div");
                 builder.AddAttribute(53, "class", "buttons");
-                if (node.Type == NodeType.Ralrorex_LightSensor)
+                if (node.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     AddButton(builder, 54, NewButton.Style.Blue, EditCalibration, GetText(188));
                 }
@@ -465,7 +465,7 @@ namespace Ralrorex.GUI.Panels.Nodes
                     // shows 0 until then. It is 1-based once chosen.
                     AddModalHeading(content, 219, GetText(26) + " " + (selectedButtonIndex + 1), () => modalPBActions.Hide());
                     content.AddMarkupContent(229, "\r\n  ");
-                    content.OpenComponent<ActionList>(230);
+                    content.OpenComponent<Ralrorex.Components.ActionsManager>(230);
                     content.AddAttribute(231, "Actions", selectedActions);
                     content.CloseComponent();
                     content.AddMarkupContent(232, "\r\n  ");
@@ -480,7 +480,7 @@ namespace Ralrorex.GUI.Panels.Nodes
                 builder.CloseComponent();
             }
 
-            if (node.Type == NodeType.Ralrorex_LightSensor)
+            if (node.Type == NodeType.Ralrorex_Luxmeter)
             {
                 builder.OpenComponent<NewModal>(247);
                 builder.AddAttribute(248, "Size", NewModal.ModalSize.Medium);
@@ -683,21 +683,21 @@ namespace Ralrorex.GUI.Panels.Nodes
         {
             // The notification is queued before the unbond call and its text does not depend on
             // that call's outcome.
-            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(200, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Green, 2000);
+            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(200, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Success, 2000);
             controlPanel.UnbondNode(node);
             modalUnbond.Hide();
         }
 
         private void UnbondGwOnly()
         {
-            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(200, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Green, 2000);
+            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(200, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Success, 2000);
             controlPanel.UnbondNodeGatewayOnly(node);
             modalUnbondGatewayOnly.Hide();
         }
 
         private void Delete()
         {
-            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(191, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Green, 2000);
+            notificationState.AddNotification(guiTextManager.GetTextFirstUpper(197, controlPanel.Settings.Language) + " '" + node.Name + "'", JBlazor.NotificationStyle.Success, 2000);
             controlPanel.RemoveNode(node);
             modalDelete.Hide();
         }
@@ -893,7 +893,7 @@ namespace Ralrorex.GUI.Panels.Nodes
             {
                 return "disconnected";
             }
-            else if (NodeObj.Type == NodeType.Ralrorex_LightSensor)
+            else if (NodeObj.Type == NodeType.Ralrorex_Luxmeter)
             {
                 if (NodeObj.CalibratedMin < 0 || NodeObj.CalibratedMax < 0 ||
                     NodeObj.RealMin < 0 || NodeObj.RealMax < 0 ||

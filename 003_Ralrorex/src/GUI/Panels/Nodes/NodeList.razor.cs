@@ -56,7 +56,7 @@ namespace Ralrorex.GUI.Panels.Nodes
                     toEvaluate.Add(filter.GetValue(Filter.Item.PowerSwitchUnknown));
                 }
             }
-            else if (node.Type == NodeType.Microrisc_Luxmeter)
+            else if (node.Type == NodeType.Ralrorex_Luxmeter)
             {
                 toEvaluate.Add(filter.GetValue(Filter.Item.Luxmeter));
             }
