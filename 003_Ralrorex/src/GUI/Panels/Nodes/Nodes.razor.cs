@@ -21,6 +21,7 @@ namespace Ralrorex.GUI.Panels.Nodes
         private void ControlPanel_NodesChanged()
         {
             this.nodes = controlPanel.GetNodes();
+            InvokeAsync(StateHasChanged);
         }
 
         void IDisposable.Dispose()
