@@ -27,8 +27,8 @@ namespace Ralrorex.GUI.Panels.Nodes
         private int selectedButtonIndex = -1;
         private NewModal modalCalibration;
         /// <summary>
-        /// While true, SetLocals leaves the edit copies alone. Only SaveCalibration sets it, and
-        /// only for the span in which it copies the calibration locals onto the node.
+        /// While true, SetLocals leaves the edit copies alone. Save and SaveCalibration set it only
+        /// for the span in which they copy the locals onto the node.
         /// </summary>
         private bool preventResetLocals = false;
         private NewModal modalUnbond;
@@ -670,11 +670,13 @@ namespace Ralrorex.GUI.Panels.Nodes
         /// </summary>
         private void Save()
         {
+            preventResetLocals = true;
             node.Name = name;
             node.Description = description;
             node.ConnectedDevice = device;
             node.PowerConsumption = watt;
             node.FadeTime = fade;
+            preventResetLocals = false;
             
             controlPanel.SaveNode(node);
         }
