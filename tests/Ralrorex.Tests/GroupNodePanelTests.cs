@@ -1,0 +1,47 @@
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Bunit;
+using Ralrorex.Core;
+using Xunit;
+
+namespace Ralrorex.Tests
+{
+    public class GroupNodePanelTests : PanelTestContext
+    {
+        [Fact]
+        public void GroupAddAfterTwoVisitsCreatesOneGroup()
+        {
+            Start();
+            Render<GUI.Panels.Groups.Groups>();
+            DisposeComponentsAsync().Wait();
+            var cut = Render<GUI.Panels.Groups.Groups>();
+
+            device.Context.RaiseAction(Context.Action.GroupAdd);
+
+            Assert.Single(Reloaded().Groups);
+            cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".group")));
+        }
+
+        [Fact]
+        public void NodeCardSavesNameAndDescription()
+        {
+            Gateway gateway = new Gateway("G1", GatewayType.PowerSwitch, 0, IPAddress.Parse("127.0.0.1"));
+            db.SaveGateway(gateway);
+            db.SaveNode(new Node("Lamp", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+            Start();
+
+            var cut = Render<GUI.Panels.Nodes.Nodes>();
+            cut.Find(".node .header").Click();
+            cut.Find(".name ._new-text-input").Input("Desk lamp");
+            cut.Find(".desc ._new-text-input").Input("office");
+            cut.FindAll("._new-button").First(b => b.TextContent.Contains(Text(329))).Click();
+
+            // Existing nodes are written by DbManager's background worker.
+            for (int i = 0; i < 100 && db.LoadGateways().Single().Nodes.Single().Description != "office"; i++)
+                Thread.Sleep(50);
+            Node saved = Reloaded().GetNodes().Single();
+            Assert.Equal(("Desk lamp", "office"), (saved.Name, saved.Description));
+        }
+    }
+}
