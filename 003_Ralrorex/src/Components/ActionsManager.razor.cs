@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ActionModal = Ralrorex.GUI.Shared.ActionAdd;
 
 namespace Ralrorex.Components
 {
@@ -193,8 +194,8 @@ namespace Ralrorex.Components
 
         private void Delete(Core.Action action)
         {
-            // Matched by Id, so an unknown Id leaves the list untouched.
-            var index = Actions.FindIndex(a => a.Id == action.Id);
+            // The clicked instance: unsaved actions all share Id 0.
+            var index = Actions.IndexOf(action);
             if (index >= 0)
             {
                 Actions.RemoveAt(index);

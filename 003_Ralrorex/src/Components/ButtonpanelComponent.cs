@@ -320,7 +320,7 @@ namespace Ralrorex.Components
         /// </summary>
         private void ClickButton(PushButton button)
         {
-            notificationState.AddNotification($"Akce tlačítka {button.Name} zahájena", JBlazor.NotificationStyle.success, 2000);
+            notificationState.AddNotification($"Akce tlačítka {button.Name} zahájena", JBlazor.NotificationStyle.Success, 2000);
             controlPanel.ExecuteAction(button);
         }
         private bool CannotSave()
@@ -387,7 +387,7 @@ namespace Ralrorex.Components
             
             // Order equals the current count, which places the new button last. With three buttons
             // ordered 0 to 2, it gets Order 3.
-            PushButton button = new PushButton(PushButtonPanelObject, modalButtonName, 0, PushButtonPanelObject.Buttons.Count, $"background-color: {HexConverter(modalColor)}; color:{HexConverter(modalForeColor)}; font-size: {modalTextSize}px;");
+            PushButton button = new PushButton(PushButtonPanelObject, modalButtonName, 0, PushButtonPanelObject.Buttons.Count, $"background-color: {HexConverter(modalColor)}; color:{HexConverter(modalForeColor)}; font-size: {modalTextSize}px;", true, "");
             button.Actions = actions;
             PushButtonPanelObject.AddButton(button);
             modalAddButton.Hide();

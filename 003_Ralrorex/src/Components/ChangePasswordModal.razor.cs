@@ -66,6 +66,9 @@ namespace Ralrorex.Components
 
         private bool loginError, lengthError, checkError, changeError;
 
+        // The user whose password an administrator sets; null for the signed-in user's own change.
+        private IdentityUser targetUser;
+
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<Modal>(0);
@@ -98,6 +101,8 @@ namespace Ralrorex.Components
                     content.OpenComponent<ModalBody>(17);
                     content.AddAttribute(18, "ChildContent", (RenderFragment)(body =>
                     {
+                        if (targetUser == null)
+                        {
                         body.OpenComponent<Field>(19);
                         body.AddAttribute(20, "ChildContent", (RenderFragment)(field =>
                         {
@@ -124,6 +129,7 @@ namespace Ralrorex.Components
                             }
                         }));
                         body.CloseComponent();
+                        }
                         body.AddMarkupContent(36, "\r\n   ");
 
                         body.OpenComponent<Field>(37);
@@ -228,6 +234,16 @@ namespace Ralrorex.Components
         /// </summary>
         public void Show()
         {
+            Show(null);
+        }
+
+        /// <summary>
+        /// An administrator sets the given user's password: no old password is asked, a reset token
+        /// is generated and consumed at once.
+        /// </summary>
+        public void Show(IdentityUser user)
+        {
+            targetUser = user;
             loginName = "";
             password = "";
             newPassword = "";
@@ -236,6 +252,7 @@ namespace Ralrorex.Components
             lengthError = false;
             checkError = false;
             changeError = false;
+            StateHasChanged();
             modalChangePassword.Show();
         }
 
@@ -251,12 +268,12 @@ namespace Ralrorex.Components
         /// </summary>
         private async void Login()
         {
-            // The user is looked up by the name of the current authenticated principal, not from
-            // the cascaded User parameter.
-            var user = await userManager.FindByNameAsync((await AuthStat).User.Identity.Name);            
-            // The old password is verified first. A wrong one sets loginError, and the new
-            // password is not examined.
-            if (await signInManager.UserManager.CheckPasswordAsync(user, password))
+            // The user is the one given to Show, else looked up by the name of the current
+            // authenticated principal, not from the cascaded User parameter.
+            var user = targetUser != null ? await userManager.FindByIdAsync(targetUser.Id.ToString()) : await userManager.FindByNameAsync((await AuthStat).User.Identity.Name);
+            // The old password is verified first (not for a given user). A wrong one sets
+            // loginError, and the new password is not examined.
+            if (targetUser != null || await signInManager.UserManager.CheckPasswordAsync(user, password))
             {
                 loginError = false;
 
@@ -273,7 +290,7 @@ namespace Ralrorex.Components
 
                         // ChangePasswordAsync checks the current password again and reports
                         // failures through result.Succeeded instead of throwing.
-                        var result = await userManager.ChangePasswordAsync(user, password, newPassword);
+                        var result = targetUser != null ? await userManager.ResetPasswordAsync(user, await userManager.GeneratePasswordResetTokenAsync(user), newPassword) : await userManager.ChangePasswordAsync(user, password, newPassword);
                         if (result.Succeeded)
                         {
                             changeError = false;

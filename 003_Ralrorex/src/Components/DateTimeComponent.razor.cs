@@ -43,6 +43,7 @@ namespace Ralrorex.Components
         void IDisposable.Dispose()
         {
             timer.Elapsed -= Timer_Elapsed;            
+            timer.Dispose();
         }
     }
 }

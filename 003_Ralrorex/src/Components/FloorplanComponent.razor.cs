@@ -653,8 +653,10 @@ namespace Ralrorex.Components
 
             if (FloorplanObject != null)
             {
-                FloorplanObject.NodesChanged += Floorplan_NodesChanged;
-                FloorplanObject.GroupsChanged += Floorplan_GroupsChanged;
+                FloorplanObject.NodesAdded += Floorplan_NodesChanged;
+                FloorplanObject.NodesRemoved += Floorplan_NodesChanged;
+                FloorplanObject.GroupsAdded += Floorplan_GroupsChanged;
+                FloorplanObject.GroupsRemoved += Floorplan_GroupsChanged;
                 planFile = File.Exists(Path.Combine(folderWebPlans, FloorplanObject.File)) ? Path.Combine("data/plans", FloorplanObject.File) : planFileNoImage;
             }
             else
@@ -1005,7 +1007,7 @@ namespace Ralrorex.Components
         }
 
         /// <summary>
-        /// Reads only the image header: validation and colour management are off. If decoding fails
+        /// Reads only the image header (SKCodec decodes no pixels). If decoding fails
         /// the empty size (0,0) is returned. Opening the file still throws if it does not exist
         /// under the web root.
         /// </summary>
@@ -1017,9 +1019,9 @@ namespace Ralrorex.Components
             {
                 try
                 {
-                    using (System.Drawing.Image img = System.Drawing.Image.FromStream(fs, false, false))
+                    using (SkiaSharp.SKCodec codec = SkiaSharp.SKCodec.Create(fs))
                     {
-                        result = new SizeF(img.Width, img.Height);
+                        result = new SizeF(codec.Info.Width, codec.Info.Height);
                     }
                 }
                 catch
@@ -1249,11 +1251,11 @@ namespace Ralrorex.Components
         /// Floorplan events may come from outside the render context, so the re-render is
         /// marshalled through InvokeAsync.
         /// </summary>
-        private void Floorplan_NodesChanged(object sender, EventArgs e)
+        private void Floorplan_NodesChanged()
         {
             InvokeAsync(() => { StateHasChanged(); });
         }
-        private void Floorplan_GroupsChanged(object sender, EventArgs e)
+        private void Floorplan_GroupsChanged()
         {
             InvokeAsync(() => { StateHasChanged(); });
         }
@@ -1286,8 +1288,10 @@ namespace Ralrorex.Components
             browserResizeService.OnResize -= Browser_OnResize;
             if (FloorplanObject != null)
             {
-                FloorplanObject.NodesChanged -= Floorplan_NodesChanged;
-                FloorplanObject.GroupsChanged -= Floorplan_GroupsChanged;
+                FloorplanObject.NodesAdded -= Floorplan_NodesChanged;
+                FloorplanObject.NodesRemoved -= Floorplan_NodesChanged;
+                FloorplanObject.GroupsAdded -= Floorplan_GroupsChanged;
+                FloorplanObject.GroupsRemoved -= Floorplan_GroupsChanged;
             }
         }
 

@@ -1345,7 +1345,7 @@ namespace Ralrorex.Components
 		private Modal modalUnbondNodeGW;
 		private Modal modalAddresses;
 		private int modalNumber = 0;
-		private NodeType modalNodeType = NodeType.Unknown;
+		private NodeType modalNodeType = NodeType.UNKNOWN;
 		private bool visibility = false;
 		#endregion [ Private properties ]
 
@@ -1380,7 +1380,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void UnbondNode(bool gwOnly)
 		{
-			notificationState.AddNotification($"Zahájeno odbondování z adresy {modalNumber}", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification($"Zahájeno odbondování z adresy {modalNumber}", NotificationStyle.Info, 2000);
 			if (gwOnly)
 			{
 				controlPanel.UnbondAddressGatewayOnly(GatewayObject, modalNumber);
@@ -1486,7 +1486,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void Backup()
 		{
-			notificationState.AddNotification("Záloha brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Záloha brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá záloha brány...";
 			StateHasChanged();
@@ -1498,7 +1498,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void Restore()
 		{
-			notificationState.AddNotification("Obnova brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Obnova brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá obnova brány...";
 			StateHasChanged();
@@ -1511,7 +1511,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private async void BulkRenameNodes()
 		{
-			notificationState.AddNotification("Hromadné přejmenování zahájeno", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Hromadné přejmenování zahájeno", NotificationStyle.Info, 2000);
 			// Yields once, so the start notification can be processed before the renaming loop
 			// runs on the rest of the method.
 			await Task.Delay(1);
@@ -1602,7 +1602,7 @@ namespace Ralrorex.Components
 		}
 		private void PingNodes()
 		{
-			notificationState.AddNotification("Ověření stavu prvků zahájeno", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Ověření stavu prvků zahájeno", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá ověření stavu prvků ...";
 			controlPanel.PingNodes(GatewayObject);

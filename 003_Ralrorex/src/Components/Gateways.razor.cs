@@ -16,6 +16,23 @@ namespace Ralrorex.Components
         [Inject]
         private JBlazor.NotificationState notificationState { get; set; }
 
+        private ClientDevice clientDevice;
+
+        /// <summary>
+        /// The top menu's GatewayAdd on this device adds a gateway as the add button does.
+        /// </summary>
+        [CascadingParameter(Name = "ClientDevice")]
+        public ClientDevice ClientDevice
+        {
+            get => clientDevice;
+            set
+            {
+                if (clientDevice != null) clientDevice.Context.ActionRaised -= Context_ActionRaised;
+                clientDevice = value;
+                if (clientDevice != null) clientDevice.Context.ActionRaised += Context_ActionRaised;
+            }
+        }
+
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<Blazorise.Heading>(0);
@@ -102,7 +119,7 @@ namespace Ralrorex.Components
             Gateway gateway = (Gateway)sender;
             visibleGateway = gateway;
 
-            notificationState.AddNotification("Brána přidána", JBlazor.NotificationStyle.Primary, 2000);
+            notificationState.AddNotification("Brána přidána", JBlazor.NotificationStyle.Info, 2000);
 
             InvokeAsync(() =>
             {
@@ -114,7 +131,7 @@ namespace Ralrorex.Components
         {
             Gateway gateway = (Gateway)sender;
 
-            notificationState.AddNotification($"Brána '{gateway.Name}' smazána", JBlazor.NotificationStyle.Primary, 2000);
+            notificationState.AddNotification($"Brána '{gateway.Name}' smazána", JBlazor.NotificationStyle.Info, 2000);
 
             visibleGateway = null;
 
@@ -143,11 +160,17 @@ namespace Ralrorex.Components
             controlPanel.AddGateway(newGateway);
         }
 
+        private void Context_ActionRaised(Context.Action action)
+        {
+            if (action == Context.Action.GatewayAdd) AddGateway();
+        }
+
         void IDisposable.Dispose()
         {
             controlPanel.GatewayAdded -= ControlPanel_GatewayAdded;
             controlPanel.GatewayRemoved -= ControlPanel_GatewayRemoved;
             controlPanel.Settings.ServiceModeChanged -= ControlPanel_ServiceModeChanged;
+            ClientDevice = null;
         }
 
         private void ControlPanel_ServiceModeChanged()

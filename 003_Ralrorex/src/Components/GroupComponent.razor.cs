@@ -68,8 +68,8 @@ namespace Ralrorex.Components
         private int scada;
 
         private List<Core.NodeSelect> allNodes;
-        private List<Core.NodeSelect> filteredAddNodes;
-        private List<Core.NodeSelect> filteredRemoveNodes;
+        private List<Core.NodeSelect> filteredAddNodes = new List<Core.NodeSelect>();
+        private List<Core.NodeSelect> filteredRemoveNodes = new List<Core.NodeSelect>();
 
         /// <summary>
         /// Subscribes to all group events and copies the editable fields into local buffers.
@@ -450,7 +450,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when name changed
         /// </summary>
-        private void Group_NameChanged(object sender, EventArgs e)
+        private void Group_NameChanged(Core.Group sender)
         {
             // The sender is cast to Core.Group, so this handler assumes it is attached only to
             // group events.
@@ -470,7 +470,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when description changed
         /// </summary>
-        private void Group_DescriptionChanged(object sender, EventArgs e)
+        private void Group_DescriptionChanged(Core.Group sender)
         {
             var group = (Core.Group)sender;
 
@@ -485,7 +485,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when power changed
         /// </summary>
-        private void Group_PowerChanged(object sender, EventArgs e)
+        private void Group_PowerChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -493,7 +493,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when value changed
         /// </summary>
-        private void Group_ValueChanged(object sender, EventArgs e)
+        private void Group_ValueChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -501,7 +501,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when regulation changed
         /// </summary>
-        private void Group_RegulationPerformedChanges(object sender, EventArgs e)
+        private void Group_RegulationPerformedChanges(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -509,7 +509,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when nodes are changed
         /// </summary>
-        private void Group_NodesChanged(object sender, EventArgs e)
+        private void Group_NodesChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -517,7 +517,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when auto mode changed
         /// </summary>
-        private void Group_AutoChanged(object sender, EventArgs e)
+        private void Group_AutoChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -525,7 +525,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when scada registry is changed
         /// </summary>
-        private void Group_ScadaAddressChanged(object sender, EventArgs e)
+        private void Group_ScadaAddressChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -533,7 +533,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when actual auto value is changed
         /// </summary>
-        private void Group_ActualAutoValueChanged(object sender, EventArgs e)
+        private void Group_ActualAutoValueChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
@@ -541,7 +541,7 @@ namespace Ralrorex.Components
         /// <summary>
         /// Group Object, when regulation bounds are changed
         /// </summary>
-        private void Group_HysteresisBoundsChanged(object sender, EventArgs e)
+        private void Group_HysteresisBoundsChanged(Core.Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Linq;
+using Icon = Blazorise.Icon;
 
 namespace Ralrorex.Components
 {
@@ -292,7 +293,7 @@ namespace Ralrorex.Components
         private int GetTop() => Convert.ToInt32(CenterPoint.Y + drawLocation.Y);
         private int GetLeft() => Convert.ToInt32(CenterPoint.X + drawLocation.X);
 
-        private void Group_NameChanged(object sender, EventArgs e)
+        private void Group_NameChanged(Group sender)
         {
             // Group events may be raised outside the renderer's synchronization context.
             // InvokeAsync moves StateHasChanged onto it.
@@ -301,7 +302,7 @@ namespace Ralrorex.Components
                 StateHasChanged();
             });
         }
-        private void Group_ValueChanged(object sender, EventArgs e)
+        private void Group_ValueChanged(Group sender)
         {
             // A value change from elsewhere replaces the local value. This includes a level set by
             // a swipe that has not been released yet.

@@ -187,7 +187,7 @@ namespace Ralrorex.Components
 
         private void UnbondNode(bool gwOnly)
         {
-            notificationState.AddNotification($"Zahájeno odbondování '{NodeObject.Name}'", NotificationStyle.Information, 2000);
+            notificationState.AddNotification($"Zahájeno odbondování '{NodeObject.Name}'", NotificationStyle.Info, 2000);
             if (gwOnly)
             {
                 controlPanel.UnbondNodeGatewayOnly(NodeObject);
@@ -202,7 +202,7 @@ namespace Ralrorex.Components
 
         private void DeleteNode()
         {
-            notificationState.AddNotification($"Zahájeno smazání '{NodeObject.Name}'", NotificationStyle.Information, 2000);
+            notificationState.AddNotification($"Zahájeno smazání '{NodeObject.Name}'", NotificationStyle.Info, 2000);
             controlPanel.RemoveNode(NodeObject);
             modalDeleteNode.Hide();
         }
@@ -260,7 +260,7 @@ namespace Ralrorex.Components
                 return "card-disconnected";
             else
             {
-                if (NodeObject.Type == NodeType.Microrisc_Lux)
+                if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     if ((NodeObject.CalibratedMin >= 0 && NodeObject.CalibratedMax >= 0) && (NodeObject.RealMin >= 0 && NodeObject.RealMax >= 0) && NodeObject.RealMin < NodeObject.RealMax && NodeObject.CalibratedMin < NodeObject.CalibratedMax) { }
                     else
@@ -276,7 +276,7 @@ namespace Ralrorex.Components
                 return "gateway-disconnected";
             else
             {
-                if (NodeObject.Type == NodeType.Microrisc_Lux)
+                if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     if ((NodeObject.CalibratedMin >= 0 && NodeObject.CalibratedMax >= 0) && (NodeObject.RealMin >= 0 && NodeObject.RealMax >= 0) && NodeObject.RealMin < NodeObject.RealMax && NodeObject.CalibratedMin < NodeObject.CalibratedMax) { }
                     else
@@ -517,26 +517,26 @@ namespace Ralrorex.Components
         /// moves StateHasChanged onto the component's dispatcher, and every model-event handler
         /// below relies on this.
         /// </summary>
-        private void NodeObject_Changed(object sender, EventArgs e)
+        private void NodeObject_Changed(Node sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void NodeObject_NameChanged(object sender, EventArgs e)
+        private void NodeObject_NameChanged(Node sender)
         {
             nameToSave = false;
             name = NodeObject.Name;
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void NodeObject_DescriptionChanged(object sender, EventArgs e)
+        private void NodeObject_DescriptionChanged(Node sender)
         {
             descriptionToSave = false;
             description = NodeObject.Description;
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void NodeObject_DeviceChanged(object sender, EventArgs e)
+        private void NodeObject_DeviceChanged(Node sender)
         {
             deviceToSave = false;
             device = (int)NodeObject.ConnectedDevice;
@@ -547,7 +547,7 @@ namespace Ralrorex.Components
         /// Sets powerChanging, which disables the switch and the slider and shows "Čekám..." until
         /// PowerLoaded or ValueLoaded clears it.
         /// </summary>
-        private void NodeObject_PowerChanged(object sender, EventArgs e)
+        private void NodeObject_PowerChanged(Node sender)
         {
             powerChanging = true;
             InvokeAsync(() => StateHasChanged());
@@ -557,7 +557,7 @@ namespace Ralrorex.Components
         /// Keeps the slider in step with the model. A value change only waits for hardware while
         /// the node is on, because OnValueChanged sends nothing when it is off.
         /// </summary>
-        private void NodeObject_ValueChanged(object sender, EventArgs e)
+        private void NodeObject_ValueChanged(Node sender)
         {
             value = NodeObject.Value;
             if (NodeObject.Power == PowerState.ON)
@@ -569,38 +569,38 @@ namespace Ralrorex.Components
         /// Also handles ValueLoaded, so a finished value write and a finished power write both
         /// re-enable the switch and the slider.
         /// </summary>
-        private void NodeObject_PowerLoaded(object sender, EventArgs e)
+        private void NodeObject_PowerLoaded(Node sender)
         {
             powerChanging = false;
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void NodeObject_PowerConsumptionChanged(object sender, EventArgs e)
+        private void NodeObject_PowerConsumptionChanged(Node sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void NodeObject_CalibrationChanged(object sender, EventArgs e)
+        private void NodeObject_CalibrationChanged(Node sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void ControlPanel_GroupAdded(object sender, EventArgs e)
+        private void ControlPanel_GroupAdded(Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void ControlPanel_GroupRemoved(object sender, EventArgs e)
+        private void ControlPanel_GroupRemoved(Group sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void ControlPanel_FloorplanAdded(object sender, EventArgs e)
+        private void ControlPanel_FloorplanAdded(Floorplan sender)
         {
             InvokeAsync(() => StateHasChanged());
         }
 
-        private void ControlPanel_FloorplanRemoved(object sender, EventArgs e)
+        private void ControlPanel_FloorplanRemoved(Floorplan sender)
         {
             InvokeAsync(() => StateHasChanged());
         }

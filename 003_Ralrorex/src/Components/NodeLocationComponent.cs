@@ -74,7 +74,7 @@ namespace Ralrorex.Components
         /// </summary>
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            if (this.NodeLocationObject.Node.Type == NodeType.Ralrorex_Lux)
+            if (this.NodeLocationObject.Node.Type == NodeType.Ralrorex_Luxmeter)
             {
                 BuildLuxTree(builder);
             }
@@ -475,7 +475,7 @@ namespace Ralrorex.Components
 
         string GetStyle()
         {
-            if (this.NodeLocationObject.Node.Type == NodeType.Ralrorex_Lux)
+            if (this.NodeLocationObject.Node.Type == NodeType.Ralrorex_Luxmeter)
             {
                 return "floorplan-lux";
             }
@@ -497,11 +497,11 @@ namespace Ralrorex.Components
 
         private void Node_OnClick(EventArgs e)
         {
-            if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Lux)
+            if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Luxmeter)
             {
                 if (IsInAutoGroup())
                 {
-                    _ = this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
+                    this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
                     return;
                 }
                 if (this.NodeLocationObject.Node.Connected)
@@ -560,7 +560,7 @@ namespace Ralrorex.Components
             {
                 if (IsInAutoGroup())
                 {
-                    _ = this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
+                    this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
                 }
                 else if (this.NodeLocationObject.Node.Connected)
                 {
@@ -588,11 +588,11 @@ namespace Ralrorex.Components
                     }
                 }
             }
-            else if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Lux)
+            else if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Luxmeter)
             {
                 if (IsInAutoGroup())
                 {
-                    _ = this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
+                    this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
                 }
                 else if (this.NodeLocationObject.Node.Connected)
                 {
@@ -624,7 +624,7 @@ namespace Ralrorex.Components
             {
                 if (IsInAutoGroup())
                 {
-                    _ = this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
+                    this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
                 }
                 else if (this.NodeLocationObject.Node.Connected)
                 {
@@ -650,11 +650,11 @@ namespace Ralrorex.Components
                     }
                 }
             }
-            else if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Lux)
+            else if (this.NodeLocationObject.Node.Type != NodeType.Ralrorex_Luxmeter)
             {
                 if (IsInAutoGroup())
                 {
-                    _ = this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
+                    this.notificationState.AddNotification("Tento prvek je automaticky řízen skupinou", JBlazor.NotificationStyle.Warning, 2000);
                 }
                 else if (this.NodeLocationObject.Node.Connected)
                 {
@@ -747,7 +747,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_Changed(object sender, EventArgs e)
+        private void Node_Changed(Node sender)
         {
 
             InvokeAsync(() =>
@@ -761,7 +761,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_NameChanged(object sender, EventArgs e)
+        private void Node_NameChanged(Node sender)
         {
             InvokeAsync(() =>
             {
@@ -773,7 +773,7 @@ namespace Ralrorex.Components
             });
 
         }
-        private void Node_DescriptionChanged(object sender, EventArgs e)
+        private void Node_DescriptionChanged(Node sender)
         {
             InvokeAsync(() =>
             {
@@ -784,7 +784,7 @@ namespace Ralrorex.Components
                 catch { }
             });
         }
-        private void Node_DeviceChanged(object sender, EventArgs e)
+        private void Node_DeviceChanged(Node sender)
         {
             InvokeAsync(() =>
             {
@@ -799,7 +799,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_PowerChanged(object sender, EventArgs e)
+        private void Node_PowerChanged(Node sender)
         {
             // Set before rendering so the next frame already shows the pending state.
             powerChanging = true;
@@ -816,7 +816,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_ValueChanged(object sender, EventArgs e)
+        private void Node_ValueChanged(Node sender)
         {
             // An incoming value replaces any local dimming value, including one in the middle of a
             // drag.
@@ -834,7 +834,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_ValueLoaded(object sender, EventArgs e)
+        private void Node_ValueLoaded(Node sender)
         {
             InvokeAsync(() =>
             {
@@ -849,7 +849,7 @@ namespace Ralrorex.Components
 
         }
 
-        private void Node_PowerLoaded(object sender, EventArgs e)
+        private void Node_PowerLoaded(Node sender)
         {
             powerChanging = false;
             InvokeAsync(() =>

@@ -129,7 +129,7 @@ namespace Ralrorex.Components
             {
                 bool typeShown =
                     (node.Type == NodeType.Microrisc_DaliBridge && showMicroDali) ||
-                    (node.Type == NodeType.Ralrorex_LuxMeter && showLux) ||
+                    (node.Type == NodeType.Ralrorex_Luxmeter && showLux) ||
                     (node.Type == NodeType.Ralrorex_PushButton && showPushButton) ||
                     (node.Type == NodeType.Ralrorex_DaliBridge && showDali) ||
                     (node.Type == NodeType.Ralrorex_PowerSwitch && node.ConnectedDevice == Device.LIGHT && showPSLight) ||
@@ -410,7 +410,7 @@ namespace Ralrorex.Components
             StateHasChanged();
         }
 
-        public void Node_NameChanged(object sender, EventArgs e)
+        public void Node_NameChanged(Node sender)
         {
             // NameChanged may be raised off the renderer's thread. InvokeAsync marshals the
             // re-render onto the component's dispatcher.

@@ -214,9 +214,9 @@ namespace Ralrorex.Components
         /// ControlPanel events can be raised from another circuit, so rendering goes through
         /// InvokeAsync. The sender is expected to be the PushButtonPanel itself.
         /// </summary>
-        private void ControlPanel_ButtonpanelAdded(object sender, EventArgs e)
+        private void ControlPanel_ButtonpanelAdded(PushButtonPanel sender)
         {
-            notificationState.AddNotification("Panel '" + (sender as PushButtonPanel).Name + "' byl přidán", NotificationStyle.Secondary, 2000);
+            notificationState.AddNotification("Panel '" + (sender as PushButtonPanel).Name + "' byl přidán", NotificationStyle.Info, 2000);
 
 
             // Only picks a panel when none was selected, e.g. when the list was empty; an existing
@@ -227,13 +227,13 @@ namespace Ralrorex.Components
             }
             InvokeAsync(() => { StateHasChanged(); });
         }
-        private void ControlPanel_ButtonpanelSaved(object sender, EventArgs e)
+        private void ControlPanel_ButtonpanelSaved(PushButtonPanel sender)
         {
             InvokeAsync(() => { StateHasChanged(); });
         }
-        private void ControlPanel_ButtonpanelRemoved(object sender, EventArgs e)
+        private void ControlPanel_ButtonpanelRemoved(PushButtonPanel sender)
         {
-            notificationState.AddNotification("Panel '" + ( sender as PushButtonPanel ).Name + "' byl smazán", NotificationStyle.Secondary, 2000);
+            notificationState.AddNotification("Panel '" + ( sender as PushButtonPanel ).Name + "' byl smazán", NotificationStyle.Info, 2000);
 
 
             // If the removed panel was the one being shown, fall back to the first remaining

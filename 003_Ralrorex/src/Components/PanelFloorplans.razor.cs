@@ -402,7 +402,7 @@ namespace Ralrorex.Components
             selectedValue = controlPanel.Floorplans.Count > 0 ? controlPanel.Settings.StartupObj != "" ? int.Parse(controlPanel.Settings.StartupObj) : controlPanel.Floorplans.First().Id : 0;
 
             controlPanel.FloorplanAdded += ControlPanel_FloorplanAdded;
-            controlPanel.FloorplanAdded += ControlPanel_FloorplanRemoved;
+            controlPanel.FloorplanRemoved += ControlPanel_FloorplanRemoved;
 
             timer = new System.Timers.Timer(1000);
             timer.Elapsed += Timer_Elapsed;
@@ -694,7 +694,7 @@ namespace Ralrorex.Components
         /// The sender is the added Floorplan. The new plan is selected and its image published
         /// before rendering.
         /// </summary>
-        void ControlPanel_FloorplanAdded(object sender, EventArgs e)
+        void ControlPanel_FloorplanAdded(Floorplan sender)
         {
             selectedValue = ((Floorplan)sender).Id;
             InitializeFile((Floorplan)sender);
@@ -704,7 +704,7 @@ namespace Ralrorex.Components
             });
         }
 
-        void ControlPanel_FloorplanRemoved(object sender, EventArgs e)
+        void ControlPanel_FloorplanRemoved(Floorplan sender)
         {
             InvokeAsync(() =>
             {
@@ -792,7 +792,7 @@ namespace Ralrorex.Components
         void IDisposable.Dispose()
         {
             controlPanel.FloorplanAdded -= ControlPanel_FloorplanAdded;
-            controlPanel.FloorplanAdded -= ControlPanel_FloorplanRemoved;
+            controlPanel.FloorplanRemoved -= ControlPanel_FloorplanRemoved;
 
             timer.Elapsed -= Timer_Elapsed;
         }

@@ -68,10 +68,10 @@ namespace Ralrorex.Components
             {
                 foreach (var group in controlPanel.Groups)
                 {
-                    __builder.OpenElement(22, "GroupComponent");
-                    __builder.AddAttribute(23, "GroupObject", "group");
-                    __builder.AddAttribute(24, "OnShow", "OnGroupShow");
-                    __builder.CloseElement();
+                    __builder.OpenComponent<GroupComponent>(22);
+                    __builder.AddAttribute(23, "GroupObject", group);
+                    __builder.AddAttribute(24, "OnShow", new Action<Core.Group, bool>(OnGroupShow));
+                    __builder.CloseComponent();
                 }
             }
         }

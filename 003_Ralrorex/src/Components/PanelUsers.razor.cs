@@ -240,7 +240,7 @@ namespace Ralrorex.Components
                         if (userCreated.Succeeded)
                         {
                             await userManager.AddToRoleAsync(user, role);
-                            controlPanel.SaveUserExtension(new UserExtension { Id = user.Id, StartupObj = startupObj, StartupPage = startupPage, PushButtonColumnsCount = columns });
+                            controlPanel.SaveUserExtension(new UserExtension(user.Id, loginName, role) { StartupObj = startupObj, StartupPage = startupPage, PushButtonColumnsCount = columns });
                             // The add modal closes only after a successful creation. On failure it
                             // stays open so the input can be corrected.
                             modalAdd.Hide();

@@ -239,6 +239,7 @@ namespace Ralrorex.Components
     void IDisposable.Dispose()
     {
       timer.Elapsed -= Timer_Elapsed;
+      timer.Dispose();
     }
 
     private void ClientDevice_UserExtensionChanged()

@@ -368,7 +368,7 @@ namespace Ralrorex.Components
             && !string.Equals(extension, ".png", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(extension, ".gif", StringComparison.OrdinalIgnoreCase))
           {
-            notificationState.AddNotification("Nahrání obrázku selhalo!", NotificationStyle.Danger, 2000);
+            notificationState.AddNotification("Nahrání obrázku selhalo!", NotificationStyle.Error, 2000);
             continue;
           }
 
@@ -401,7 +401,7 @@ namespace Ralrorex.Components
       catch(Exception ex)
       {
         // The exception text is only logged, and the user sees a general failure notice.
-        notificationState.AddNotification("Nahrání obrázku selhalo!", NotificationStyle.Danger, 2000);
+        notificationState.AddNotification("Nahrání obrázku selhalo!", NotificationStyle.Error, 2000);
         NLog.LogManager.GetCurrentClassLogger().Error("ScreenSaverManager: " + ex.Message);
         await InvokeAsync(() =>
         {
