@@ -507,6 +507,17 @@ namespace Ralrorex.Components
 								buttonContent.AddMarkupContent(242, "Přehled adres");
 							}));
 							body.CloseComponent();
+							// Reading the bonded nodes and their HWPIDs from the gateway.
+							body.OpenComponent<Button>(1100);
+							body.AddAttribute(1101, "Color", Color.Primary);
+							body.AddAttribute(1102, "Clicked", EventCallback.Factory.Create(this, LoadBondedNodes));
+							body.AddAttribute(1103, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(1104, "Načíst nabondované prvky")));
+							body.CloseComponent();
+							body.OpenComponent<Button>(1105);
+							body.AddAttribute(1106, "Color", Color.Primary);
+							body.AddAttribute(1107, "Clicked", EventCallback.Factory.Create(this, LoadHWPIDNodes));
+							body.AddAttribute(1108, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(1109, "Načíst HWPID")));
+							body.CloseComponent();
 							body.AddMarkupContent(243, "\r\n    ");
 							body.OpenComponent<Button>(244);
 							body.AddAttribute(245, "Color", Color.Danger);
