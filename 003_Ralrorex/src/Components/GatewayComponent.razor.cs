@@ -507,6 +507,17 @@ namespace Ralrorex.Components
 								buttonContent.AddMarkupContent(242, "Přehled adres");
 							}));
 							body.CloseComponent();
+							// Reading the bonded nodes and their HWPIDs from the gateway.
+							body.OpenComponent<Button>(1100);
+							body.AddAttribute(1101, "Color", Color.Primary);
+							body.AddAttribute(1102, "Clicked", EventCallback.Factory.Create(this, LoadBondedNodes));
+							body.AddAttribute(1103, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(1104, "Načíst nabondované prvky")));
+							body.CloseComponent();
+							body.OpenComponent<Button>(1105);
+							body.AddAttribute(1106, "Color", Color.Primary);
+							body.AddAttribute(1107, "Clicked", EventCallback.Factory.Create(this, LoadHWPIDNodes));
+							body.AddAttribute(1108, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(1109, "Načíst HWPID")));
+							body.CloseComponent();
 							body.AddMarkupContent(243, "\r\n    ");
 							body.OpenComponent<Button>(244);
 							body.AddAttribute(245, "Color", Color.Danger);
@@ -1345,7 +1356,7 @@ namespace Ralrorex.Components
 		private Modal modalUnbondNodeGW;
 		private Modal modalAddresses;
 		private int modalNumber = 0;
-		private NodeType modalNodeType = NodeType.Unknown;
+		private NodeType modalNodeType = NodeType.UNKNOWN;
 		private bool visibility = false;
 		#endregion [ Private properties ]
 
@@ -1380,7 +1391,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void UnbondNode(bool gwOnly)
 		{
-			notificationState.AddNotification($"Zahájeno odbondování z adresy {modalNumber}", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification($"Zahájeno odbondování z adresy {modalNumber}", NotificationStyle.Info, 2000);
 			if (gwOnly)
 			{
 				controlPanel.UnbondAddressGatewayOnly(GatewayObject, modalNumber);
@@ -1486,7 +1497,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void Backup()
 		{
-			notificationState.AddNotification("Záloha brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Záloha brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá záloha brány...";
 			StateHasChanged();
@@ -1498,7 +1509,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private void Restore()
 		{
-			notificationState.AddNotification("Obnova brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Obnova brány " + GatewayObject.Name + " zahájena.", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá obnova brány...";
 			StateHasChanged();
@@ -1511,7 +1522,7 @@ namespace Ralrorex.Components
 		/// </summary>
 		private async void BulkRenameNodes()
 		{
-			notificationState.AddNotification("Hromadné přejmenování zahájeno", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Hromadné přejmenování zahájeno", NotificationStyle.Info, 2000);
 			// Yields once, so the start notification can be processed before the renaming loop
 			// runs on the rest of the method.
 			await Task.Delay(1);
@@ -1602,7 +1613,7 @@ namespace Ralrorex.Components
 		}
 		private void PingNodes()
 		{
-			notificationState.AddNotification("Ověření stavu prvků zahájeno", NotificationStyle.Primary, 2000);
+			notificationState.AddNotification("Ověření stavu prvků zahájeno", NotificationStyle.Info, 2000);
 			showLoader = true;
 			loaderText = "Probíhá ověření stavu prvků ...";
 			controlPanel.PingNodes(GatewayObject);

@@ -83,8 +83,8 @@ namespace Ralrorex.GUI.Shared
                     builder.CloseComponent();
                     break;
                 case Context.Routes.Gateways:
-                    // TODO(Components issue): the gateway screen Ralrorex.Components.Gateways
-                    // goes here, with sequence number 7.
+                    builder.OpenComponent<Ralrorex.Components.Gateways>(7);
+                    builder.CloseComponent();
                     break;
                 case Context.Routes.Nodes:
                     builder.OpenComponent<Ralrorex.GUI.Panels.Nodes.Nodes>(8);
