@@ -77,5 +77,21 @@ namespace Ralrorex.Tests
             Assert.Equal(ActionType.GROUP_SET, saved.Actions.Single().ActionType);
             Assert.Equal("Lamp", buttons.Find(".buttons-button-name").TextContent);
         }
+
+        /// <summary>
+        /// The move icons stop their click from reaching the pair's edit bar, so the next click
+        /// on a bar after a move is a real one and focuses that pair.
+        /// </summary>
+        [Fact]
+        public void AfterAMoveOneClickFocusesAPair()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.InvokeAsync(() => Device.Context.RaiseAction(Context.Action.ButtonsStartEdit));
+            buttons.Find(".buttons-new-button").Click();
+            buttons.Find(".down").Click();
+            buttons.FindAll(".buttons-button-edit-wrapper")[1].Click();
+
+            Assert.Contains("focused", buttons.FindAll(".buttons-button-edit-wrapper")[1].ClassName);
+        }
     }
 }

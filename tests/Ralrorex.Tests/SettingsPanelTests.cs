@@ -2,8 +2,10 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Settings = Ralrorex.GUI.Panels.Settings.Settings;
 
@@ -58,6 +60,35 @@ namespace Ralrorex.Tests
             settings.Find(".backup-path input").Input(Path.Combine(folder, "mybackup"));
             ClickButton(settings, 253);
             WaitFor(() => File.Exists(Path.Combine(folder, "mybackup.zip")));
+        }
+
+        /// <summary>
+        /// The live log shows the newest log file and stays quiet until it is written (reading it
+        /// must not raise the watcher again).
+        /// </summary>
+        [Fact]
+        public void LiveLogShowsTheFileWithoutRereadingItself()
+        {
+            File.WriteAllText(Path.Combine(PathConfig.LogFolder, "log-20260101.log"), "first line");
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[3].Click();
+            ClickButton(settings, 256);
+            Thread.Sleep(500);
+
+            Assert.Equal("first line", settings.Find(".log").TextContent);
+            Assert.Empty(Services.GetRequiredService<JBlazor.NotificationState>().Notifications);
+        }
+
+        [Fact]
+        public void DataDownloadLeavesNoTemporaryCopy()
+        {
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[1].Click();
+            ClickButton(settings, 249);
+
+            settings.WaitForAssertion(() => JSInterop.VerifyInvoke("downloadFile"));
+            Assert.Single(Directory.GetFiles(Path.Combine(PathConfig.WebRootFolder, "temp"), "backup-data_*.zip"));
+            Assert.Empty(Directory.GetDirectories(PathConfig.BackupFolder));
         }
     }
 }

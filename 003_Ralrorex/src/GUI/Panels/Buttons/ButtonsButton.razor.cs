@@ -41,10 +41,6 @@ namespace Ralrorex.GUI.Panels.Buttons
 		private System.Drawing.PointF upperLocation = new System.Drawing.PointF();
 		private System.Drawing.PointF lowerLocation = new System.Drawing.PointF();
 		/// <summary>
-		/// Set by reordering; swallows the next wrapper click.
-		/// </summary>
-		private bool preventClick = false;
-		/// <summary>
 		/// True when the last press on a button was a mouse press; see UpperButtonClick.
 		/// </summary>
 		private bool mouseDown = false;
@@ -562,8 +558,6 @@ namespace Ralrorex.GUI.Panels.Buttons
 			previous = ButtonGroup.PushButtonPanel.ButtonGroups.Values.ToList().Find(b => b.Order == ButtonGroup.Order + 1);
 			if (previous != null)
 			{
-				// Makes the next click on the edit wrapper leave focus unchanged.
-				preventClick = true;
 				previous.Order--;
 				ButtonGroup.Order++;
 				ButtonGroup.PushButtonPanel.RaiseOrderChanged();
@@ -580,7 +574,6 @@ namespace Ralrorex.GUI.Panels.Buttons
 			next = ButtonGroup.PushButtonPanel.ButtonGroups.Values.ToList().Find(b => b.Order == ButtonGroup.Order - 1);
 			if (next != null)
 			{
-				preventClick = true;
 				next.Order++;
 				ButtonGroup.Order--;
 				ButtonGroup.PushButtonPanel.RaiseOrderChanged();
@@ -590,16 +583,11 @@ namespace Ralrorex.GUI.Panels.Buttons
 		}
 
 		/// <summary>
-		/// Each wrapper click toggles focus, unless a reorder has just set preventClick.
+		/// Each wrapper click toggles focus. The icons' clicks never reach it (stopPropagation), so
+		/// after a move the next click on any wrapper is a real one.
 		/// </summary>
 		private void OnClick()
 		{
-			if (preventClick)
-			{
-				preventClick = false;
-				return;
-			}
-
 			ButtonGroup.Focused = !ButtonGroup.Focused;
 			FocusedIn?.Invoke(ButtonGroup);
 		}

@@ -89,7 +89,9 @@ namespace Ralrorex.GUI.Panels.Settings
     public void Show()
     {
       this.fileSystemWatcher = new FileSystemWatcher(pathConfig.LogFolder);
-      this.fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+      // Writes only: on Linux every read raises an access event, and the reread here would
+      // raise the next one without end.
+      this.fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite;
       this.fileSystemWatcher.Changed += FileSystemWatcher_OnChanged;
       this.fileSystemWatcher.Filter = "*.log";
       this.fileSystemWatcher.EnableRaisingEvents = true;

@@ -259,6 +259,7 @@ namespace Ralrorex.GUI.Panels.Settings
 
             notificationState.AddNotification("Vytvářím archiv zálohy dat...", NotificationStyle.Info, 2000);
             ZipFile.CreateFromDirectory(sourceDir, zipFile);
+            Directory.Delete(sourceDir, true);
             File.Copy(zipFile, outputFolder);
 
             notificationState.AddNotification("Publikuji soubor dat...", NotificationStyle.Success, 2000);

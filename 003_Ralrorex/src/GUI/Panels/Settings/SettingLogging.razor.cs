@@ -382,6 +382,9 @@ namespace Ralrorex.GUI.Panels.Settings
       nLogConfig.SendMailInfo = info;
 
       SaveLogConfig();
+      // OnClick is a plain delegate, so nothing re-renders this form (and its Save/Cancel state)
+      // by itself.
+      StateHasChanged();
     }
 
     /// <summary>
