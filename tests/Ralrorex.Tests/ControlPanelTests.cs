@@ -9,9 +9,12 @@ using System.Threading;
 using GatewayStandIn;
 using JBlazor;
 using Microsoft.Data.Sqlite;
+using NLog;
+using NLog.Targets;
 using Ralrorex.Core;
 using Ralrorex.Data;
 using Ralrorex.HAL;
+using Ralrorex.SCADA;
 using ScadaStandIn;
 using Xunit;
 
@@ -106,8 +109,10 @@ namespace Ralrorex.Tests
             Assert.True(rig.Devices[0].IsBonded(5));
         }
 
-        [Fact]
-        public void UnbondTakesNodeOutOfGatewayGroupsAndFloorplans()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UnbondTakesNodeOutOfGatewayGroupsAndFloorplans(bool byAddress)
         {
             using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
             Node node = rig.Node(0, 1);
@@ -120,7 +125,10 @@ namespace Ralrorex.Tests
             bool changed = false;
             rig.Panel.NodesChanged += () => changed = true;
 
-            rig.Panel.UnbondNode(node);
+            if (byAddress)
+                rig.Panel.UnbondAddress(rig.Gateway(0), 1);
+            else
+                rig.Panel.UnbondNode(node);
 
             Rig.Wait(() => changed);
             Assert.Empty(rig.Panel.GetNodes());
@@ -397,6 +405,19 @@ namespace Ralrorex.Tests
         }
 
         [Fact]
+        public void ScadaServerDownIsRetriedAboutOnceASecond()
+        {
+            MemoryTarget log = new MemoryTarget { Layout = "${message}" };
+            LogManager.Setup().LoadConfiguration(c => c.ForLogger("Ralrorex.SCADA.*").WriteTo(log));
+            ScadaManager scada = new ScadaManager(IPEndPoint.Parse("127.0.7.25:9"), "1", 3);
+
+            Thread.Sleep(1500);
+            scada.Cancel();
+
+            Assert.InRange(log.Logs.Count(m => m.StartsWith("ScadaManager.Connection")), 1, 3);
+        }
+
+        [Fact]
         public void ConfirmedNodeStatesMakeTheHistoryCsv()
         {
             using Rig rig = new Rig((Switch, GatewayType.PowerSwitch, OneSwitch));
@@ -466,6 +487,19 @@ namespace Ralrorex.Tests
             Assert.Equal("event", restarted.GetCalendarEvents(DateTime.Today, 0).Single().Name);
             Assert.Equal("picture", restarted.Files.Single().Name);
             Assert.Equal("EN", restarted.Settings.Language);
+        }
+
+        [Fact]
+        public void RefreshTimeoutSetWhileDisconnectedSurvivesARestart()
+        {
+            using Rig rig = new Rig();
+            Gateway gateway = new Gateway("offline", GatewayType.PowerSwitch, 52, IPAddress.Parse("127.0.7.32")) { RefreshTimeout = 120 };
+
+            rig.Panel.AddGateway(gateway);
+
+            Gateway loaded = rig.Db.LoadGateways().Single();
+            loaded.Connected = true;
+            Assert.Equal(120, loaded.RefreshTimeout);
         }
 
         [Fact]

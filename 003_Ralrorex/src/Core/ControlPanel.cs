@@ -289,6 +289,7 @@ namespace Ralrorex.Core
             gateway.BackupLoadedFromDevice += Gateway_BackupLoadedFromDevice;
             gateway.NodeBonded += Gateway_NodeBonded;
             gateway.NodeUnbonded += Gateway_NodeUnbonded;
+            gateway.AddressUnbonded += Gateway_AddressUnbonded;
             gateway.PushButtonStateLoaded += Gateway_PushButtonStateLoaded;
             foreach (Node node in gateway.Nodes)
             {
@@ -301,6 +302,7 @@ namespace Ralrorex.Core
             gateway.BackupLoadedFromDevice -= Gateway_BackupLoadedFromDevice;
             gateway.NodeBonded -= Gateway_NodeBonded;
             gateway.NodeUnbonded -= Gateway_NodeUnbonded;
+            gateway.AddressUnbonded -= Gateway_AddressUnbonded;
             gateway.PushButtonStateLoaded -= Gateway_PushButtonStateLoaded;
         }
 
@@ -339,6 +341,16 @@ namespace Ralrorex.Core
         private void Gateway_NodeUnbonded(bool success, Node node)
         {
             if (success)
+                RemoveNode(node);
+        }
+
+        /// <summary>
+        /// An unbond by address removes the node at that address, as one by node does.
+        /// </summary>
+        private void Gateway_AddressUnbonded(bool success, int address, Gateway gateway)
+        {
+            Node node = gateway.Nodes.Find(n => n.Number == address);
+            if (success && node != null)
                 RemoveNode(node);
         }
 

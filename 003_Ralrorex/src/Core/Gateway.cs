@@ -130,6 +130,8 @@ namespace Ralrorex.Core
 
         // Timeout for refresh 
         int refreshTimeout;
+        // The refresh timeout as set, also while disconnected; this is what the database keeps.
+        internal int StoredRefreshTimeout => refreshTimeout;
         public int RefreshTimeout
         {
             get

@@ -309,7 +309,7 @@ CREATE TABLE IF NOT EXISTS ClientDevices (DeviceId TEXT PRIMARY KEY, UserName TE
 
         public void SaveGateway(Gateway g)
         {
-            Run(() => { g.Id = Save("Gateways", g.Id, GatewayColumns, g.Name, (int)g.Type, g.Channel, g.IPAddress?.ToString(), g.ConnectionTimeout, g.ErrorTimeout, g.RefreshTimeout); });
+            Run(() => { g.Id = Save("Gateways", g.Id, GatewayColumns, g.Name, (int)g.Type, g.Channel, g.IPAddress?.ToString(), g.ConnectionTimeout, g.ErrorTimeout, g.StoredRefreshTimeout); });
         }
 
         /// <summary>

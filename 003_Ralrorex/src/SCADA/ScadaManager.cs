@@ -132,6 +132,8 @@ namespace Ralrorex.SCADA
                 {
                     logger.Error("ScadaManager.Connection: " + ex.Message);
                     connectionEstablished = false;
+                    // A server that is down refuses at once: wait before the next attempt.
+                    System.Threading.Thread.Sleep(1000);
                 }
             }
             while (!connectionEstablished && !bgWorker.CancellationPending);
