@@ -46,6 +46,7 @@ namespace Ralrorex.Pages
             {
                 clientDevice.ServiceModeFlag = false;
                 _controlPanel.Settings.ServiceMode = false;
+                _controlPanel.SaveSettings();
             }
             _controlPanel.SaveClientDevice(clientDevice);
             string guiLogoutLogText = await GetUserInfo(user);
