@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Security.Claims;
 using Bunit;
 using JBlazor;
@@ -59,12 +61,17 @@ namespace Ralrorex.Tests
 
     public class FloorplanPanelTests : PanelTestContext
     {
-        [Fact]
-        public void FloorplanShowsItsImageAtFitScaleAndPlacesAGroup()
+        private void SavePlanImage()
         {
             using (SKBitmap image = new SKBitmap(200, 100))
             using (FileStream file = File.Create(Path.Combine(paths.FilesFolder, "plan.png")))
                 image.Encode(file, SKEncodedImageFormat.Png, 100);
+        }
+
+        [Fact]
+        public void FloorplanShowsItsImageAtFitScaleAndPlacesAGroup()
+        {
+            SavePlanImage();
             Start().AddFloorplan(new Core.Floorplan("Ground", "", "plan.png"));
             controlPanel.AddGroup(new Core.Group("Hall", "", PowerState.OFF, 100));
 
@@ -78,6 +85,62 @@ namespace Ralrorex.Tests
 
             Assert.Equal("Hall", Reloaded().Floorplans.Single().Groups.Single().Group.Name);
             Assert.Equal("Hall", cut.Find("._new-floorplan-group-nondali .floorplan-group-name").TextContent.Trim());
+        }
+
+        [Fact]
+        public void EditFloorplanAfterAnEarlierVisitOpensTheDialog()
+        {
+            // The first visit has no floorplan yet; its instance must not answer the device's
+            // actions once the page is left (it threw on FloorplanEdit and ended the circuit).
+            Start();
+            Render<GUI.Panels.Floorplans.Floorplan>(p => p.Add(f => f.Groups, true));
+            DisposeComponentsAsync().Wait();
+            SavePlanImage();
+            controlPanel.AddFloorplan(new Core.Floorplan("Ground", "", "plan.png"));
+            var cut = Render<GUI.Panels.Floorplans.Floorplan>(p => p.Add(f => f.Groups, true));
+
+            cut.InvokeAsync(() => device.Context.RaiseAction(Context.Action.FloorplanEdit)).Wait();
+
+            cut.WaitForAssertion(() => Assert.Equal("Ground", cut.FindAll("._new-modal input").First().GetAttribute("value")));
+        }
+
+        [Fact]
+        public void PlanWidgetsFollowTheirOwnGroupAndNodeAndLeaveNoHandlers()
+        {
+            Gateway gateway = new Gateway("G1", GatewayType.DaliBridge, 0, IPAddress.Parse("127.0.0.1"));
+            db.SaveGateway(gateway);
+            db.SaveNode(new Node("Lamp 1", NodeType.Ralrorex_DaliBridge, 1, gateway));
+            db.SaveNode(new Node("Lamp 2", NodeType.Ralrorex_DaliBridge, 2, gateway));
+            SavePlanImage();
+            Start().AddFloorplan(new Core.Floorplan("Ground", "", "plan.png"));
+            Core.Floorplan plan = controlPanel.Floorplans.Single();
+            int[] values = { 60, 100 };
+            for (int i = 0; i < 2; i++)
+            {
+                Core.Group group = new Core.Group("G" + i, "", PowerState.ON, values[i]);
+                controlPanel.AddGroup(group);
+                controlPanel.AddToGroup(group, controlPanel.GetNodes()[i]);
+                controlPanel.AddToFloorplan(plan, new GroupLocation(group, new System.Drawing.PointF()));
+            }
+            var cut = Render<GUI.Panels.Floorplans.Floorplan>(p => p.Add(f => f.Groups, true));
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".floorplan-group-dali-value").Count));
+
+            // The remaining widget shows its own group's level, not the removed one's.
+            cut.InvokeAsync(() => controlPanel.RemoveFromFloorplan(plan, plan.Groups[0])).Wait();
+            cut.WaitForAssertion(() => Assert.Equal("100", cut.Find(".floorplan-group-dali-value").TextContent));
+
+            // A DALI marker set up again by each parent render, and a luxmeter marker, leave no
+            // handler on their node once disposed.
+            Node lamp = new Node("Lamp 3", NodeType.Ralrorex_DaliBridge, 3, gateway);
+            Node lux = new Node("Lux", NodeType.Ralrorex_Luxmeter, 4, gateway);
+            var dali = Render<GUI.Panels.Floorplans.FloorplanNodeDali>(p => p.Add(n => n.Node, lamp));
+            dali.Render(p => p.Add(n => n.Node, lamp));
+            dali.Render(p => p.Add(n => n.Node, lamp));
+            Render<GUI.Panels.Floorplans.FloorplanNodeLux>(p => p.Add(n => n.Node, lux));
+            DisposeComponentsAsync().Wait();
+            foreach (Node node in new[] { lamp, lux })
+                foreach (string name in new[] { "PowerChanged", "ConnectedChanged", "PowerLoaded", "ValueChanged", "ValueLoaded" })
+                    Assert.Null(typeof(Node).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(node));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Bunit;
 using Ralrorex.Core;
@@ -42,6 +43,33 @@ namespace Ralrorex.Tests
                 Thread.Sleep(50);
             Node saved = Reloaded().GetNodes().Single();
             Assert.Equal(("Desk lamp", "office"), (saved.Name, saved.Description));
+        }
+
+        [Fact]
+        public void RemovingAnOpenCardLeavesTheNextOneClosedAndCardsLeaveTheDevice()
+        {
+            Gateway gateway = new Gateway("G1", GatewayType.PowerSwitch, 0, IPAddress.Parse("127.0.0.1"));
+            db.SaveGateway(gateway);
+            db.SaveNode(new Node("Lamp 1", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+            db.SaveNode(new Node("Lamp 2", NodeType.Ralrorex_PowerSwitch, 2, gateway));
+            Start().AddGroup(new Core.Group("Hall", "", PowerState.OFF, 100));
+            controlPanel.AddGroup(new Core.Group("Office", "", PowerState.OFF, 100));
+
+            var nodes = Render<GUI.Panels.Nodes.Nodes>();
+            nodes.Find(".node .header").Click();
+            nodes.InvokeAsync(() => controlPanel.RemoveNode(controlPanel.GetNodes()[0])).Wait();
+            nodes.WaitForAssertion(() => Assert.Equal("Lamp 2", nodes.Find(".node .name").TextContent.Trim()));
+            Assert.Empty(nodes.FindAll(".node .content"));
+
+            var groups = Render<GUI.Panels.Groups.Groups>();
+            groups.Find(".group .header").Click();
+            groups.InvokeAsync(() => controlPanel.RemoveGroup(controlPanel.Groups[0])).Wait();
+            groups.WaitForAssertion(() => Assert.Equal("Office", groups.Find(".group .name").TextContent.Trim()));
+            Assert.Empty(groups.FindAll(".group .content"));
+
+            // The device outlives the page: no card keeps a handler on it.
+            DisposeComponentsAsync().Wait();
+            Assert.Null(typeof(ClientDevice).GetField("UserExtensionChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device));
         }
     }
 }

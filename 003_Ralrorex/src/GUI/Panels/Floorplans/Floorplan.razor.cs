@@ -400,9 +400,17 @@ namespace Ralrorex.GUI.Panels.Floorplans
 
         void System.IDisposable.Dispose()
         {
-            // This stops floorplan id changes from reaching the component after it is removed.
-            if (this.clientDevice != null)
-                this.clientDevice.Context.SelectedFloorplanIdChanged -= this.ClientDeviceContext_FloorplanIdChanged;
+            // The device outlives the page: its floorplan id changes, actions and user extension
+            // changes must not reach a removed instance (a FloorplanEdit there has no selected
+            // floorplan and threw, ending the circuit), nor the floorplan's changes.
+            this.ClientDevice = null;
+            if (this.selectedFloorplan != null)
+            {
+                this.selectedFloorplan.GroupsAdded -= this.SelectedFloorplan_GroupsAdded;
+                this.selectedFloorplan.NodesAdded -= this.SelectedFloorplan_NodesAdded;
+                this.selectedFloorplan.GroupsRemoved -= this.SelectedFloorplan_GroupsRemoved;
+                this.selectedFloorplan.NodesRemoved -= this.SelectedFloorplan_NodesRemoved;
+            }
         }
         #endregion
     }

@@ -47,7 +47,11 @@ namespace Ralrorex.GUI.Panels.Floorplans
         PointF mousePoint;
         private bool disconnected = false;
 
-        protected override void OnParametersSet()
+        /// <summary>
+        /// Once per instance (Floorplan keys each FloorplanNode by its location), so a parent
+        /// render adds no further timer or node handlers.
+        /// </summary>
+        protected override void OnInitialized()
         {
             // A one-shot timer tells a tap from a long press. A release before it fires toggles
             // power; once it fires, the slider opens instead.
@@ -55,18 +59,21 @@ namespace Ralrorex.GUI.Panels.Floorplans
             timer.Elapsed += Timer_Elapsed;
             timer.AutoReset = false;
 
+            Node.PowerChanged += Node_PowerChanged;
+            Node.ConnectedChanged += Node_ConnectedChanged;
+            Node.PowerLoaded += Node_PowerLoaded;
+            Node.ValueChanged += Node_ValueChanged;
+            Node.ValueLoaded += Node_ValueLoaded;
+        }
+
+        protected override void OnParametersSet()
+        {
             // While the slider is open, keep the dragged value so a parent re-render does not snap
             // it back.
             if (!showSlider)
             {
                 changingValue = Node.Value;
             }
-            
-            Node.PowerChanged += Node_PowerChanged;
-            Node.ConnectedChanged += Node_ConnectedChanged;
-            Node.PowerLoaded += Node_PowerLoaded;
-            Node.ValueChanged += Node_ValueChanged;
-            Node.ValueLoaded += Node_ValueLoaded;
 
             // Selects the markup branch; the disconnected branch has no input handlers.
             disconnected = !Node.Connected;
@@ -328,11 +335,14 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 Node.PowerChanged -= Node_PowerChanged;
                 Node.ConnectedChanged -= Node_ConnectedChanged;
                 Node.PowerLoaded -= Node_PowerLoaded;
+                Node.ValueChanged -= Node_ValueChanged;
+                Node.ValueLoaded -= Node_ValueLoaded;
             }
 
             if (timer != null)
             {
                 timer.Elapsed -= Timer_Elapsed;
+                timer.Dispose();
             }
         }
     }

@@ -90,6 +90,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
             Node.PowerChanged -= Node_PowerChanged;
             Node.ConnectedChanged -= Node_ConnectedChanged;
             Node.PowerLoaded -= Node_PowerLoaded;
+            Node.ValueLoaded -= Node_ValueLoaded;
+            Node.ValueChanged -= Node_ValueChanged;
         }
     }
 }

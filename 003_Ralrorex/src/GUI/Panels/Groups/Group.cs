@@ -860,10 +860,12 @@ namespace Ralrorex.GUI.Panels.Groups {
         }
 
         /// <summary>
-        /// Unsubscribes from the group so a disposed card no longer re-renders on group changes.
+        /// Unsubscribes from the group and the device (which outlives the page), so a disposed card
+        /// no longer re-renders on their changes.
         /// </summary>
         void IDisposable.Dispose() {
             UnregisterEventMethods(group);
+            ClientDevice = null;
         }
         [Inject]
         NotificationState notificationState { get; set; }

@@ -25,6 +25,8 @@ namespace Ralrorex.GUI.Panels.Groups
             {
                 // Sequence numbers stay fixed across loop iterations, as the render diff requires.
                 __builder.OpenComponent<Group>(2);
+                // One card per group, so a card's open state stays with its group when another is removed.
+                __builder.SetKey(group);
                 __builder.AddAttribute(3, "GroupObj", group);
                 __builder.CloseComponent();
             }
