@@ -25,6 +25,19 @@ namespace Ralrorex.Tests
         }
 
         [Fact]
+        public void GroupCardShowsTheRegulationStatusWhenRegulationIsSwitchedElsewhere()
+        {
+            Start().AddGroup(new Core.Group("Hall", "", PowerState.OFF, 100));
+            var cut = Render<GUI.Panels.Groups.Groups>();
+            Assert.Contains(Text(9), cut.Find(".group .header").TextContent);
+
+            // As a push-button or calendar action does.
+            controlPanel.Groups[0].Auto = 1;
+
+            cut.WaitForAssertion(() => Assert.Contains("LUX:", cut.Find(".group .header").TextContent));
+        }
+
+        [Fact]
         public void NodeCardSavesNameAndDescription()
         {
             Gateway gateway = new Gateway("G1", GatewayType.PowerSwitch, 0, IPAddress.Parse("127.0.0.1"));

@@ -844,6 +844,8 @@ namespace Ralrorex.GUI.Panels.Groups {
                 group.NodesChanged += Group_Changed;
                 group.HysteresisBoundsChanged += Group_Changed;
                 group.ActualAutoValueChanged += Group_Changed;
+                // The header switches between manual controls and the regulation status.
+                group.AutoChanged += Group_Changed;
             }
         }
 
@@ -856,6 +858,7 @@ namespace Ralrorex.GUI.Panels.Groups {
                 group.NodesChanged -= Group_Changed;
                 group.HysteresisBoundsChanged -= Group_Changed;
                 group.ActualAutoValueChanged -= Group_Changed;
+                group.AutoChanged -= Group_Changed;
             }
         }
 
