@@ -844,6 +844,8 @@ namespace Ralrorex.GUI.Panels.Groups {
                 group.NodesChanged += Group_Changed;
                 group.HysteresisBoundsChanged += Group_Changed;
                 group.ActualAutoValueChanged += Group_Changed;
+                // The header switches between manual controls and the regulation status.
+                group.AutoChanged += Group_Changed;
             }
         }
 
@@ -856,14 +858,17 @@ namespace Ralrorex.GUI.Panels.Groups {
                 group.NodesChanged -= Group_Changed;
                 group.HysteresisBoundsChanged -= Group_Changed;
                 group.ActualAutoValueChanged -= Group_Changed;
+                group.AutoChanged -= Group_Changed;
             }
         }
 
         /// <summary>
-        /// Unsubscribes from the group so a disposed card no longer re-renders on group changes.
+        /// Unsubscribes from the group and the device (which outlives the page), so a disposed card
+        /// no longer re-renders on their changes.
         /// </summary>
         void IDisposable.Dispose() {
             UnregisterEventMethods(group);
+            ClientDevice = null;
         }
         [Inject]
         NotificationState notificationState { get; set; }
