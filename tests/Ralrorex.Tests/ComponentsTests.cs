@@ -1,23 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using Blazorise;
 using Bunit;
 using JBlazor;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Server;
 using Microsoft.AspNetCore.Identity;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Ralrorex.Components;
 using Ralrorex.Core;
-using Ralrorex.Data;
-using Ralrorex.HAL;
 using Xunit;
 using IdentityUser = JBlazor.IdentityUser;
 
@@ -27,61 +18,24 @@ namespace Ralrorex.Tests
     /// The older Components screens rendered over a ControlPanel on a fresh database (no gateway
     /// is ever contacted: nothing here has nodes or sends a command).
     /// </summary>
-    public class ComponentsTests : BunitContext
+    public class ComponentsTests : PanelContext
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "ralrorex-comp-" + Guid.NewGuid().ToString("N"));
-        private readonly ControlPanel controlPanel;
-        private readonly UserExtensionManager users;
-        private readonly NotificationState notifications = new NotificationState();
-
         public ComponentsTests()
         {
-            string file = Path.Combine(root, "database.sqlite");
-            Directory.CreateDirectory(root);
-            DbManager db = new DbManager(file);
-            ServiceCollection identity = new ServiceCollection();
-            foreach (IServiceCollection services in new IServiceCollection[] { identity, Services })
-            {
-                services.AddLogging();
-                services.AddDbContext<IdentitySqlContext>(o => o.UseSqlite("Data Source=" + file));
-                services.AddIdentity<IdentityUser, IdentityUserRole>().AddDefaultTokenProviders().AddEntityFrameworkStores<IdentitySqlContext>();
-            }
-            using (ServiceProvider provider = identity.BuildServiceProvider())
-            {
-                provider.GetRequiredService<IdentitySqlContext>().GetService<IRelationalDatabaseCreator>().CreateTables();
-                provider.GetRequiredService<RoleManager<IdentityUserRole>>().CreateAsync(new IdentityUserRole("User")).Wait();
-            }
-            users = new UserExtensionManager(db, identity);
-            controlPanel = new ControlPanel(new HalManager(), db, new PathConfig(root, Path.Combine(root, "wwwroot")), new ClientDeviceManager(db, users), users);
-
-            Services.AddSingleton(controlPanel);
-            Services.AddSingleton(users);
-            Services.AddSingleton(new GuiTextManager(db));
-            Services.AddSingleton(notifications);
-            Services.AddSingleton<IHostEnvironmentAuthenticationStateProvider>(new ServerAuthenticationStateProvider());
             Services.AddBlazorise(o => o.ChangeTextOnKeyPress = true);
-            AddAuthorization();
-            JSInterop.Mode = JSRuntimeMode.Loose;
         }
 
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(root, true);
-        }
-
-        private bool Notified(string text) => notifications.Notifications.Values.Any(n => n.Text == text);
+        private bool Notified(string text) => Services.GetRequiredService<NotificationState>().Notifications.Values.Any(n => n.Text == text);
 
         [Fact]
         public void Gateways_TopMenuAddsAGateway_AndAnIpInUseIsRefused()
         {
-            controlPanel.AddGateway(new Gateway("A", GatewayType.Mixed, -1, IPAddress.Parse("127.0.0.5")));
+            ControlPanel.AddGateway(new Gateway("A", GatewayType.Mixed, -1, IPAddress.Parse("127.0.0.5")));
             ClientDevice device = new ClientDevice("d1", null);
             var cut = Render<Gateways>(p => p.AddCascadingValue("ClientDevice", device));
 
             cut.InvokeAsync(() => device.Context.RaiseAction(Context.Action.GatewayAdd));
-            Gateway added = controlPanel.Gateways[1];
+            Gateway added = ControlPanel.Gateways[1];
             Assert.StartsWith("Nová brána", added.Name);
 
             // The new gateway opens; its IP is set to A's and saved.
@@ -127,7 +81,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void PanelGroups_ShowsEachGroupAndItsNodeDialog()
         {
-            controlPanel.AddGroup(new Group("Chodba", "", PowerState.OFF, 100));
+            ControlPanel.AddGroup(new Group("Chodba", "", PowerState.OFF, 100));
 
             var cut = Render<PanelGroups>();
 
@@ -150,7 +104,7 @@ namespace Ralrorex.Tests
             var userManager = Services.GetRequiredService<UserManager<IdentityUser>>();
             cut.WaitForAssertion(() => Assert.NotNull(userManager.FindByNameAsync("novak").Result));
             int id = userManager.FindByNameAsync("novak").Result.Id;
-            cut.WaitForAssertion(() => Assert.Equal("novak", users.UserExtensions.Single(u => u.Id == id).UserName));
+            cut.WaitForAssertion(() => Assert.Equal("novak", Services.GetRequiredService<UserExtensionManager>().UserExtensions.Single(u => u.Id == id).UserName));
         }
     }
 }
