@@ -31,6 +31,7 @@ namespace Ralrorex.Tests
 
         public PanelTestContext()
         {
+            DefaultWaitTimeout = TimeSpan.FromSeconds(10);
             paths = new PathConfig(root, Path.Combine(root, "wwwroot"));
             db = new DbManager(Path.Combine(paths.DatabaseFolder, "database.sqlite"));
             JSInterop.Mode = JSRuntimeMode.Loose;

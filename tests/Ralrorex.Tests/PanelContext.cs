@@ -35,6 +35,8 @@ namespace Ralrorex.Tests
 
         protected PanelContext()
         {
+            // Timers and worker threads render late on a busy CI machine.
+            DefaultWaitTimeout = TimeSpan.FromSeconds(10);
             PathConfig = new PathConfig(Root, Path.Combine(Root, "wwwroot"));
             dbFile = Path.Combine(PathConfig.DatabaseFolder, "database.sqlite");
             Db = new DbManager(dbFile);

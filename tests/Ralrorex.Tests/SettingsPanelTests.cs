@@ -73,9 +73,9 @@ namespace Ralrorex.Tests
             IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
             settings.FindAll(".setting > .header")[3].Click();
             ClickButton(settings, 256);
+            settings.WaitForAssertion(() => Assert.Equal("first line", settings.Find(".log").TextContent));
             Thread.Sleep(500);
 
-            Assert.Equal("first line", settings.Find(".log").TextContent);
             Assert.Empty(Services.GetRequiredService<JBlazor.NotificationState>().Notifications);
         }
 
