@@ -463,24 +463,4 @@ namespace Blazorise
     {
         protected override string ClassNames => "dropdown-item";
     }
-
-    public class Layout : BaseComponent
-    {
-        [Parameter] public bool Sider { get; set; }
-
-        protected override string ClassNames => Sider ? "d-flex" : null;
-    }
-
-    public class LayoutSider : BaseComponent
-    {
-    }
-
-    public class LayoutSiderContent : BaseComponent
-    {
-    }
-
-    public class LayoutContent : BaseComponent
-    {
-        protected override string ClassNames => "flex-grow-1";
-    }
 }

@@ -41,7 +41,7 @@ namespace Ralrorex.Core
             ActionParameter idNode = Parameters.Find(p => p.Name == "IdNode");
             if (idNode != null)
             {
-                Node node = controlPanel.Gateways.SelectMany(g => g.Nodes).FirstOrDefault(n => n.Id.ToString() == idNode.Value);
+                Node node = controlPanel.GetNodes().Find(n => n.Id.ToString() == idNode.Value);
                 return node != null ? node.Name : "";
             }
 
