@@ -58,9 +58,12 @@ namespace Ralrorex.Tests
 
         public Node Node(int gateway, int number) => Gateway(gateway).Nodes.Find(n => n.Number == number);
 
-        public static void Wait(Func<bool> condition, int milliseconds = 10000)
+        /// <summary>
+        /// Polls for up to 10 s, then asserts the condition; the tests' one wait for background work.
+        /// </summary>
+        public static void Wait(Func<bool> condition)
         {
-            for (int i = 0; i < milliseconds / 20 && !condition(); i++)
+            for (int i = 0; i < 500 && !condition(); i++)
                 Thread.Sleep(20);
             Assert.True(condition());
         }
@@ -159,11 +162,14 @@ namespace Ralrorex.Tests
             rig.Devices[0].Bond(9);
             int unbonded = 0;
             rig.Gateway(0).AddressUnbonded += (success, address, gateway) => unbonded = success ? address : -1;
+            bool loaded = false;
+            rig.Gateway(0).BondedNodesLoaded += (sender, e) => loaded = true;
 
             rig.Panel.LoadBondedNodes(rig.Gateway(0));
 
-            Rig.Wait(() => unbonded != 0);
+            Rig.Wait(() => unbonded != 0 && loaded);
             Assert.Equal(9, unbonded);
+            Assert.True(rig.Gateway(0).BondBitmap[1]);
             Assert.False(rig.Devices[0].IsBonded(9));
             Assert.True(rig.Devices[0].IsBonded(1));
         }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using JBlazor;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Data.Sqlite;
@@ -38,13 +37,6 @@ namespace Ralrorex.Tests
         {
             SqliteConnection.ClearAllPools();
             File.Delete(file);
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 250 && !condition(); i++)
-                Thread.Sleep(20);
-            Assert.True(condition());
         }
 
         private static Core.Action NewAction(ActionType type, params string[] nameValues)
@@ -148,7 +140,7 @@ namespace Ralrorex.Tests
 
             second.Name = "B2";
             db.SaveNode(second);
-            WaitFor(() => db.LoadGateways().Single().Nodes.Any(n => n.Name == "B2"));
+            Rig.Wait(() => db.LoadGateways().Single().Nodes.Any(n => n.Name == "B2"));
         }
 
         [Fact]
@@ -246,7 +238,7 @@ namespace Ralrorex.Tests
             db.SaveUserExtension(device.UserExtension);
             db.SaveClientDevice(device);
             Assert.Equal("Guest", devices.GetClientDevice("dev-2").UserName);
-            WaitFor(() => db.LoadUserExtensions().Any(u => u.UserName == "user" && u.StartupPage == "Buttons"));
+            Rig.Wait(() => db.LoadUserExtensions().Any(u => u.UserName == "user" && u.StartupPage == "Buttons"));
 
             var manager = new DbManager(file);
             UserExtension loaded = manager.LoadUserExtensions().Single(u => u.UserName == "user");

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Threading;
 using Bunit;
 using Ralrorex.Core;
 using Xunit;
@@ -52,8 +51,7 @@ namespace Ralrorex.Tests
             cut.FindAll("._new-button").First(b => b.TextContent.Contains(Text(329))).Click();
 
             // Existing nodes are written by DbManager's background worker.
-            for (int i = 0; i < 100 && db.LoadGateways().Single().Nodes.Single().Description != "office"; i++)
-                Thread.Sleep(50);
+            Rig.Wait(() => db.LoadGateways().Single().Nodes.Single().Description == "office");
             Node saved = Reloaded().GetNodes().Single();
             Assert.Equal(("Desk lamp", "office"), (saved.Name, saved.Description));
         }

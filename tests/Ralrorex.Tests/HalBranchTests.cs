@@ -41,22 +41,5 @@ namespace Ralrorex.Tests
             Assert.Equal(gateway.Nodes.Count, finished);
             Assert.All(gateway.Nodes, node => Assert.Equal(NodeType.Ralrorex_Luxmeter, node.Type));
         }
-
-        [Fact]
-        public async Task BondedNodeCheckRaisesBondedNodesLoaded()
-        {
-            using GatewayServer device = new GatewayServer("127.0.6.2", GatewayKind.PowerSwitch);
-            device.Start();
-            device.Bond(1);
-            Gateway gateway = new Gateway(2, "ps", GatewayType.PowerSwitch, 52, IPAddress.Parse("127.0.6.2"), 60, 1, 300);
-            gateway.Nodes.Add(new Node(1, NodeType.Ralrorex_PowerSwitch, "switch", 1, gateway));
-            TaskCompletionSource loaded = new TaskCompletionSource();
-            gateway.BondedNodesLoaded += (sender, e) => loaded.TrySetResult();
-
-            await Task.Run(() => new HalBranch(gateway).AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_BONDED_NODES, gateway)));
-
-            Assert.Same(loaded.Task, await Task.WhenAny(loaded.Task, Task.Delay(10000)));
-            Assert.True(gateway.BondBitmap[1]);
-        }
     }
 }

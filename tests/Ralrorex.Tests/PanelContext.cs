@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Bunit;
 using JBlazor;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -78,13 +77,6 @@ namespace Ralrorex.Tests
         {
             string text = Services.GetRequiredService<GuiTextManager>().GetTextFirstUpper(textId, ControlPanel.Settings.Language);
             cut.FindAll("._new-button").First(b => b.TextContent.Trim() == text).Click();
-        }
-
-        protected static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 250 && !condition(); i++)
-                Thread.Sleep(20);
-            Assert.True(condition());
         }
 
         protected override void Dispose(bool disposing)

@@ -33,7 +33,7 @@ namespace Ralrorex.Tests
             settings.FindAll(".setting > .header")[1].Click();
             ClickButton(settings, 254);
 
-            WaitFor(() => Directory.Exists(Path.Combine(PathConfig.WebRootFolder, "temp")) && Directory.GetFiles(Path.Combine(PathConfig.WebRootFolder, "temp"), "report_*.csv").Length == 1);
+            Rig.Wait(() => Directory.Exists(Path.Combine(PathConfig.WebRootFolder, "temp")) && Directory.GetFiles(Path.Combine(PathConfig.WebRootFolder, "temp"), "report_*.csv").Length == 1);
             settings.WaitForAssertion(() => JSInterop.VerifyInvoke("downloadFile"));
             settings.WaitForAssertion(() => Assert.DoesNotContain("_new-disabled", settings.FindAll("._new-button")[1].ClassName));
         }
@@ -52,14 +52,14 @@ namespace Ralrorex.Tests
 
             settings.Find(".backup-path input").Input(folder);
             ClickButton(settings, 253);
-            WaitFor(() => Directory.GetFiles(folder, "backup-data_*.zip").Length == 1);
+            Rig.Wait(() => Directory.GetFiles(folder, "backup-data_*.zip").Length == 1);
             string name = Path.GetFileNameWithoutExtension(Directory.GetFiles(folder, "backup-data_*.zip")[0]);
             DateTime stamp = DateTime.ParseExact(name.Substring("backup-data_".Length), "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
             Assert.True(Math.Abs((DateTime.Now - stamp).TotalMinutes) < 5);
 
             settings.Find(".backup-path input").Input(Path.Combine(folder, "mybackup"));
             ClickButton(settings, 253);
-            WaitFor(() => File.Exists(Path.Combine(folder, "mybackup.zip")));
+            Rig.Wait(() => File.Exists(Path.Combine(folder, "mybackup.zip")));
         }
 
         /// <summary>
