@@ -131,8 +131,6 @@ namespace GatewayStandIn
         /// </summary>
         public byte DaliLevel(int address) { lock (database) return daliLevels[address]; }
 
-        public byte DaliFade(int address) { lock (database) return daliFades[address]; }
-
         public override string ToString()
         {
             lock (database)
