@@ -31,16 +31,23 @@ namespace Ralrorex.Tests
         public readonly DbManager Db;
         public readonly List<GatewayServer> Devices = new List<GatewayServer>();
         public ControlPanel Panel;
+        private static int addresses;
 
-        public Rig(params (string Ip, GatewayType Type, NodeType[] Nodes)[] gateways)
+        /// <summary>
+        /// Each seeded gateway gets a loopback address no other rig uses: an earlier test's panel
+        /// may still finish queued commands, and must not reach this test's stand-in.
+        /// </summary>
+        public Rig(params (GatewayType Type, NodeType[] Nodes)[] gateways)
         {
             Paths = new PathConfig(Root, Path.Combine(Root, "wwwroot"));
             Db = new DbManager(Path.Combine(Paths.DatabaseFolder, "database.sqlite"));
             foreach (var seed in gateways)
             {
-                Gateway gateway = new Gateway(seed.Type.ToString(), seed.Type, 52, IPAddress.Parse(seed.Ip));
+                int n = Interlocked.Increment(ref addresses);
+                string ip = $"127.0.{8 + n / 250}.{1 + n % 250}";
+                Gateway gateway = new Gateway(seed.Type.ToString(), seed.Type, 52, IPAddress.Parse(ip));
                 Db.SaveGateway(gateway);
-                GatewayServer device = new GatewayServer(seed.Ip, Enum.Parse<GatewayKind>(seed.Type.ToString()));
+                GatewayServer device = new GatewayServer(ip, Enum.Parse<GatewayKind>(seed.Type.ToString()));
                 device.Start();
                 Devices.Add(device);
                 for (int number = 1; number <= seed.Nodes.Length; number++)
@@ -92,13 +99,12 @@ namespace Ralrorex.Tests
 
     public class GatewayJobsTests
     {
-        private const string Ip = "127.0.7.1";
         private static readonly NodeType[] OneSwitch = { NodeType.Ralrorex_PowerSwitch };
 
         [Fact]
         public void BondNodeSavesAndAnnouncesIt()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Gateway gateway = rig.Gateway(0);
             bool changed = false;
             rig.Panel.NodesChanged += () => changed = true;
@@ -117,7 +123,7 @@ namespace Ralrorex.Tests
         [InlineData(true)]
         public void UnbondTakesNodeOutOfGatewayGroupsAndFloorplans(bool byAddress)
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Node node = rig.Node(0, 1);
             Group group = new Group("g", "", PowerState.OFF, 100);
             rig.Panel.AddGroup(group);
@@ -144,7 +150,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void DiscoveryMarksBondedNodesDiscovered()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             bool? result = null;
             rig.Gateway(0).DiscoveryFinished += success => result = success;
 
@@ -158,7 +164,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void BondedNodeCheckUnbondsForeignAddresses()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             rig.Devices[0].Bond(9);
             int unbonded = 0;
             rig.Gateway(0).AddressUnbonded += (success, address, gateway) => unbonded = success ? address : -1;
@@ -177,7 +183,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void PingGatewayAndNodesReadTheirState()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Gateway gateway = rig.Gateway(0);
             int pings = 0;
             gateway.PingFinished += (sender, e) => pings++;
@@ -196,7 +202,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void SetChannelWritesItIntoTheGateway()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             bool? result = null;
             rig.Gateway(0).ChannelChanged += (success, message, gateway) => result = success;
 
@@ -210,7 +216,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void LoadHwpidReadsTheNodeType()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Node node = rig.Node(0, 1);
             node.HWPID = new byte[2];
             Assert.Equal(NodeType.UNKNOWN, node.Type);
@@ -223,7 +229,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void BackupIsStoredAndRestoredIntoTheGateway()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Gateway gateway = rig.Gateway(0);
             bool failed = false, saved = false, restored = false;
             gateway.RestoreFailed += (sender, e) => failed = true;
@@ -247,8 +253,8 @@ namespace Ralrorex.Tests
     public class SwitchingTests
     {
         private static Rig NewRig() => new Rig(
-            ("127.0.7.11", GatewayType.Mixed, new[] { NodeType.Ralrorex_PowerSwitch, NodeType.Microrisc_DaliBridge }),
-            ("127.0.7.12", GatewayType.DaliBridge, new[] { NodeType.Ralrorex_DaliBridge }));
+            (GatewayType.Mixed, new[] { NodeType.Ralrorex_PowerSwitch, NodeType.Microrisc_DaliBridge }),
+            (GatewayType.DaliBridge, new[] { NodeType.Ralrorex_DaliBridge }));
 
         [Fact]
         public void NodeOnOffAndDaliLevelReachTheHardware()
@@ -291,7 +297,7 @@ namespace Ralrorex.Tests
 
     public class AutomationTests
     {
-        private const string Lux = "127.0.7.21", Switch = "127.0.7.22", Buttons = "127.0.7.23", Scada = "127.0.7.24";
+        private const string Scada = "127.0.7.24";
         private static readonly NodeType[] OneSwitch = { NodeType.Ralrorex_PowerSwitch };
 
         private static Core.Action SwitchOn(Node node) => Rig.NewAction(ActionType.RALROREX_POWERSWITCH_SET, "IdNode", node.Id.ToString(), "PowerState", "1");
@@ -312,7 +318,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void LuxReadFeedsGroupRegulationUnlessPaused()
         {
-            using Rig rig = new Rig((Lux, GatewayType.Luxmeter, new[] { NodeType.Ralrorex_Luxmeter }), (Switch, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.Luxmeter, new[] { NodeType.Ralrorex_Luxmeter }), (GatewayType.PowerSwitch, OneSwitch));
             SwitchedOff(rig, 1);
             Group group = new Group("g", "", PowerState.OFF, 100) { HysteresisMin = 300, HysteresisMax = 600 };
             rig.Panel.AddGroup(group);
@@ -345,7 +351,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void PushButtonPressRunsItsActions()
         {
-            using Rig rig = new Rig((Buttons, GatewayType.PushButton, new[] { NodeType.Ralrorex_PushButton }), (Switch, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PushButton, new[] { NodeType.Ralrorex_PushButton }), (GatewayType.PowerSwitch, OneSwitch));
             Node button = rig.Node(0, 1);
             rig.Gateway(0).RefreshTimeout = 1;
             button.Buttons[2].Actions = new List<Core.Action> { SwitchOn(SwitchedOff(rig, 1)) };
@@ -359,7 +365,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void DueCalendarEventRunsItsActions()
         {
-            using Rig rig = new Rig((Switch, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Node node = SwitchedOff(rig, 0);
             DateTime due = DateTime.Now.AddSeconds(1);
             CalendarEvent calendarEvent = new CalendarEvent("e", due, due, false, true, "", "") { Actions = new List<Core.Action> { SwitchOn(node) } };
@@ -395,7 +401,7 @@ namespace Ralrorex.Tests
         {
             using ScadaServer scada = new ScadaServer(Scada, 0);
             scada.Start();
-            using Rig rig = new Rig((Switch, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
             Node node = SwitchedOff(rig, 0);
             Group group = new Group("g", "", PowerState.OFF, 100) { ScadaAddress = 10 };
             rig.Panel.AddGroup(group);
@@ -426,13 +432,15 @@ namespace Ralrorex.Tests
         [Fact]
         public void ConfirmedNodeStatesMakeTheHistoryCsv()
         {
-            using Rig rig = new Rig((Switch, GatewayType.PowerSwitch, OneSwitch));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, OneSwitch));
+            string Stored() => rig.Db.LoadHistory(DateTime.Today, DateTime.Today);
             Node node = SwitchedOff(rig, 0);
-            bool confirmed = false;
-            node.PowerLoaded += n => confirmed |= n.Power == PowerState.ON;
+            // The device switches before the panel has its answer, and the answer records the
+            // state the node holds then: switching on before OFF is stored would leave none.
+            Rig.Wait(() => Stored().EndsWith("\"OFF\"\r\n"));
             node.Power = PowerState.ON;
             rig.Panel.SetNodeHAL(node);
-            Rig.Wait(() => confirmed);
+            Rig.Wait(() => Stored().EndsWith("\"ON\"\r\n"));
             string csv = null;
             rig.Panel.HistoryLoaded += report => csv = report;
 
@@ -445,12 +453,10 @@ namespace Ralrorex.Tests
 
     public class StorageTests
     {
-        private const string Ip = "127.0.7.31";
-
         [Fact]
         public void ChangesSurviveARestart()
         {
-            using Rig rig = new Rig((Ip, GatewayType.PowerSwitch, new[] { NodeType.Ralrorex_PowerSwitch }));
+            using Rig rig = new Rig((GatewayType.PowerSwitch, new[] { NodeType.Ralrorex_PowerSwitch }));
             ControlPanel panel = rig.Panel;
             Node node = rig.Node(0, 1);
             node.Power = PowerState.OFF;

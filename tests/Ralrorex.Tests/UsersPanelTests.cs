@@ -26,7 +26,8 @@ namespace Ralrorex.Tests
             IdentityUser anna = userManager.FindByNameAsync("anna").Result;
             Assert.True(userManager.CheckPasswordAsync(anna, "Secret-1").Result);
             Assert.Equal("User", userManager.GetRolesAsync(anna).Result.Single());
-            Assert.Contains(Db.LoadUserExtensions(), u => u.UserName == "anna" && u.UserRole == "User");
+            // The extension is written by DbManager's background worker.
+            Rig.Wait(() => Db.LoadUserExtensions().Any(u => u.UserName == "anna" && u.UserRole == "User"));
         }
     }
 }
