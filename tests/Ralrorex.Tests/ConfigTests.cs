@@ -51,4 +51,30 @@ namespace Ralrorex.Tests
             Assert.Equal(new[] { "ops@example.org" }, nlog.InfoMailRecipients);
         }
     }
+
+    /// <summary>
+    /// NLog's configuration is global: these tests must not replace it while the other runs.
+    /// </summary>
+    [Collection("NLog configuration")]
+    public class LoggingTests
+    {
+        /// <summary>
+        /// Saving the logging settings applies the configuration again: the day's log keeps its lines.
+        /// </summary>
+        [Fact]
+        public void ApplyingTheLoggingConfigurationAgainKeepsTheDaysLog()
+        {
+            // ConfigureNLog logs into "log" beside the folder of the running executable.
+            string logFolder = Path.Combine(Directory.GetParent(Path.GetDirectoryName(Environment.ProcessPath)).FullName, "log");
+            string dated = Path.Combine(logFolder, "log-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            string first = "first " + Guid.NewGuid();
+            var config = new NlogConfig { ShowInConsole = false };
+            config.ConfigureNLog().Info(first);
+
+            config.ConfigureNLog().Info("second");
+            NLog.LogManager.Configuration = null;
+
+            Assert.Contains(first, File.ReadAllText(dated));
+        }
+    }
 }

@@ -295,6 +295,7 @@ namespace Ralrorex.Tests
         }
     }
 
+    [Collection("NLog configuration")]
     public class AutomationTests
     {
         private const string Scada = "127.0.7.24";
