@@ -46,6 +46,19 @@ namespace Ralrorex.Tests
             Services.AddCascadingValue("User", _ => new ClaimsPrincipal(new ClaimsIdentity()));
         }
 
+        /// <summary>
+        /// Stores gateway G1 of the given type with nodes "Lamp 1".."Lamp n" at addresses 1..n,
+        /// for a ControlPanel started afterwards to load.
+        /// </summary>
+        protected Gateway SaveLamps(GatewayType type, NodeType nodeType, int count)
+        {
+            Gateway gateway = new Gateway("G1", type, 0, IPAddress.Parse("127.0.0.1"));
+            db.SaveGateway(gateway);
+            for (int number = 1; number <= count; number++)
+                db.SaveNode(new Node("Lamp " + number, nodeType, number, gateway));
+            return gateway;
+        }
+
         protected ControlPanel Start() => controlPanel = new ControlPanel(new HalManager { BlockCommunication = true }, db, paths, null, null);
 
         protected ControlPanel Reloaded() => new ControlPanel(new HalManager { BlockCommunication = true }, new DbManager(Path.Combine(paths.DatabaseFolder, "database.sqlite")), paths, null, null);
@@ -108,10 +121,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void PlanWidgetsFollowTheirOwnGroupAndNodeAndLeaveNoHandlers()
         {
-            Gateway gateway = new Gateway("G1", GatewayType.DaliBridge, 0, IPAddress.Parse("127.0.0.1"));
-            db.SaveGateway(gateway);
-            db.SaveNode(new Node("Lamp 1", NodeType.Ralrorex_DaliBridge, 1, gateway));
-            db.SaveNode(new Node("Lamp 2", NodeType.Ralrorex_DaliBridge, 2, gateway));
+            Gateway gateway = SaveLamps(GatewayType.DaliBridge, NodeType.Ralrorex_DaliBridge, 2);
             SavePlanImage();
             Start().AddFloorplan(new Core.Floorplan("Ground", "", "plan.png"));
             Core.Floorplan plan = controlPanel.Floorplans.Single();

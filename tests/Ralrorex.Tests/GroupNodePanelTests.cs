@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using Bunit;
 using Ralrorex.Core;
@@ -39,9 +38,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void NodeCardSavesNameAndDescription()
         {
-            Gateway gateway = new Gateway("G1", GatewayType.PowerSwitch, 0, IPAddress.Parse("127.0.0.1"));
-            db.SaveGateway(gateway);
-            db.SaveNode(new Node("Lamp", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+            SaveLamps(GatewayType.PowerSwitch, NodeType.Ralrorex_PowerSwitch, 1);
             Start();
 
             var cut = Render<GUI.Panels.Nodes.Nodes>();
@@ -59,10 +56,7 @@ namespace Ralrorex.Tests
         [Fact]
         public void RemovingAnOpenCardLeavesTheNextOneClosedAndCardsLeaveTheDevice()
         {
-            Gateway gateway = new Gateway("G1", GatewayType.PowerSwitch, 0, IPAddress.Parse("127.0.0.1"));
-            db.SaveGateway(gateway);
-            db.SaveNode(new Node("Lamp 1", NodeType.Ralrorex_PowerSwitch, 1, gateway));
-            db.SaveNode(new Node("Lamp 2", NodeType.Ralrorex_PowerSwitch, 2, gateway));
+            SaveLamps(GatewayType.PowerSwitch, NodeType.Ralrorex_PowerSwitch, 2);
             Start().AddGroup(new Core.Group("Hall", "", PowerState.OFF, 100));
             controlPanel.AddGroup(new Core.Group("Office", "", PowerState.OFF, 100));
 
