@@ -166,8 +166,28 @@ namespace PelveVo.SqlServer
 					//uložím pouze změněné hodntoy
 					if (attr.Key != pkColName && !avoidColumns.Contains(attr.Key) && @object.Attributes.ChangedItems.ContainsKey(attr.Key))
 					{
-						parameters.Add(new SqlParameter(attr.Key, attr.Value));
-						colNames.Add(attr.Key + "=@" + attr.Key);
+						if (@object.Attributes.SqlDataTypes[attr.Key].ToLower().Contains("date"))
+						{
+							if (string.IsNullOrEmpty(attr.Value))
+							{
+								parameters.Add(new SqlParameter(attr.Key, DBNull.Value));
+								colNames.Add(attr.Key + "=@" + attr.Key);
+							}
+							else if (attr.Value.ToLower() == "getdate()")
+							{
+								colNames.Add(attr.Key + "=getdate()");
+							}
+							else
+							{
+								parameters.Add(new SqlParameter(attr.Key, @object.GetValue<System.DateTime>(attr.Key).ToString("yyyy-MM-ddTHH:mm:ss")));
+								colNames.Add(attr.Key + "=@" + attr.Key);
+							}
+						}
+						else
+						{
+							parameters.Add(new SqlParameter(attr.Key, attr.Value));
+							colNames.Add(attr.Key + "=@" + attr.Key);
+						}
 					}
 				}
 
