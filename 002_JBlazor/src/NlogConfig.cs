@@ -238,7 +238,7 @@ namespace JBlazor
             {
                 SmtpServer = SmtpServer,
                 SmtpPort = SmtpPort,                
-                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None,
+                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTls : SecureSocketOptions.None,
                 SmtpUserName = SmtpUserName,
                 SmtpPassword = SmtpPassword,
                 SmtpAuthentication = SmtpUserName == "" && SmtpPassword == "" ? NLog.MailKit.SmtpAuthenticationMode.None : NLog.MailKit.SmtpAuthenticationMode.Basic,
@@ -253,7 +253,7 @@ namespace JBlazor
             {
                 SmtpServer = SmtpServer,
                 SmtpPort = SmtpPort,                
-                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None,
+                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTls : SecureSocketOptions.None,
                 SmtpUserName = SmtpUserName,
                 SmtpPassword = SmtpPassword,
                 SmtpAuthentication = SmtpUserName == "" && SmtpPassword == "" ? NLog.MailKit.SmtpAuthenticationMode.None : NLog.MailKit.SmtpAuthenticationMode.Basic,
@@ -268,7 +268,7 @@ namespace JBlazor
             {
                 SmtpServer = SmtpServer,
                 SmtpPort = SmtpPort,                
-                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None,
+                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTls : SecureSocketOptions.None,
                 SmtpUserName = SmtpUserName,
                 SmtpPassword = SmtpPassword,
                 SmtpAuthentication = SmtpUserName == "" && SmtpPassword == "" ? NLog.MailKit.SmtpAuthenticationMode.None : NLog.MailKit.SmtpAuthenticationMode.Basic,
@@ -283,7 +283,7 @@ namespace JBlazor
             {
                 SmtpServer = SmtpServer,
                 SmtpPort = SmtpPort,                
-                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None,
+                SecureSocketOption = SmtpSSL ? SecureSocketOptions.StartTls : SecureSocketOptions.None,
                 SmtpUserName = SmtpUserName,
                 SmtpPassword = SmtpPassword,
                 SmtpAuthentication = SmtpUserName == "" && SmtpPassword == "" ? NLog.MailKit.SmtpAuthenticationMode.None : NLog.MailKit.SmtpAuthenticationMode.Basic,
