@@ -84,7 +84,10 @@ namespace JBlazor
             if (Notifications.ContainsKey(guid))
             {
                 Notify notify;
-                Notifications.TryRemove(guid, out notify);
+                if (Notifications.TryRemove(guid, out notify))
+                {
+                    ((IDisposable)notify).Dispose();
+                }
                 NotificationsChanged?.Invoke(this, new EventArgs());
                 StateChanged?.Invoke();
             }
