@@ -321,6 +321,7 @@ namespace Ralrorex.Components
             {
                 loginError = true;       
             }
+            StateHasChanged();
         }
 
         private string encode(string param)
