@@ -1537,9 +1537,9 @@ namespace Ralrorex.Components
 				{3, "MDALI" },
 				{4, "PB" }
 			};
-			// The test looks for "TYPE:" in any letter case, so the custom form is chosen over the
-			// plain {TYPE} form whenever it appears.
-			if (bulkName.ToUpper().Contains("TYPE:"))
+			// The test looks for "{TYPE:" followed later by "}" in any letter case, so the custom
+			// form is chosen over the plain {TYPE} form whenever it appears.
+			if (bulkName.ToUpper().Contains("{TYPE:") && bulkName.ToUpper().IndexOf("}", bulkName.ToUpper().IndexOf("{TYPE:")) >= 0)
 			{
 				// Only the first {TYPE:...} token is used. The indexes come from the upper-cased
 				// copy, which has the same length as bulkName for the ASCII tokens searched here.
