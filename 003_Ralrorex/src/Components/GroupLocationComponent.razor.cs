@@ -392,6 +392,7 @@ namespace Ralrorex.Components
                     GroupLocationObject.Location = new PointF(
                         Convert.ToSingle(GroupLocationObject.Location.X - (mousePointStart.X - mousePoint.X) / Scale),
                         Convert.ToSingle(GroupLocationObject.Location.Y - (mousePointStart.Y - mousePoint.Y) / Scale));
+                    mousePointStart = new PointF(mousePoint.X, mousePoint.Y);
                 }
                 else
                 {
@@ -420,6 +421,7 @@ namespace Ralrorex.Components
                     GroupLocationObject.Location = new PointF(
                         Convert.ToSingle(GroupLocationObject.Location.X - (mousePointStart.X - mousePoint.X) / Scale),
                         Convert.ToSingle(GroupLocationObject.Location.Y - (mousePointStart.Y - mousePoint.Y) / Scale));
+                    mousePointStart = new PointF(mousePoint.X, mousePoint.Y);
                 }
                 else
                 {
