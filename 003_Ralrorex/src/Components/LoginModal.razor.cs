@@ -213,6 +213,7 @@ namespace Ralrorex.Components
             {
                 loginError = true;
                 logger.Trace("Username or password is incorrect.");
+                StateHasChanged();
             }
         }
     }
