@@ -542,8 +542,12 @@ namespace Ralrorex.Components
         }
         private void Node_OnMouseUp(MouseEventArgs e)
         {
-            // Only a primary-button release ends the press. Another button's release leaves the
-            // press active and clears the moved flag.
+            // A release without a press does nothing. Only a primary-button release ends the press.
+            // Another button's release leaves the press active and clears the moved flag.
+            if (!isMouseDown)
+            {
+                return;
+            }
             isMouseDown = isMouseDown ? e.Button != 0 : isMouseDown;
             if (isMouseDown == true)
             {
