@@ -356,7 +356,7 @@ namespace Ralrorex.Components
             // A touch sets the flag before the check, so the flag stays set for later mouse
             // clicks. This keeps a synthetic click that follows a touchstart from toggling the
             // same item back. Once any touch has happened, mouse clicks stop changing the sort.
-            touch = isTouch;
+            touch = touch || isTouch;
             if (isTouch || !touch)
             {
                 if (value)
