@@ -84,8 +84,10 @@ namespace Ralrorex.Components
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
       // Rendering nothing while the overlay is hidden, disabled or has no images also keeps
-      // selectedFiles[actualFile] from indexing an empty list.
-      if (show && enabled && selectedFiles.Count > 0)
+      // files[index] from indexing outside the list.
+      var files = selectedFiles;
+      int index = actualFile;
+      if (show && enabled && index < files.Count)
       {
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "screen-saver");
@@ -100,7 +102,7 @@ namespace Ralrorex.Components
         {
 
           __builder.OpenElement(7, "div");
-          __builder.AddAttribute(8, "style", "background-image: url('files/" + selectedFiles[actualFile].RalrorexFile.FileName + "');" + GetPositionStyle(selectedFiles[actualFile].Size) + "");
+          __builder.AddAttribute(8, "style", "background-image: url('files/" + files[index].RalrorexFile.FileName + "');" + GetPositionStyle(files[index].Size) + "");
           __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -128,7 +130,7 @@ namespace Ralrorex.Components
         if (clientDevice.UserExtension != null)
         {
 
-          selectedFiles = new List<RalrorexFileSetting>();
+          var files = new List<RalrorexFileSetting>();
           // ScreenFiles holds "|"-separated entries of the form "id:size", e.g. "3:c|7:z" gives
           // two images. Unknown ids are skipped, and an entry without ":" fails on parts[1] and is
           // dropped by the catch.
@@ -145,7 +147,7 @@ namespace Ralrorex.Components
               {
                 var setting = new RalrorexFileSetting(file);
                 setting.Size = parts[1];
-                selectedFiles.Add(setting);
+                files.Add(setting);
               }
             }
             catch { }
@@ -153,10 +155,11 @@ namespace Ralrorex.Components
 
           // The list can shrink after a settings change, and resetting keeps actualFile a valid
           // index for BuildRenderTree.
-          if (actualFile >= selectedFiles.Count)
+          if (actualFile >= files.Count)
           {
             actualFile = 0;
           }
+          selectedFiles = files;
         }
       }
     }
