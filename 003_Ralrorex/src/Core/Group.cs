@@ -306,6 +306,7 @@ namespace Ralrorex.Core
                 if (node.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     node.ValueLoaded += Luxmeter_ValueLoaded;
+                    node.CalibrationChanged += Luxmeter_CalibrationChanged;
                 }
             }
             // The lux bounds are recomputed after Nodes is replaced, so they average the luxmeters
@@ -344,6 +345,7 @@ namespace Ralrorex.Core
             int index = Nodes.FindIndex(n => n.Id == node.Id);
             if (index >= 0)
             {
+                node = Nodes[index];
                 Nodes.RemoveAt(index);
                 if (node.Type == NodeType.Ralrorex_Luxmeter)
                 {
