@@ -113,7 +113,10 @@ namespace Ralrorex.Core
             foreach (PushButton b in Buttons.OrderBy(b => b.Order))
             {
                 if (b.Order != i | fire)
+                {
                     b.Order = i;
+                    fire = true;
+                }
 
                 i++;
             }
