@@ -63,8 +63,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
             {
                 isMouseDown = true;
 
-                // After any touch, isTouchEnded stays true, so the mouse events that follow a
-                // touch do not start or commit the drag a second time.
+                // After a touch, isTouchEnded stays true until the next mouse up, so the mouse
+                // events that follow a touch do not start or commit the drag a second time.
                 if(!isTouch && !isTouchEnded)
                 {
                     mousePoint = new System.Drawing.PointF(Convert.ToSingle(e.ScreenX), Convert.ToSingle(e.ScreenY));
@@ -82,6 +82,10 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 GroupLocation.Location = drawPoint;
 
                 PositionChangeFinished?.Invoke();
+            }
+            else
+            {
+                isTouchEnded = false;
             }
         }
 
