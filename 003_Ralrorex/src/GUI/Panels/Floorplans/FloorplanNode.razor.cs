@@ -224,6 +224,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 this.NodeLocation.Location = this.drawPoint;
                 this.PositionChangeFinished?.Invoke();
             }
+
+            this.isTouchEnded = false;
         }
 
         private void Div_MouseMove(MouseEventArgs e)
