@@ -167,7 +167,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
     private void ControlPanel_FloorplanAdded(Core.Floorplan floorplan)
     {
       // A newly added floor plan becomes this device's selection.
-      clientDevice.Context.SelectedFloorplanId = floorplan.Id;
+      if (clientDevice != null)
+        clientDevice.Context.SelectedFloorplanId = floorplan.Id;
       SelectFloorplan();
 
       InvokeAsync(() =>
@@ -200,7 +201,11 @@ namespace Ralrorex.GUI.Panels.Floorplans
 
     void IDisposable.Dispose()
     {
-      // Detaches from the control panel so it no longer calls into this component.
+      // Detaches from the control panel and the device context so neither calls into this component.
+      if (clientDevice != null)
+      {
+        clientDevice.Context.DefaultIdSet -= Context_DefaultIdSet;
+      }
       controlPanel.FloorplanAdded -= ControlPanel_FloorplanAdded;
       controlPanel.FloorplanRemoved -= ControlPanel_FloorplanRemoved;
       controlPanel.FloorplanSaved -= ControlPanel_FloorplanSaved;
