@@ -316,7 +316,7 @@ namespace Ralrorex.GUI.Shared
 
         /// <summary>
         /// The value list follows the on/off state only for DALI bridges, and for GROUP_SET with a
-        /// group that has luxmeters. For other types showValue is left as it is.
+        /// group that contains DALI. For other types showValue is left as it is.
         /// </summary>
         private void StateSwitchChanged(bool value)
         {
@@ -326,7 +326,7 @@ namespace Ralrorex.GUI.Shared
                 showValue = value; StateHasChanged();
             }
             else
-                if ((selectedActionType == ActionType.GROUP_SET) && (selectedGroup!=null) && selectedGroup.HasLuxmeters())
+                if ((selectedActionType == ActionType.GROUP_SET) && (selectedGroup!=null) && selectedGroup.ContainsDali)
             {
                 showValue = value;
                 StateHasChanged();
@@ -424,9 +424,9 @@ namespace Ralrorex.GUI.Shared
             selectedNode = null;
             selectObject.Hide();
 
-            // For GROUP_SET with luxmeters, the value list catches up with a state that was set
+            // For GROUP_SET with DALI, the value list catches up with a state that was set
             // before the group was picked.
-            if ((selectedActionType == ActionType.GROUP_SET) && group.HasLuxmeters())
+            if ((selectedActionType == ActionType.GROUP_SET) && group.ContainsDali)
             {
                 showValue = stateValue;
             }
@@ -506,7 +506,7 @@ namespace Ralrorex.GUI.Shared
                 selectedNode = null;
 
                 // Only DALI bridges keep the value list tied to the state. A GROUP_SET target is
-                // cleared here, so its luxmeter check waits for SelectGroup.
+                // cleared here, so its DALI check waits for SelectGroup.
                 if ((actionType == ActionType.MICRO_DALIBRIDGE_SET) || (actionType == ActionType.RALROREX_DALIBRIDGE_SET))
                 {
                     showValue = stateValue;
