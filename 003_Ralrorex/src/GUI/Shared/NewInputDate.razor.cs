@@ -30,7 +30,9 @@ namespace Ralrorex.GUI.Shared
 
         private void Change(ChangeEventArgs e)
         {
-            Value = DateTime.Parse(e.Value.ToString());
+            if (!DateTime.TryParse(e.Value?.ToString(), out var parsed))
+                return;
+            Value = parsed;
             ValueChanged?.Invoke(Value);
         }
     }
