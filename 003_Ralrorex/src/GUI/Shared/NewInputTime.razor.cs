@@ -12,7 +12,8 @@ namespace Ralrorex.GUI.Shared
 
             // With step="1" the browser sends "HH:mm:ss" (or "HH:mm"), which is read here as a
             // time of day.
-            Value = System.TimeSpan.Parse(e.Value.ToString());
+            if (!System.TimeSpan.TryParse(e.Value?.ToString(), out var parsed)) return;
+            Value = parsed;
             ValueChanged?.Invoke(Value);
         }
 
