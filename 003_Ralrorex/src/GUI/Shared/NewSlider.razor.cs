@@ -105,9 +105,9 @@ namespace Ralrorex.GUI.Shared
             if (isMoving) {
                 var lastValue = changingValue;
                 // The offset is measured from the drag start against Value, with width / stepCount
-                // (integer) pixels per step. Example: width 300, stepCount 10, Step 10, Value 20,
+                // (fractional) pixels per step. Example: width 300, stepCount 10, Step 10, Value 20,
                 // moved 75px: 75/30*10 = 25, giving 45.
-                changingValue = (Convert.ToInt32(System.Math.Min(System.Math.Max(Value + (((((e.ScreenX) - mousePoint.X) / (width / stepCount)) * (Step))), Min), Max)));
+                changingValue = (Convert.ToInt32(System.Math.Min(System.Math.Max(Value + (((((e.ScreenX) - mousePoint.X) / ((double)width / stepCount)) * (Step))), Min), Max)));
                 // Drops the remainder of division by Step, counted from zero rather than from Min:
                 // 45 becomes 40.
                 changingValue -= changingValue % Step;
@@ -144,7 +144,7 @@ namespace Ralrorex.GUI.Shared
 
 
                 var lastValue = changingValue;
-                changingValue = (Convert.ToInt32(System.Math.Min(System.Math.Max(Value + (((((e.Touches [0].ScreenX) - mousePoint.X) / (width / stepCount)) * (Step))), Min), Max)));
+                changingValue = (Convert.ToInt32(System.Math.Min(System.Math.Max(Value + (((((e.Touches [0].ScreenX) - mousePoint.X) / ((double)width / stepCount)) * (Step))), Min), Max)));
                 changingValue -= changingValue % Step;
 
                 if (lastValue != changingValue) {
