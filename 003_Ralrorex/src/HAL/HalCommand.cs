@@ -122,7 +122,7 @@ namespace Ralrorex.HAL
 
         public override bool Equals(object obj)
         {
-            return obj.GetType().Equals(typeof(HalCommand)) && base.Equals(obj);
+            return obj != null && obj.GetType().Equals(typeof(HalCommand)) && this.Equals((HalCommand)obj);
         }
 
         public override int GetHashCode()
