@@ -793,10 +793,9 @@ namespace Ralrorex.HAL
                         dataPDATA[0x0] = 0xE0;
                         dataPDATA[0x1F] = 0x4A;
                         dataPDATA[0x20] = 0xFE;
-                        // Value 0 is the first pass and makes this line throw OverflowException,
-                        // so a node with Value 0 ends the method before anything is sent. Values
+                        // Value 0 is the first pass and is sent as level 0. Values
                         // 105 to 109 give 256 or 257, which are sent as their low byte, 0 or 1.
-                        dataPDATA[0x21] = BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10((float)10 * (float)value) + 1)))[0];
+                        dataPDATA[0x21] = value == 0 ? (byte)0 : BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10((float)10 * (float)value) + 1)))[0];
                         dataPDATA[0x22] = 0x00;
                         bitmapDali.CopyTo(dataPDATA, 1);
 
@@ -1191,7 +1190,7 @@ namespace Ralrorex.HAL
                         if (isSent)
                         { 
                         // A single ReceiveAsync reads at most 2048 bytes of one frame. The timeout
-                        // argument limits only the connect step, not this read.
+                        // argument limits both the connect step and this read.
                         var buffer = new ArraySegment<byte>(new byte[2048]);
                         Task<WebSocketReceiveResult> result = null;
 
@@ -1200,7 +1199,10 @@ namespace Ralrorex.HAL
                         {
                             result = webSocket.ReceiveAsync(buffer, CancellationToken.None);
 
-                            result.Wait();
+                            if (!result.Wait(timeout))
+                            {
+                                throw new TimeoutException($"No reply received during timeout ({timeout}ms)");
+                            }
                             isReadSuccessfull = true;
                         }
                         catch (Exception e)
