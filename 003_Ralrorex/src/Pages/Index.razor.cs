@@ -216,6 +216,7 @@ namespace Ralrorex.Pages
             controlPanel.BackupStarted -= ControlPanel_BackupStarted;
             controlPanel.BackupFinished -= ControlPanel_BackupFinished;
             controlPanel.Settings.ServiceModeChanged -= Settings_ServiceModeChanged;
+            this.notificationState.NotificationsChanged -= Notification_Changed;
         }
     }
 }
