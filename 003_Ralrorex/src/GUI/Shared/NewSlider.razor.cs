@@ -80,8 +80,8 @@ namespace Ralrorex.GUI.Shared
             }
         }
         private void Div_MouseDown(MouseEventArgs e) {
-            // Once any touch has ended, the mouse handlers stay ignored, so mouse events a browser
-            // emulates after a touch don't start a second drag.
+            // After a touch has ended, the mouse handlers are ignored until the next mouse up, so
+            // mouse events a browser emulates after a touch don't start a second drag.
             if (!isTouch && !isTouchEnded) {
                 mousePoint = new System.Drawing.PointF(Convert.ToSingle(e.ScreenX), Convert.ToSingle(e.ScreenY));
                 isMoving = true;
@@ -97,6 +97,8 @@ namespace Ralrorex.GUI.Shared
 
                 isMoving = false;
                 StateHasChanged();
+            } else {
+                isTouchEnded = false;
             }
         }
         private void Div_MouseMove(MouseEventArgs e) {
