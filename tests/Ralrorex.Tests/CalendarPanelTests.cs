@@ -52,11 +52,15 @@ namespace Ralrorex.Tests
             Assert.NotEmpty(calendar.FindAll("._new-form-wrapper .switch .off"));
             Assert.Equal(7, calendar.FindAll("input[type=checkbox][checked]").Count);
 
+            // A cleared field (the browser sends an empty value) keeps the value it had.
+            calendar.Find("input[type=date]").Input("");
+            calendar.Find("input[type=time]").Input("");
             calendar.Find("input[type=time]").Input("09:30");
             ClickButton(calendar, 329);
 
             CalendarEvent saved = Assert.Single(Db.LoadCalendar());
             Assert.Equal(DateTime.Today.Add(new TimeSpan(9, 30, 0)), saved.StartTime);
+            Assert.Equal(DateTime.Today.AddDays(7).Add(new TimeSpan(9, 30, 0)), saved.EndTime);
             Assert.True(saved.IsPeriodic);
             Assert.Equal("d1|d2|d3|d4|d5|d6|d0", saved.Days);
         }

@@ -349,6 +349,28 @@ namespace Ralrorex.Tests
             Rig.Wait(() => !rig.Devices[1].PowerSwitchOn(1));
         }
 
+        /// <summary>
+        /// A group loaded at the start follows a later calibration of its luxmeter: the automatic
+        /// upper bound is min + 0.12 × (calibrated max − calibrated min) + 20.
+        /// </summary>
+        [Fact]
+        public void LoadedGroupFollowsItsLuxmetersCalibration()
+        {
+            using Rig rig = new Rig((GatewayType.Luxmeter, new[] { NodeType.Ralrorex_Luxmeter }));
+            Group group = new Group("g", "", PowerState.OFF, 100);
+            rig.Panel.AddGroup(group);
+            rig.Panel.AddToGroup(group, rig.Node(0, 1));
+            rig.Panel.Settings.BlockGatewaysCommunication = true;
+            rig.Panel.SaveSettings();
+            ControlPanel restarted = rig.Panel = rig.Start();
+
+            Node luxmeter = restarted.GetNodes().Single();
+            luxmeter.CalibratedMin = 0;
+            luxmeter.CalibratedMax = 1000;
+
+            Assert.Equal(440, restarted.Groups.Single().GetAutoHysteresisMax(300));
+        }
+
         [Fact]
         public void PushButtonPressRunsItsActions()
         {

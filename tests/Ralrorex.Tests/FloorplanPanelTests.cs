@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Security.Claims;
 using Bunit;
 using JBlazor;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Ralrorex.Core;
@@ -164,6 +165,28 @@ namespace Ralrorex.Tests
 
             icon.MouseDown();
             cut.WaitForAssertion(() => Assert.Equal("visibility: hidden;", cut.Find(".floorplan-group-dali-value").ParentElement.GetAttribute("style")));
+        }
+
+        /// <summary>
+        /// On a device with touch and mouse: a tap (touch, then the mouse down and up a browser
+        /// adds), then a mouse drag, which is stored.
+        /// </summary>
+        [Fact]
+        public void NodeDraggedByMouseAfterATapKeepsItsPlace()
+        {
+            SaveLamps(GatewayType.PowerSwitch, NodeType.Ralrorex_PowerSwitch, 1);
+            NodeLocation location = new NodeLocation(Start().GetNodes().Single(), new System.Drawing.PointF());
+            var cut = Render<GUI.Panels.Floorplans.FloorplanNode>(p => p.AddCascadingValue("Scale", 1.0).Add(n => n.NodeLocation, location).Add(n => n.EditMode, true));
+            cut.Find(".edit").TouchStart(new TouchEventArgs { Touches = new[] { new TouchPoint() } });
+            cut.Find(".edit").TouchEnd();
+            cut.Find(".edit").MouseDown();
+            cut.Find(".edit").MouseUp();
+
+            cut.Find(".edit").MouseDown(new MouseEventArgs { ScreenX = 100 });
+            cut.Find(".edit").MouseMove(new MouseEventArgs { ScreenX = 130 });
+            cut.Find(".edit").MouseUp();
+
+            Assert.Equal(30, location.Location.X);
         }
     }
 }
