@@ -73,8 +73,8 @@ namespace PelveVo.SqlServer
 			logger.Debug("Creating object in database");
 			Object value = null;
 			List<string> colNames = new List<string>();
-			List<string> pameNames = new List<string>();
-			List<string> outPameNames = new List<string>();
+			List<string> paramNames = new List<string>();
+			List<string> outParamNames = new List<string>();
 			List<SqlParameter> parameters = new List<SqlParameter>();
 
 			if (@object.Attributes.Count > 0)
@@ -92,21 +92,21 @@ namespace PelveVo.SqlServer
 							if (string.IsNullOrEmpty(attr.Value))
 							{
 								colNames.Add(attr.Key);
-								outPameNames.Add("inserted." + attr.Key);
-								pameNames.Add("null");
+								outParamNames.Add("inserted." + attr.Key);
+								paramNames.Add("null");
 							}
 							else if (attr.Value.ToLower() == "getdate()")
 							{
 								colNames.Add(attr.Key);
-								outPameNames.Add("inserted." + attr.Key);
-								pameNames.Add(attr.Value ?? "");
+								outParamNames.Add("inserted." + attr.Key);
+								paramNames.Add(attr.Value ?? "");
 							}
 							else
 							{
 								parameters.Add(new SqlParameter(attr.Key, @object.GetValue<System.DateTime>(attr.Key).ToString("yyyy-MM-ddTHH:mm:ss")));
 								colNames.Add(attr.Key);
-								outPameNames.Add("inserted." + attr.Key);
-								pameNames.Add("@" + attr.Key);
+								outParamNames.Add("inserted." + attr.Key);
+								paramNames.Add("@" + attr.Key);
 							}
 						}
 						else
@@ -116,8 +116,8 @@ namespace PelveVo.SqlServer
 							// decimal separator.
 							parameters.Add(new SqlParameter(attr.Key, attr.Value));
 							colNames.Add(attr.Key);
-							outPameNames.Add("inserted." + attr.Key);
-							pameNames.Add("@" + attr.Key);
+							outParamNames.Add("inserted." + attr.Key);
+							paramNames.Add("@" + attr.Key);
 						}
 					}
 				}
@@ -125,11 +125,11 @@ namespace PelveVo.SqlServer
 				{
 					// Listed in the output so that the generated key comes back in the returned
 					// object.
-					outPameNames.Add("inserted." + identityColumn);
+					outParamNames.Add("inserted." + identityColumn);
 				}
 				// For example, with columns a and b and identity id: insert into t (a,b) output
 				// inserted.a,inserted.b,inserted.id values(@a,@b)
-				string query = "insert into " + tableName + " (" + string.Join(",", colNames) + ") output " + string.Join(",", outPameNames) + " values(" + string.Join(",", pameNames) + ")";
+				string query = "insert into " + tableName + " (" + string.Join(",", colNames) + ") output " + string.Join(",", outParamNames) + " values(" + string.Join(",", paramNames) + ")";
 				using (SqlConnection conn = new SqlConnection(connectionString))
 				{
 					conn.Open();

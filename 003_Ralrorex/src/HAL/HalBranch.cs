@@ -77,9 +77,9 @@ namespace Ralrorex.HAL
                     // Push-button gateways use their own ordering, which puts the state command
                     // behind the others.
                     if (Gateway.Type == GatewayType.PushButton)
-                        OptimizePushButtonsCommnadsQueue();
+                        OptimizePushButtonsCommandsQueue();
                     else
-                        OptimizeCommnadsQueue();
+                        OptimizeCommandsQueue();
                 }
 
                 commandsQueue.TryDequeue(out commandInProcess);
@@ -99,7 +99,7 @@ namespace Ralrorex.HAL
         /// for the same scope and object is already kept. Reversed back, the result is A, B, ON(x).
         /// A plain repeat moves to its latest place: A, B, A becomes B, A.
         /// </summary>
-        private void OptimizeCommnadsQueue()
+        private void OptimizeCommandsQueue()
         {
             HalCommand command;
             List<HalCommand> commandsQueueList = commandsQueue.ToList();
@@ -147,7 +147,7 @@ namespace Ralrorex.HAL
         /// which is moved behind every other command. Example: PB, U1, PB, U2 is read newest first;
         /// the first pass keeps PB, the second adds U2 and U1, and reversing gives U1, U2, PB.
         /// </summary>
-        private void OptimizePushButtonsCommnadsQueue()
+        private void OptimizePushButtonsCommandsQueue()
         {
             List<HalCommand> commandsQueueList = commandsQueue.ToList();
             // These are two copies of the same snapshot. The first pass collects only push-button
@@ -611,7 +611,7 @@ namespace Ralrorex.HAL
             }
         }
 
-        private async Task ListOfNodesSetMicroDaliBridgeStateOf(List<Node> listOfNodes)
+        private async Task ListOfNodesSetMicroDaliBridgeStateOff(List<Node> listOfNodes)
         {
             try
             {
@@ -630,7 +630,7 @@ namespace Ralrorex.HAL
             }
             catch (Exception ex)
             {
-                logger.Error($"HalManager.ListOfNodesSetMicroDaliBridgeStateOf(GW={Gateway.IPAddress};NodesCount={listOfNodes.Count}): {ex.Message}");
+                logger.Error($"HalManager.ListOfNodesSetMicroDaliBridgeStateOff(GW={Gateway.IPAddress};NodesCount={listOfNodes.Count}): {ex.Message}");
             }
         }
 
@@ -964,7 +964,7 @@ namespace Ralrorex.HAL
                         if (commandInProcess.CommandName == CommandName.SET_DALIBRIDGE_STATE_ON)
                             await ListOfNodesSetMicroDaliBridgeStateOn(listOfNodes);
                         else if (commandInProcess.CommandName == CommandName.SET_DALIBRIDGE_STATE_OFF)
-                            await ListOfNodesSetMicroDaliBridgeStateOf(listOfNodes);
+                            await ListOfNodesSetMicroDaliBridgeStateOff(listOfNodes);
                         else
                             logger.Warn($"Tried put non-listOfNodes command on listOfNodes ({commandInProcess.CommandName})");
                         break;
@@ -1022,9 +1022,9 @@ namespace Ralrorex.HAL
             if (commandsQueue.Count > 1)
             {
                 if (Gateway.Type == GatewayType.PushButton)
-                    OptimizePushButtonsCommnadsQueue();
+                    OptimizePushButtonsCommandsQueue();
                 else
-                    OptimizeCommnadsQueue();
+                    OptimizeCommandsQueue();
             }
 
             // The worker is started here only when idle. While it runs, RunWorkerCompleted takes

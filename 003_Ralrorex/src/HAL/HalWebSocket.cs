@@ -1194,7 +1194,7 @@ namespace Ralrorex.HAL
                         var buffer = new ArraySegment<byte>(new byte[2048]);
                         Task<WebSocketReceiveResult> result = null;
 
-                        var isReadSuccessfull = false;
+                        var isReadSuccessful = false;
                         try
                         {
                             result = webSocket.ReceiveAsync(buffer, CancellationToken.None);
@@ -1203,15 +1203,15 @@ namespace Ralrorex.HAL
                             {
                                 throw new TimeoutException($"No reply received during timeout ({timeout}ms)");
                             }
-                            isReadSuccessfull = true;
+                            isReadSuccessful = true;
                         }
                         catch (Exception e)
                         {
                             logger.Error($"HalWebSocket(SendPacket) on {url} : {e.Message}");
-                            isReadSuccessfull = false;
+                            isReadSuccessful = false;
                         }
 
-                        if(isReadSuccessfull)
+                        if(isReadSuccessful)
                         {
                             // result.Result.Count is the number of bytes this receive wrote, so
                             // only those bytes are decoded.
