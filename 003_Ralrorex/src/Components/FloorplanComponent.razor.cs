@@ -956,9 +956,9 @@ namespace Ralrorex.Components
             float pictureDim = picture.Height / canvasSize.Height > picture.Width / canvasSize.Width ? picture.Height : picture.Width;
             float ratio = viewDim / pictureDim;
             planSize = new SizeF(Convert.ToSingle(picture.Width * ratio), Convert.ToSingle(picture.Height * ratio));
-            // Canvas sizes are ints, so the halving truncates before the cast. For example, a
+            // Canvas sizes are ints, so the halving truncates. For example, a
             // width of 801 gives 400, not 400.5.
-            centerPoint = new PointF((float)(canvasSize.Width / 2), (float)(canvasSize.Height / 2));
+            centerPoint = new PointF(canvasSize.Width / 2, canvasSize.Height / 2);
 
             // The new-item point is stored in unscaled plan coordinates relative to the plan
             // centre, matching GetActualLocation (centre + location × scale). It sits 90% across
@@ -1133,7 +1133,7 @@ namespace Ralrorex.Components
                 }
                 else if (centerPoint.X + (float)planSize.Width / 2f < canvasSize.Width)
                 {
-                    centerPoint = new PointF((float)canvasSize.Width - (float)planSize.Width / 2f, (float)centerPoint.Y);
+                    centerPoint = new PointF(canvasSize.Width - (float)planSize.Width / 2f, (float)centerPoint.Y);
                 }
             }
             else
@@ -1146,7 +1146,7 @@ namespace Ralrorex.Components
                 }
                 else if (centerPoint.X + (float)planSize.Width / 2f > canvasSize.Width)
                 {
-                    centerPoint = new PointF((float)canvasSize.Width - (float)planSize.Width / 2f, (float)centerPoint.Y);
+                    centerPoint = new PointF(canvasSize.Width - (float)planSize.Width / 2f, (float)centerPoint.Y);
                 }
             }
 
@@ -1158,7 +1158,7 @@ namespace Ralrorex.Components
                 }
                 else if (centerPoint.Y + (float)planSize.Height / 2f < canvasSize.Height)
                 {
-                    centerPoint = new PointF((float)centerPoint.X, (float)canvasSize.Height - (float)planSize.Height / 2f);
+                    centerPoint = new PointF((float)centerPoint.X, canvasSize.Height - (float)planSize.Height / 2f);
                 }
             }
             else
@@ -1169,7 +1169,7 @@ namespace Ralrorex.Components
                 }
                 else if (centerPoint.Y + (float)planSize.Height / 2f > canvasSize.Height)
                 {
-                    centerPoint = new PointF((float)centerPoint.X, (float)canvasSize.Height - (float)planSize.Height / 2f);
+                    centerPoint = new PointF((float)centerPoint.X, canvasSize.Height - (float)planSize.Height / 2f);
                 }
             }
 

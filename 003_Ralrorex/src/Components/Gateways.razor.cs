@@ -36,9 +36,9 @@ namespace Ralrorex.Components
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<Blazorise.Heading>(0);
-            __builder.AddAttribute(1, "Size", (object)(Blazorise.HeadingSize.Is3));
-            __builder.AddAttribute(2, "Margin", (object)(Blazorise.Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom));
-            __builder.AddAttribute(3, "Float", (object)(Blazorise.Float.Left));
+            __builder.AddAttribute(1, "Size", Blazorise.HeadingSize.Is3);
+            __builder.AddAttribute(2, "Margin", Blazorise.Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom);
+            __builder.AddAttribute(3, "Float", Blazorise.Float.Left);
             __builder.AddAttribute(4, "ChildContent", (RenderFragment)((__builder2) =>
             {
                 __builder2.AddMarkupContent(5, "\r\n Brány\r\n");
@@ -48,10 +48,10 @@ namespace Ralrorex.Components
             __builder.AddMarkupContent(6, "\r\n");
             __builder.OpenComponent<Blazorise.Button>(7);
             __builder.AddAttribute(8, "Style", "margin-right:70px;");
-            __builder.AddAttribute(9, "Color", (object)(Blazorise.Color.Success));
-            __builder.AddAttribute(10, "Margin", (object)(Blazorise.Margin.Is4.FromLeft.Is4.FromTop.Is2.FromBottom));
-            __builder.AddAttribute(11, "Padding", (object)(Blazorise.Padding.Is4.FromLeft.Is4.FromRight));
-            __builder.AddAttribute(12, "Float", (object)(Blazorise.Float.Right));
+            __builder.AddAttribute(9, "Color", Blazorise.Color.Success);
+            __builder.AddAttribute(10, "Margin", Blazorise.Margin.Is4.FromLeft.Is4.FromTop.Is2.FromBottom);
+            __builder.AddAttribute(11, "Padding", Blazorise.Padding.Is4.FromLeft.Is4.FromRight);
+            __builder.AddAttribute(12, "Float", Blazorise.Float.Right);
             __builder.AddAttribute(13, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddGateway));
             __builder.AddAttribute(14, "ChildContent", (RenderFragment)((__builder2) =>
             {
@@ -64,9 +64,9 @@ namespace Ralrorex.Components
             if (controlPanel.Gateways.Count == 0)
             {
                 __builder.OpenComponent<Blazorise.Heading>(17);
-                __builder.AddAttribute(18, "Size", (object)(Blazorise.HeadingSize.Is2));
-                __builder.AddAttribute(19, "Margin", (object)(Blazorise.Margin.Is4));
-                __builder.AddAttribute(20, "Alignment", (object)(Blazorise.TextAlignment.Center));
+                __builder.AddAttribute(18, "Size", Blazorise.HeadingSize.Is2);
+                __builder.AddAttribute(19, "Margin", Blazorise.Margin.Is4);
+                __builder.AddAttribute(20, "Alignment", Blazorise.TextAlignment.Center);
                 __builder.AddAttribute(21, "ChildContent", (RenderFragment)((__builder2) =>
                 {
                     __builder2.AddMarkupContent(22, "\r\n  ŽÁDNÉ BRÁNY\r\n ");
@@ -79,8 +79,8 @@ namespace Ralrorex.Components
                 foreach (var gateway in controlPanel.Gateways)
                 {
                     __builder.OpenComponent<GatewayComponent>(23);
-                    __builder.AddAttribute(24, "GatewayObject", (object)(gateway));
-                    __builder.AddAttribute(25, "OnShow", (System.Action<Ralrorex.Core.Gateway, bool>)(OnGatewayShow));
+                    __builder.AddAttribute(24, "GatewayObject", gateway);
+                    __builder.AddAttribute(25, "OnShow", OnGatewayShow);
                     __builder.AddAttribute(26, "Visibility", (object)(GetVisibility(gateway)));
                     __builder.CloseComponent();
                 }

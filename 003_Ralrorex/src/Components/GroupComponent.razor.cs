@@ -452,14 +452,10 @@ namespace Ralrorex.Components
         /// </summary>
         private void Group_NameChanged(Core.Group sender)
         {
-            // The sender is cast to Core.Group, so this handler assumes it is attached only to
-            // group events.
-            var group = (Core.Group)sender;
-
             nameToSave = false;
             // An external name change overwrites the local buffer, discarding any unsaved edit to
             // the name.
-            name = group.Name;
+            name = sender.Name;
 
             // Group events may be raised outside the Blazor renderer's synchronization context, so
             // the re-render is marshalled through InvokeAsync instead of calling StateHasChanged
@@ -472,12 +468,10 @@ namespace Ralrorex.Components
         /// </summary>
         private void Group_DescriptionChanged(Core.Group sender)
         {
-            var group = (Core.Group)sender;
-
             descriptionToSave = false;
             // An external description change overwrites the local buffer, discarding any unsaved
             // edit to the description.
-            description = group.Description;
+            description = sender.Description;
 
             InvokeAsync(() => StateHasChanged());
         }

@@ -56,7 +56,7 @@ namespace Ralrorex.Components
                 __builder2.AddMarkupContent(3, "\r\n ");
                 __builder2.OpenComponent<Blazorise.ModalContent>(4);
                 __builder2.AddAttribute(5, "IsCentered", true);
-                __builder2.AddAttribute(6, "Class", ((System.String)(string)"login"));
+                __builder2.AddAttribute(6, "Class", "login");
                 __builder2.AddAttribute(7, "ChildContent", (RenderFragment)((__builder3) =>
                 {
                     __builder3.OpenComponent<Blazorise.ModalHeader>(8);
@@ -92,7 +92,7 @@ namespace Ralrorex.Components
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(24, "\r\n    ");
                             __builder5.OpenComponent<Blazorise.TextEdit>(25);
-                            __builder5.AddAttribute(26, "Placeholder", ((System.String)(string)"Zadejte přihlašovací jméno..."));
+                            __builder5.AddAttribute(26, "Placeholder", "Zadejte přihlašovací jméno...");
                             __builder5.AddAttribute(27, "Text", (object)(loginName));
                             __builder5.AddAttribute(28, "TextChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => loginName = __value, loginName)));
                             __builder5.AddAttribute(29, "TextExpression", (System.Linq.Expressions.Expression<System.Func<System.String>>)(() => loginName));
@@ -113,9 +113,9 @@ namespace Ralrorex.Components
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(36, "\r\n    ");
                             __builder5.OpenComponent<Blazorise.TextEdit>(37);
-                            __builder5.AddAttribute(38, "Role", (object)(Blazorise.TextRole.Password));
-                            __builder5.AddAttribute(39, "Placeholder", ((System.String)(string)"Zadejte heslo..."));
-                            __builder5.AddAttribute(40, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (System.Action<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>)((e) => { if (e.Key == "Enter") Login(); })));
+                            __builder5.AddAttribute(38, "Role", Blazorise.TextRole.Password);
+                            __builder5.AddAttribute(39, "Placeholder", "Zadejte heslo...");
+                            __builder5.AddAttribute(40, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (e) => { if (e.Key == "Enter") Login(); }));
                             __builder5.AddAttribute(41, "Text", (object)(password));
                             __builder5.AddAttribute(42, "TextChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => password = __value, password)));
                             __builder5.AddAttribute(43, "TextExpression", (System.Linq.Expressions.Expression<System.Func<System.String>>)(() => password));
@@ -124,8 +124,8 @@ namespace Ralrorex.Components
                             if (loginError)
                             {
                                 __builder5.OpenComponent<Blazorise.Text>(44);
-                                __builder5.AddAttribute(45, "Color", (object)(Blazorise.TextColor.Danger));
-                                __builder5.AddAttribute(46, "Padding", (object)(Blazorise.Padding.Is1.FromLeft));
+                                __builder5.AddAttribute(45, "Color", Blazorise.TextColor.Danger);
+                                __builder5.AddAttribute(46, "Padding", Blazorise.Padding.Is1.FromLeft);
                                 __builder5.AddAttribute(47, "ChildContent", (RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddMarkupContent(48, "Chybné přihlašovací jméno nebo heslo...");
@@ -144,7 +144,7 @@ namespace Ralrorex.Components
                     __builder3.AddAttribute(51, "ChildContent", (RenderFragment)((__builder4) =>
                     {
                         __builder4.OpenComponent<Blazorise.Button>(52);
-                        __builder4.AddAttribute(53, "Color", (object)(Blazorise.Color.Primary));
+                        __builder4.AddAttribute(53, "Color", Blazorise.Color.Primary);
                         __builder4.AddAttribute(54, "Clicked", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, Login));
                         __builder4.AddAttribute(55, "ChildContent", (RenderFragment)((__builder5) =>
                         {
@@ -154,7 +154,7 @@ namespace Ralrorex.Components
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(57, "\r\n   ");
                         __builder4.OpenComponent<Blazorise.Button>(58);
-                        __builder4.AddAttribute(59, "Color", (object)(Blazorise.Color.Secondary));
+                        __builder4.AddAttribute(59, "Color", Blazorise.Color.Secondary);
                         __builder4.AddAttribute(60, "Clicked", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, HideLogin));
                         __builder4.AddAttribute(61, "ChildContent", (RenderFragment)((__builder5) =>
                         {

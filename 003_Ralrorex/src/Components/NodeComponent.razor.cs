@@ -453,7 +453,7 @@ namespace Ralrorex.Components
         private void DeviceChanged(int value)
         {
             needSave = (name != NodeObject.Name || description != NodeObject.Description || device != (int)NodeObject.ConnectedDevice);
-            device = (int)value;
+            device = value;
             deviceToSave = (device != (int)NodeObject.ConnectedDevice);
             StateHasChanged();
         }

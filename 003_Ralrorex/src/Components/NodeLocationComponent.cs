@@ -135,7 +135,7 @@ namespace Ralrorex.Components
                 builder.OpenElement(77, "span");
                 // Readings above 2000 are capped in the display as ">2000". The node value itself
                 // is unchanged.
-                builder.AddContent(78, this.NodeLocationObject.Node.Value > 2000 ? ">2000" : (object)this.NodeLocationObject.Node.Value);
+                builder.AddContent(78, this.NodeLocationObject.Node.Value > 2000 ? ">2000" : NodeLocationObject.Node.Value);
                 builder.CloseElement();
                 builder.AddMarkupContent(79, "<span style=\"margin-left:0.2rem;\">lx</span>");
                 builder.CloseElement();
@@ -388,10 +388,10 @@ namespace Ralrorex.Components
         /// </summary>
         private void AddNodeHandlers(RenderTreeBuilder builder, int seq, bool active)
         {
-            AddHandler<MouseEventArgs>(builder, seq, "onmousedown", active ? Node_OnMouseDown : (Action<MouseEventArgs>)null);
-            AddHandler<TouchEventArgs>(builder, seq + 3, "ontouchstart", active ? Node_OnTouchStart : (Action<TouchEventArgs>)null);
-            AddHandler<MouseEventArgs>(builder, seq + 6, "onmouseup", active ? Node_OnMouseUp : (Action<MouseEventArgs>)null);
-            AddHandler<TouchEventArgs>(builder, seq + 9, "ontouchend", active ? Node_OnTouchEnd : (Action<TouchEventArgs>)null);
+            AddHandler<MouseEventArgs>(builder, seq, "onmousedown", active ? Node_OnMouseDown : null);
+            AddHandler<TouchEventArgs>(builder, seq + 3, "ontouchstart", active ? Node_OnTouchStart : null);
+            AddHandler<MouseEventArgs>(builder, seq + 6, "onmouseup", active ? Node_OnMouseUp : null);
+            AddHandler<TouchEventArgs>(builder, seq + 9, "ontouchend", active ? Node_OnTouchEnd : null);
         }
 
         /// <summary>

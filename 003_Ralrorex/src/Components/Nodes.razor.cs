@@ -147,7 +147,7 @@ namespace Ralrorex.Components
                     // visibilityDict. OnInitialized and OnParametersSet must register every node
                     // in NodeList before this render runs.
                     builder.AddAttribute(45, "Visibility", visibilityDict[node.Id]);
-                    builder.AddAttribute(46, "VisibilityChanged", (Action<int, bool>)Node_VisibilityChanged);
+                    builder.AddAttribute(46, "VisibilityChanged", Node_VisibilityChanged);
                     builder.CloseComponent();
                 }
             }

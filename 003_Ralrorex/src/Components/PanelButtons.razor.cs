@@ -216,7 +216,7 @@ namespace Ralrorex.Components
         /// </summary>
         private void ControlPanel_ButtonpanelAdded(PushButtonPanel sender)
         {
-            notificationState.AddNotification("Panel '" + (sender as PushButtonPanel).Name + "' byl přidán", NotificationStyle.Info, 2000);
+            notificationState.AddNotification("Panel '" + sender.Name + "' byl přidán", NotificationStyle.Info, 2000);
 
 
             // Only picks a panel when none was selected, e.g. when the list was empty; an existing
@@ -233,7 +233,7 @@ namespace Ralrorex.Components
         }
         private void ControlPanel_ButtonpanelRemoved(PushButtonPanel sender)
         {
-            notificationState.AddNotification("Panel '" + ( sender as PushButtonPanel ).Name + "' byl smazán", NotificationStyle.Info, 2000);
+            notificationState.AddNotification("Panel '" +  sender .Name + "' byl smazán", NotificationStyle.Info, 2000);
 
 
             // If the removed panel was the one being shown, fall back to the first remaining

@@ -421,9 +421,7 @@ namespace Ralrorex.Components
             {
                 if (await userManager.FindByNameAsync(user.Identity.Name) is { } identity)
                 {
-                    // The Identity user is cast to IdentityUser<int> because user extensions are
-                    // keyed by an integer id.
-                    userExtension = controlPanel.GetUserExtension(((IdentityUser<int>)identity).Id);
+                    userExtension = controlPanel.GetUserExtension(identity.Id);
                     if (userExtension != null)
                     {
                         if (userExtension.StartupPage == "Floorplans-Groups" || userExtension.StartupPage == "Floorplans-Nodes")
@@ -696,8 +694,8 @@ namespace Ralrorex.Components
         /// </summary>
         void ControlPanel_FloorplanAdded(Floorplan sender)
         {
-            selectedValue = ((Floorplan)sender).Id;
-            InitializeFile((Floorplan)sender);
+            selectedValue = sender.Id;
+            InitializeFile(sender);
             InvokeAsync(() =>
             {
                 StateHasChanged();
@@ -749,7 +747,7 @@ namespace Ralrorex.Components
                             {
                                 if (await userManager.FindByNameAsync(user.Identity.Name) is { } identity)
                                 {
-                                    userExtension = controlPanel.GetUserExtension(((IdentityUser<int>)identity).Id);
+                                    userExtension = controlPanel.GetUserExtension(identity.Id);
                                     if (userExtension != null)
                                     {
                                         // Idle kiosk users whose start page is a floorplan view

@@ -47,7 +47,7 @@ namespace Ralrorex.Components
                 header.AddAttribute(10, "class", "a-bar-icon");
                 header.OpenComponent<Blazorise.Image>(11);
                 header.AddAttribute(12, "Source", "/data/ralrorex-logo-icon.png");
-                header.AddAttribute(13, "Margin", (IFluentSpacing)Margin.Is2.FromRight);
+                header.AddAttribute(13, "Margin", Margin.Is2.FromRight);
                 header.AddAttribute(14, "Style", "height:2rem;float:left;");
                 header.CloseComponent();
                 header.CloseElement();

@@ -17,7 +17,7 @@ namespace Ralrorex.Components
         {
             builder.OpenComponent<Heading>(0);
             builder.AddAttribute(1, "Size", HeadingSize.Is3);
-            builder.AddAttribute(2, "Margin", (IFluentSpacing)Margin.Is4);
+            builder.AddAttribute(2, "Margin", Margin.Is4);
             builder.AddAttribute(3, "ChildContent", (RenderFragment)(content =>
             {
                 content.AddMarkupContent(4, "\r\n Prvky\r\n");

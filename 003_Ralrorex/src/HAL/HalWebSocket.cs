@@ -592,7 +592,7 @@ namespace Ralrorex.HAL
             // Value 105 gives 256, which is sent as 0. Value 0 gives log10(0), which is negative
             // infinity, and a negative Value gives NaN; both make Convert.ToInt32 throw
             // OverflowException.
-            dataPDATA[0x21] = BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10((float)10 * (float)node.Value) + 1)))[0];
+            dataPDATA[0x21] = BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10(10 * (float)node.Value) + 1)))[0];
             dataPDATA[0x22] = 0x00;
             // The 30-byte BitArray holds 240 bits, one per node number. A Number outside 0 to 239
             // throws ArgumentOutOfRangeException.
@@ -718,7 +718,7 @@ namespace Ralrorex.HAL
                 dataPDATA[0x20] = 0xFE;
                 // Uses the same level formula as the single-node overload, applied to group.Value,
                 // with the same results for 0 and for 105 and above.
-                dataPDATA[0x21] = BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10((float)10 * (float)group.Value) + 1)))[0];
+                dataPDATA[0x21] = BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10(10 * (float)group.Value) + 1)))[0];
                 dataPDATA[0x22] = 0x00;
                 bitmapDali.CopyTo(dataPDATA, 1);
 
@@ -795,7 +795,7 @@ namespace Ralrorex.HAL
                         dataPDATA[0x20] = 0xFE;
                         // Value 0 is the first pass and is sent as level 0. Values
                         // 105 to 109 give 256 or 257, which are sent as their low byte, 0 or 1.
-                        dataPDATA[0x21] = value == 0 ? (byte)0 : BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10((float)10 * (float)value) + 1)))[0];
+                        dataPDATA[0x21] = value == 0 ? (byte)0 : BitConverter.GetBytes(Convert.ToInt32(Math.Round((float)84.33333587646484 * Math.Log10(10 * (float)value) + 1)))[0];
                         dataPDATA[0x22] = 0x00;
                         bitmapDali.CopyTo(dataPDATA, 1);
 

@@ -44,8 +44,8 @@ namespace Ralrorex.HAL
             foreach (byte b in Bytes)
             {
                 Value = "";
-                Value += HexAlphabet[(int)(b >> 4)];
-                Value += HexAlphabet[(int)(b & 0xF)];
+                Value += HexAlphabet[b >> 4];
+                Value += HexAlphabet[b & 0xF];
                 List.Add(Value);
             }
 
@@ -58,8 +58,8 @@ namespace Ralrorex.HAL
             string Value = "";
 
             Value = "";
-            Value += HexAlphabet[(int)(Byte >> 4)];
-            Value += HexAlphabet[(int)(Byte & 0xF)];
+            Value += HexAlphabet[Byte >> 4];
+            Value += HexAlphabet[Byte & 0xF];
 
             return Value;
         }

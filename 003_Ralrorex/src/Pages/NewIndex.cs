@@ -62,10 +62,10 @@ namespace Ralrorex.Pages
         {
             __builder.OpenElement(0, "div");
             __builder.AddAttribute(1, "class", "global");
-            __builder.AddAttribute(2, "onmousemove", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(Activity)));
-            __builder.AddAttribute(3,"ontouchstart", EventCallback.Factory.Create<TouchEventArgs>((object)this, new Action(Activity)));
-            __builder.AddAttribute(4, "onkeyup", EventCallback.Factory.Create<KeyboardEventArgs>((object)this, new Action(Activity)));
-            __builder.AddAttribute(5, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(Activity)));
+            __builder.AddAttribute(2, "onmousemove", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Activity)));
+            __builder.AddAttribute(3,"ontouchstart", EventCallback.Factory.Create<TouchEventArgs>(this, new Action(Activity)));
+            __builder.AddAttribute(4, "onkeyup", EventCallback.Factory.Create<KeyboardEventArgs>(this, new Action(Activity)));
+            __builder.AddAttribute(5, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Activity)));
             __builder.OpenComponent<CascadingValue<ClientDevice>>(6);
             __builder.AddAttribute(7, "Value", clientDevice);
             __builder.AddAttribute(8, "Name", "ClientDevice");

@@ -124,7 +124,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(19);
                         inner.AddAttribute(20, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(21, "RalrorexIcon", "t");
-                        inner.AddAttribute(22, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.FloorplanAdd)));
+                        inner.AddAttribute(22, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.FloorplanAdd));
                         inner.AddAttribute(23, "ChildContent", (RenderFragment)(text => text.AddContent(24, guiTextManager.GetTextFirstUpper(229, controlPanel.Settings.Language))));
                         inner.CloseComponent();
                         inner.AddMarkupContent(25, "\r\n       ");
@@ -132,7 +132,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(26);
                         inner.AddAttribute(27, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(28, "RalrorexIcon", "j");
-                        inner.AddAttribute(29, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.FloorplanEdit)));
+                        inner.AddAttribute(29, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.FloorplanEdit));
                         inner.AddAttribute(30, "ChildContent", (RenderFragment)(text => text.AddContent(31, guiTextManager.GetTextFirstUpper(230, controlPanel.Settings.Language))));
                         inner.CloseComponent();
                     }));
@@ -170,7 +170,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(43);
                         inner.AddAttribute(44, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(45, "RalrorexIcon", "t");
-                        inner.AddAttribute(46, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.ButtonsAddPanel)));
+                        inner.AddAttribute(46, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.ButtonsAddPanel));
                         inner.AddAttribute(47, "ChildContent", (RenderFragment)(text => text.AddContent(48, guiTextManager.GetTextFirstUpper(317, controlPanel.Settings.Language))));
                         inner.CloseComponent();
                         inner.AddMarkupContent(49, "\r\n       ");
@@ -178,7 +178,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(50);
                         inner.AddAttribute(51, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(52, "RalrorexIcon", "j");
-                        inner.AddAttribute(53, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.ButtonsEditPanel)));
+                        inner.AddAttribute(53, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.ButtonsEditPanel));
                         inner.AddAttribute(54, "ChildContent", (RenderFragment)(text => text.AddContent(55, guiTextManager.GetTextFirstUpper(318, controlPanel.Settings.Language))));
                         inner.CloseComponent();
 
@@ -189,7 +189,7 @@ namespace Ralrorex.GUI.Menus
                             inner.OpenComponent<NewButton>(56);
                             inner.AddAttribute(57, "Type", NewButton.Style.Red);
                             inner.AddAttribute(58, "RalrorexIcon", "v");
-                            inner.AddAttribute(59, "OnClick", (Action)EditButtons);
+                            inner.AddAttribute(59, "OnClick", EditButtons);
                             inner.AddAttribute(60, "ChildContent", (RenderFragment)(text => text.AddContent(61, guiTextManager.GetTextFirstUpper(208, controlPanel.Settings.Language))));
                             inner.CloseComponent();
                         }
@@ -198,7 +198,7 @@ namespace Ralrorex.GUI.Menus
                             inner.OpenComponent<NewButton>(62);
                             inner.AddAttribute(63, "Type", NewButton.Style.Blue);
                             inner.AddAttribute(64, "RalrorexIcon", "w");
-                            inner.AddAttribute(65, "OnClick", (Action)EditButtons);
+                            inner.AddAttribute(65, "OnClick", EditButtons);
                             inner.AddAttribute(66, "ChildContent", (RenderFragment)(text => text.AddContent(67, guiTextManager.GetTextFirstUpper(209, controlPanel.Settings.Language))));
                             inner.CloseComponent();
                         }
@@ -220,7 +220,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(73);
                         inner.AddAttribute(74, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(75, "RalrorexIcon", "t");
-                        inner.AddAttribute(76, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.GroupAdd)));
+                        inner.AddAttribute(76, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.GroupAdd));
                         inner.AddAttribute(77, "ChildContent", (RenderFragment)(text => text.AddContent(78, guiTextManager.GetTextFirstUpper(30, controlPanel.Settings.Language))));
                         inner.CloseComponent();
                     }));
@@ -240,7 +240,7 @@ namespace Ralrorex.GUI.Menus
                         inner.OpenComponent<NewButton>(84);
                         inner.AddAttribute(85, "Type", NewButton.Style.Blue);
                         inner.AddAttribute(86, "RalrorexIcon", "t");
-                        inner.AddAttribute(87, "OnClick", (Action)(() => clientDevice.Context.RaiseAction(Context.Action.GatewayAdd)));
+                        inner.AddAttribute(87, "OnClick", () => clientDevice.Context.RaiseAction(Context.Action.GatewayAdd));
                         inner.AddAttribute(88, "ChildContent", (RenderFragment)(text => text.AddContent(89, guiTextManager.GetTextFirstUpper(130, controlPanel.Settings.Language))));
                         inner.CloseComponent();
                     }));

@@ -91,7 +91,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddAttribute(31, "Placeholder", guiTextManager.GetTextFirstUpper(171, controlPanel.Settings.Language));
                 modal.AddAttribute(32, "IsPassword", true);
                 modal.AddAttribute(33, "OnChange", (Action<string>)(value => { password = value; }));
-                modal.AddAttribute(34, "OnEnter", (Action)LogIn);
+                modal.AddAttribute(34, "OnEnter", LogIn);
                 modal.CloseComponent();
                 modal.CloseElement();
                 modal.AddMarkupContent(35, "\r\n ");
@@ -99,7 +99,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddAttribute(37, "class", "_new-modal-buttons");
                 modal.OpenComponent<NewButton>(38);
                 modal.AddAttribute(39, "Type", NewButton.Style.Blue);
-                modal.AddAttribute(40, "OnClick", (Action)LogIn);
+                modal.AddAttribute(40, "OnClick", LogIn);
                 modal.AddAttribute(41, "ChildContent", (RenderFragment)(button =>
                 {
                     button.AddContent(42, guiTextManager.GetTextFirstUpper(167, controlPanel.Settings.Language));
@@ -108,7 +108,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddMarkupContent(43, "\r\n  ");
                 modal.OpenComponent<NewButton>(44);
                 modal.AddAttribute(45, "Type", NewButton.Style.Gray);
-                modal.AddAttribute(46, "OnClick", (Action)HideLogin);
+                modal.AddAttribute(46, "OnClick", HideLogin);
                 modal.AddAttribute(47, "ChildContent", (RenderFragment)(button =>
                 {
                     button.AddContent(48, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language));

@@ -76,7 +76,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddAttribute(29, "Placeholder", guiTextManager.GetTextFirstUpper(171, controlPanel.Settings.Language));
                 modal.AddAttribute(30, "IsPassword", true);
                 modal.AddAttribute(31, "OnChange", (Action<string>)(value => { password = value; }));
-                modal.AddAttribute(32, "OnEnter", (Action)SignOut);
+                modal.AddAttribute(32, "OnEnter", SignOut);
                 modal.CloseComponent();
                 modal.CloseElement();
                 modal.AddMarkupContent(33, "\r\n ");
@@ -84,7 +84,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddAttribute(35, "class", "_new-modal-buttons");
                 modal.OpenComponent<NewButton>(36);
                 modal.AddAttribute(37, "Type", NewButton.Style.Red);
-                modal.AddAttribute(38, "OnClick", (Action)(() => { SignOut(); }));
+                modal.AddAttribute(38, "OnClick", () => { SignOut(); });
                 modal.AddAttribute(39, "ChildContent", (RenderFragment)(button =>
                 {
                     button.AddContent(40, guiTextManager.GetTextFirstUpper(180, controlPanel.Settings.Language));
@@ -93,7 +93,7 @@ namespace Ralrorex.GUI.Shared
                 modal.AddMarkupContent(41, "\r\n  ");
                 modal.OpenComponent<NewButton>(42);
                 modal.AddAttribute(43, "Type", NewButton.Style.Gray);
-                modal.AddAttribute(44, "OnClick", (Action)(() => { logoutModal.Hide(); }));
+                modal.AddAttribute(44, "OnClick", () => { logoutModal.Hide(); });
                 modal.AddAttribute(45, "ChildContent", (RenderFragment)(button =>
                 {
                     button.AddContent(46, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language));

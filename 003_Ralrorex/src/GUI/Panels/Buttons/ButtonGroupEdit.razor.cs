@@ -84,12 +84,12 @@ namespace Ralrorex.GUI.Panels.Buttons
                 content.AddAttribute(71, "class", "_new-modal-buttons");
                 content.OpenComponent<NewButton>(72);
                 content.AddAttribute(73, "Type", NewButton.Style.Blue);
-                content.AddAttribute(74, "OnClick", (System.Action)Save);
+                content.AddAttribute(74, "OnClick", Save);
                 content.AddAttribute(75, "ChildContent", (RenderFragment)(text => text.AddContent(76, GetText(196))));
                 content.CloseComponent();
                 content.OpenComponent<NewButton>(77);
                 content.AddAttribute(78, "Type", NewButton.Style.Gray);
-                content.AddAttribute(79, "OnClick", (System.Action)(() => modal.Hide()));
+                content.AddAttribute(79, "OnClick", () => modal.Hide());
                 content.AddAttribute(80, "ChildContent", (RenderFragment)(text => text.AddContent(81, GetText(4))));
                 content.CloseComponent();
                 content.CloseElement();

@@ -323,7 +323,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 					builder.OpenElement(133, "div");
 					// While this button is being dragged, the live changingValue is shown instead
 					// of the stored value.
-					builder.AddContent(134, isMoving && !changingLower ? (object)changingValue : buttonGroup.UpperButton.GetFirstValue());
+					builder.AddContent(134, isMoving && !changingLower ? changingValue : buttonGroup.UpperButton.GetFirstValue());
 					builder.CloseElement();
 					builder.AddMarkupContent(135, "\r\n       ");
 					builder.AddMarkupContent(136, "<div class=\"ralrorex-icon\">9</div>");
@@ -398,7 +398,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 					builder.OpenElement(184, "div");
 					// Same as the upper button, but this value is shown only while the lower
 					// button is being dragged.
-					builder.AddContent(185, isMoving && changingLower ? (object)changingValue : buttonGroup.LowerButton.GetFirstValue());
+					builder.AddContent(185, isMoving && changingLower ? changingValue : buttonGroup.LowerButton.GetFirstValue());
 					builder.CloseElement();
 					builder.AddMarkupContent(186, "\r\n      ");
 					builder.AddMarkupContent(187, "<div class=\"ralrorex-icon\">9</div>");
@@ -479,13 +479,13 @@ namespace Ralrorex.GUI.Panels.Buttons
 				modal.AddAttribute(233, "class", "_new-modal-buttons");
 				modal.OpenComponent<NewButton>(234);
 				modal.AddAttribute(235, "Type", NewButton.Style.Red);
-				modal.AddAttribute(236, "OnClick", (System.Action)Delete);
+				modal.AddAttribute(236, "OnClick", Delete);
 				modal.AddAttribute(237, "ChildContent", (RenderFragment)(content => content.AddContent(238, guiTextManager.GetTextFirstUpper(29, controlPanel.Settings.Language))));
 				modal.CloseComponent();
 				modal.AddMarkupContent(239, "\r\n  ");
 				modal.OpenComponent<NewButton>(240);
 				modal.AddAttribute(241, "Type", NewButton.Style.Gray);
-				modal.AddAttribute(242, "OnClick", (System.Action)(() => confirmRemove.Hide()));
+				modal.AddAttribute(242, "OnClick", () => confirmRemove.Hide());
 				modal.AddAttribute(243, "ChildContent", (RenderFragment)(content => content.AddContent(244, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language))));
 				modal.CloseComponent();
 				modal.CloseElement();
@@ -494,7 +494,7 @@ namespace Ralrorex.GUI.Panels.Buttons
 			builder.CloseComponent();
 			builder.AddMarkupContent(246, "\r\n\r\n");
 			builder.OpenComponent<ButtonGroupEdit>(247);
-			builder.AddAttribute(248, "OnSave", (System.Action)Saved);
+			builder.AddAttribute(248, "OnSave", Saved);
 			builder.AddComponentReferenceCapture(249, reference => buttonEdit = (ButtonGroupEdit)reference);
 			builder.CloseComponent();
 		}

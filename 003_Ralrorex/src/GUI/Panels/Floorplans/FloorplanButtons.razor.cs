@@ -120,7 +120,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(11);
                     __builder.AddAttribute(12, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Blue));
                     __builder.AddAttribute(13, "RalrorexIcon", "t");
-                    __builder.AddAttribute(14, "OnClick", (Action)(() => ShowAdd()));
+                    __builder.AddAttribute(14, "OnClick", () => ShowAdd());
                     __builder.AddAttribute(15, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(16, guiTextManager.GetTextFirstUpper(30, controlPanel.Settings.Language));
 
@@ -130,7 +130,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(18);
                     __builder.AddAttribute(19, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Blue));
                     __builder.AddAttribute(20, "RalrorexIcon", "j");
-                    __builder.AddAttribute(21, "OnClick", (Action)(() => ShowRemove()));
+                    __builder.AddAttribute(21, "OnClick", () => ShowRemove());
                     __builder.AddAttribute(22, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(23, guiTextManager.GetTextFirstUpper(31, controlPanel.Settings.Language));
 
@@ -142,7 +142,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(24);
                     __builder.AddAttribute(25, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Blue));
                     __builder.AddAttribute(26, "RalrorexIcon", "t");
-                    __builder.AddAttribute(27, "OnClick", (Action)(() => ShowAdd()));
+                    __builder.AddAttribute(27, "OnClick", () => ShowAdd());
                     __builder.AddAttribute(28, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(29, guiTextManager.GetTextFirstUpper(36, controlPanel.Settings.Language));
 
@@ -152,7 +152,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(31);
                     __builder.AddAttribute(32, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Blue));
                     __builder.AddAttribute(33, "RalrorexIcon", "j");
-                    __builder.AddAttribute(34, "OnClick", (Action)(() => ShowRemove()));
+                    __builder.AddAttribute(34, "OnClick", () => ShowRemove());
                     __builder.AddAttribute(35, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(36, guiTextManager.GetTextFirstUpper(37, controlPanel.Settings.Language));
 
@@ -164,7 +164,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(37);
                     __builder.AddAttribute(38, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Red));
                     __builder.AddAttribute(39, "RalrorexIcon", "v");
-                    __builder.AddAttribute(40, "OnClick", (Action)(() => ChangeEditMode(false)));
+                    __builder.AddAttribute(40, "OnClick", () => ChangeEditMode(false));
                     __builder.AddAttribute(41, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(42, guiTextManager.GetTextFirstUpper(227, controlPanel.Settings.Language));
 
@@ -176,7 +176,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder.OpenComponent<Ralrorex.GUI.Shared.NewButton>(43);
                     __builder.AddAttribute(44, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Blue));
                     __builder.AddAttribute(45, "RalrorexIcon", "w");
-                    __builder.AddAttribute(46, "OnClick", (Action)(() => ChangeEditMode(true)));
+                    __builder.AddAttribute(46, "OnClick", () => ChangeEditMode(true));
                     __builder.AddAttribute(47, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.AddContent(48, guiTextManager.GetTextFirstUpper(228, controlPanel.Settings.Language));
 
@@ -209,10 +209,10 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder2.AddAttribute(62, "Labels", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<string>>(groupLabels));
                     // Two tracks for one label: the leading 3rem track plus one column per label.
                     __builder2.AddAttribute(63, "Style", "grid-template-columns: 3rem 1fr;");
-                    __builder2.AddAttribute(64, "GetItemCellLabel", (Func<Group, int, string>)((Group group, int index) => group.Name));
+                    __builder2.AddAttribute(64, "GetItemCellLabel", (Group group, int index) => group.Name);
                     // The search text is trimmed and lowercased. An empty or all-space query
                     // becomes "", which every name contains, so all groups stay listed.
-                    __builder2.AddAttribute(65, "SearchFunc", (Func<Group, int, string, bool>)((Group group, int index, string text) => group.Name.ToLower().Contains(text.Trim().ToLower())));
+                    __builder2.AddAttribute(65, "SearchFunc", (Group group, int index, string text) => group.Name.ToLower().Contains(text.Trim().ToLower()));
                     __builder2.AddAttribute(66, "SearchLine", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(67, "Ordering", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(68, "SelectionColumn", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
@@ -230,8 +230,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     // Five tracks for four labels: the leading 3rem track plus one per entry in
                     // nodeLabels.
                     __builder2.AddAttribute(73, "Style", "grid-template-columns: 3rem 1fr 4rem 1fr 1fr;");
-                    __builder2.AddAttribute(74, "GetItemCellLabel", (Func<Node, int, string>)((Node node, int index) => NodeGetItemCellLabel(node, index)));
-                    __builder2.AddAttribute(75, "SearchFunc", (Func<Node, int, string, bool>)((Node node, int index, string text) => NodeSearchFunc(node, index, text)));
+                    __builder2.AddAttribute(74, "GetItemCellLabel", (Node node, int index) => NodeGetItemCellLabel(node, index));
+                    __builder2.AddAttribute(75, "SearchFunc", (Node node, int index, string text) => NodeSearchFunc(node, index, text));
                     __builder2.AddAttribute(76, "SearchLine", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(77, "Ordering", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(78, "SelectionColumn", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
@@ -245,7 +245,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder2.AddAttribute(81, "class", "_new-modal-buttons");
                 __builder2.OpenComponent<Ralrorex.GUI.Shared.NewButton>(82);
                 __builder2.AddAttribute(83, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Red));
-                __builder2.AddAttribute(84, "OnClick", (Action)(() => Add()));
+                __builder2.AddAttribute(84, "OnClick", () => Add());
                 __builder2.AddAttribute(85, "ChildContent", (RenderFragment)((__builder3) => {
                     __builder3.AddContent(86, guiTextManager.GetTextFirstUpper(46, controlPanel.Settings.Language));
 
@@ -254,7 +254,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder2.AddMarkupContent(87, "\r\n  ");
                 __builder2.OpenComponent<Ralrorex.GUI.Shared.NewButton>(88);
                 __builder2.AddAttribute(89, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Gray));
-                __builder2.AddAttribute(90, "OnClick", (Action)(() => add.Hide()));
+                __builder2.AddAttribute(90, "OnClick", () => add.Hide());
                 __builder2.AddAttribute(91, "ChildContent", (RenderFragment)((__builder3) => {
                     __builder3.AddContent(92, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language));
 
@@ -290,8 +290,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder2.AddAttribute(107, "Items", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<Group>>(allGroups));
                     __builder2.AddAttribute(108, "Labels", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<string>>(groupLabels));
                     __builder2.AddAttribute(109, "Style", "grid-template-columns: 3rem 1fr;");
-                    __builder2.AddAttribute(110, "GetItemCellLabel", (Func<Group, int, string>)((Group group, int index) => group.Name));
-                    __builder2.AddAttribute(111, "SearchFunc", (Func<Group, int, string, bool>)((Group group, int index, string text) => group.Name.ToLower().Contains(text.Trim().ToLower())));
+                    __builder2.AddAttribute(110, "GetItemCellLabel", (Group group, int index) => group.Name);
+                    __builder2.AddAttribute(111, "SearchFunc", (Group group, int index, string text) => group.Name.ToLower().Contains(text.Trim().ToLower()));
                     __builder2.AddAttribute(112, "SearchLine", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(113, "Ordering", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(114, "SelectionColumn", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
@@ -307,8 +307,8 @@ namespace Ralrorex.GUI.Panels.Floorplans
                     __builder2.AddAttribute(117, "Items", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<Node>>(allNodes));
                     __builder2.AddAttribute(118, "Labels", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<List<string>>(nodeLabels));
                     __builder2.AddAttribute(119, "Style", "grid-template-columns: 3rem 1fr 4rem 1fr 1fr;");
-                    __builder2.AddAttribute(120, "GetItemCellLabel", (Func<Node, int, string>)((Node node, int index) => NodeGetItemCellLabel(node, index)));
-                    __builder2.AddAttribute(121, "SearchFunc", (Func<Node, int, string, bool>)((Node node, int index, string text) => NodeSearchFunc(node, index, text)));
+                    __builder2.AddAttribute(120, "GetItemCellLabel", (Node node, int index) => NodeGetItemCellLabel(node, index));
+                    __builder2.AddAttribute(121, "SearchFunc", (Node node, int index, string text) => NodeSearchFunc(node, index, text));
                     __builder2.AddAttribute(122, "SearchLine", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(123, "Ordering", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                     __builder2.AddAttribute(124, "SelectionColumn", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
@@ -322,7 +322,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder2.AddAttribute(127, "class", "_new-modal-buttons");
                 __builder2.OpenComponent<Ralrorex.GUI.Shared.NewButton>(128);
                 __builder2.AddAttribute(129, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Red));
-                __builder2.AddAttribute(130, "OnClick", (Action)(() => Remove()));
+                __builder2.AddAttribute(130, "OnClick", () => Remove());
                 __builder2.AddAttribute(131, "ChildContent", (RenderFragment)((__builder3) => {
                     __builder3.AddContent(132, guiTextManager.GetTextFirstUpper(50, controlPanel.Settings.Language));
 
@@ -331,7 +331,7 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder2.AddMarkupContent(133, "\r\n  ");
                 __builder2.OpenComponent<Ralrorex.GUI.Shared.NewButton>(134);
                 __builder2.AddAttribute(135, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Ralrorex.GUI.Shared.NewButton.Style>(NewButton.Style.Gray));
-                __builder2.AddAttribute(136, "OnClick", (Action)(() => remove.Hide()));
+                __builder2.AddAttribute(136, "OnClick", () => remove.Hide());
                 __builder2.AddAttribute(137, "ChildContent", (RenderFragment)((__builder3) => {
                     __builder3.AddContent(138, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language));
 

@@ -54,13 +54,13 @@ namespace Ralrorex.GUI.Panels.Floorplans
                 __builder.OpenElement(15, "div");
                 __builder.AddAttribute(16, "class", "floorplan-group-icon node-on");
                 __builder.AddAttribute(17, "style", this.GetIconStyle(true));
-                __builder.AddAttribute(18, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action<MouseEventArgs>(this.Div_MouseDown)));
+                __builder.AddAttribute(18, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, new Action<MouseEventArgs>(this.Div_MouseDown)));
                 // Stopping propagation keeps enclosing floor-plan elements from also handling the
                 // press.
                 __builder.AddEventStopPropagationAttribute(19, "onmousedown", true);
-                __builder.AddAttribute(20, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(this.Div_MouseUp)));
+                __builder.AddAttribute(20, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(this.Div_MouseUp)));
                 __builder.AddEventStopPropagationAttribute(21, "onmouseup", true);
-                __builder.AddAttribute(22, "onmousemove", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action<MouseEventArgs>(this.Div_MouseMove)));
+                __builder.AddAttribute(22, "onmousemove", EventCallback.Factory.Create<MouseEventArgs>(this, new Action<MouseEventArgs>(this.Div_MouseMove)));
                 __builder.AddEventStopPropagationAttribute(23, "onmousemove", true);
                 __builder.AddMarkupContent(24, "<div class=\"floorplan-group-icon node-on\"><div class=\"ralrorex-icon\">l</div></div>\r\n     <div class=\"floorplan-group-move-frame\"></div>");
                 __builder.CloseElement();
@@ -69,26 +69,26 @@ namespace Ralrorex.GUI.Panels.Floorplans
             __builder.OpenElement(25, "div");
             __builder.AddAttribute(26, "class", "floorplan-group-icon node-on");
             __builder.AddAttribute(26, "style", this.GetIconStyle(false));
-            __builder.AddAttribute(27, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action<MouseEventArgs>(this.Div_MouseDown)));
+            __builder.AddAttribute(27, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, new Action<MouseEventArgs>(this.Div_MouseDown)));
             __builder.AddEventStopPropagationAttribute(28, "onmousedown", true);
-            __builder.AddAttribute(29, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(this.Div_MouseUp)));
+            __builder.AddAttribute(29, "onmouseup", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(this.Div_MouseUp)));
             __builder.AddEventStopPropagationAttribute(30, "onmouseup", true);
-            __builder.AddAttribute(31, "ontouchstart", EventCallback.Factory.Create<TouchEventArgs>((object)this, new Action<TouchEventArgs>(this.Div_TouchStart)));
+            __builder.AddAttribute(31, "ontouchstart", EventCallback.Factory.Create<TouchEventArgs>(this, new Action<TouchEventArgs>(this.Div_TouchStart)));
             __builder.AddEventStopPropagationAttribute(32, "ontouchstart", true);
-            __builder.AddAttribute(33, "ontouchend", EventCallback.Factory.Create<TouchEventArgs>((object)this, new Action(this.Div_TouchEnd)));
+            __builder.AddAttribute(33, "ontouchend", EventCallback.Factory.Create<TouchEventArgs>(this, new Action(this.Div_TouchEnd)));
             __builder.AddEventStopPropagationAttribute(34, "ontouchend", true);
-            __builder.AddAttribute(35, "ontouchmove", EventCallback.Factory.Create<TouchEventArgs>((object)this, new Action<TouchEventArgs>(this.Div_TouchMove)));
+            __builder.AddAttribute(35, "ontouchmove", EventCallback.Factory.Create<TouchEventArgs>(this, new Action<TouchEventArgs>(this.Div_TouchMove)));
             __builder.AddMarkupContent(36, "<div class=\"ralrorex-icon\">l</div>\r\n   ");
             __builder.OpenElement(37, "div");
             __builder.AddAttribute(38, "class", "floorplan-group-dali-value");
             // Shown rounded to 10% the same way the value is committed on release.
-            __builder.AddContent(39, (object)(Math.Round(this.changingValue / 10.0) * 10.0));
+            __builder.AddContent(39, Math.Round(this.changingValue / 10.0) * 10.0);
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(40, "\r\n  ");
             __builder.OpenElement(41, "div");
             __builder.AddAttribute(42, "class", "floorplan-group-icon node-warn");
-            __builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => SwitchPower(PowerState.OFF))));
+            __builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SwitchPower(PowerState.OFF)));
             __builder.AddMarkupContent(44, "<div class=\"ralrorex-icon\">s</div>");
             __builder.CloseElement();
             __builder.CloseElement();

@@ -47,13 +47,13 @@ namespace Ralrorex.GUI.Panels.Floorplans
             __builder.AddAttribute(9, "class", "floorplan-group-buttons");
             __builder.OpenElement(10, "div");
             __builder.AddAttribute(11, "class", "floorplan-group-icon node-on");
-            __builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => SwitchPower(PowerState.ON))));
+            __builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SwitchPower(PowerState.ON)));
             __builder.AddMarkupContent(13, "<div class=\"ralrorex-icon\">s</div>");
             __builder.CloseElement();
             __builder.AddMarkupContent(14, "\r\n  ");
             __builder.OpenElement(15, "div");
             __builder.AddAttribute(16, "class", "floorplan-group-icon node-warn");
-            __builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => SwitchPower(PowerState.OFF))));
+            __builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SwitchPower(PowerState.OFF)));
             __builder.AddMarkupContent(18, "<div class=\"ralrorex-icon\">s</div>");
             __builder.CloseElement();
             __builder.CloseElement();

@@ -68,7 +68,7 @@ namespace Ralrorex.GUI.Panels.Settings
         content.AddAttribute(19, "class", "_new-modal-buttons");
         content.OpenComponent<Shared.NewButton>(20);
         content.AddAttribute(21, "Type", Shared.NewButton.Style.Blue);
-        content.AddAttribute(22, "OnClick", (System.Action)Hide);
+        content.AddAttribute(22, "OnClick", Hide);
         content.AddAttribute(23, "ChildContent", (RenderFragment)(buttonContent =>
         {
           buttonContent.AddContent(24, guiTextManager.GetTextFirstUpper(286, controlPanel.Settings.Language));

@@ -74,7 +74,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 builder.OpenComponent<NewButton>(11);
                 builder.AddAttribute(12, "Disabled", cantDownload);
                 builder.AddAttribute(13, "Type", NewButton.Style.Blue);
-                builder.AddAttribute(14, "OnClick", (Action)DownloadData);
+                builder.AddAttribute(14, "OnClick", DownloadData);
                 builder.AddAttribute(15, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(16, guiTextManager.GetTextFirstUpper(249, controlPanel.Settings.Language))));
                 builder.CloseComponent();
@@ -86,7 +86,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 builder.OpenComponent<NewButton>(19);
                 builder.AddAttribute(20, "Disabled", cantReport);
                 builder.AddAttribute(21, "Type", NewButton.Style.Blue);
-                builder.AddAttribute(22, "OnClick", (Action)ReportStats);
+                builder.AddAttribute(22, "OnClick", ReportStats);
                 builder.AddAttribute(23, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(24, guiTextManager.GetTextFirstUpper(254, controlPanel.Settings.Language))));
                 builder.CloseComponent();
@@ -108,7 +108,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 builder.OpenComponent<NewButton>(35);
                 builder.AddAttribute(36, "Disabled", cantBackup);
                 builder.AddAttribute(37, "Type", NewButton.Style.Blue);
-                builder.AddAttribute(38, "OnClick", (Action)BackupSystemPath);
+                builder.AddAttribute(38, "OnClick", BackupSystemPath);
                 builder.AddAttribute(39, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(40, guiTextManager.GetTextFirstUpper(253, controlPanel.Settings.Language))));
                 builder.CloseComponent();
@@ -127,7 +127,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 builder.OpenElement(48, "div");
                 builder.OpenComponent<NewButton>(49);
                 builder.AddAttribute(50, "Type", NewButton.Style.Blue);
-                builder.AddAttribute(51, "OnClick", (Action)(() => modalActualization.Show()));
+                builder.AddAttribute(51, "OnClick", () => modalActualization.Show());
                 builder.AddAttribute(52, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(53, guiTextManager.GetTextFirstUpper(250, controlPanel.Settings.Language))));
                 builder.CloseComponent();
@@ -138,7 +138,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 builder.OpenElement(55, "div");
                 builder.OpenComponent<NewButton>(56);
                 builder.AddAttribute(57, "Type", NewButton.Style.Orange);
-                builder.AddAttribute(58, "OnClick", (Action)ResetService);
+                builder.AddAttribute(58, "OnClick", ResetService);
                 builder.AddAttribute(59, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(60, guiTextManager.GetTextFirstUpper(251, controlPanel.Settings.Language))));
                 builder.CloseComponent();
@@ -161,7 +161,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 modal.CloseElement();
                 modal.OpenElement(69, "div");
                 modal.AddAttribute(70, "class", "storno");
-                modal.AddAttribute(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => modalActualization.Hide())));
+                modal.AddAttribute(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => modalActualization.Hide()));
                 modal.AddMarkupContent(72, "×");
                 modal.CloseElement();
                 modal.CloseElement();
@@ -177,9 +177,9 @@ namespace Ralrorex.GUI.Panels.Settings
                 modal.OpenComponent<NewInputFile>(80);
                 modal.AddAttribute(81, "FileName", actualizationFileName);
                 modal.AddAttribute(82, "Filter", ".zip");
-                modal.AddAttribute(83, "LoadingStarted", (Action<IFileEntry>)File_LoadingStarted);
-                modal.AddAttribute(84, "LoadingProgressed", (Action<IFileEntry, int>)File_LoadingProgressed);
-                modal.AddAttribute(85, "LoadingFinished", (Action<IFileEntry, MemoryStream>)File_LoadingFinished);
+                modal.AddAttribute(83, "LoadingStarted", File_LoadingStarted);
+                modal.AddAttribute(84, "LoadingProgressed", File_LoadingProgressed);
+                modal.AddAttribute(85, "LoadingFinished", File_LoadingFinished);
                 modal.CloseComponent();
                 modal.CloseElement();
                 modal.AddMarkupContent(86, "\r\n ");
@@ -189,18 +189,18 @@ namespace Ralrorex.GUI.Panels.Settings
                 modal.OpenComponent<NewButton>(89);
                 modal.AddAttribute(90, "Disabled", !isFileReady);
                 modal.AddAttribute(91, "Type", NewButton.Style.Blue);
-                modal.AddAttribute(92, "OnClick", (Action)StartActualization);
+                modal.AddAttribute(92, "OnClick", StartActualization);
                 modal.AddAttribute(93, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(94, guiTextManager.GetTextFirstUpper(284, controlPanel.Settings.Language))));
                 modal.CloseComponent();
                 modal.AddMarkupContent(95, "\r\n  ");
                 modal.OpenComponent<NewButton>(96);
                 modal.AddAttribute(97, "Type", NewButton.Style.Gray);
-                modal.AddAttribute(98, "OnClick", (Action)(() =>
+                modal.AddAttribute(98, "OnClick", () =>
                 {
                     isFileReady = false;
                     modalActualization.Hide();
-                }));
+                });
                 modal.AddAttribute(99, "ChildContent", (RenderFragment)(content =>
                     content.AddContent(100, guiTextManager.GetTextFirstUpper(4, controlPanel.Settings.Language))));
                 modal.CloseComponent();

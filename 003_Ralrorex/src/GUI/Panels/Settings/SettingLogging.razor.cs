@@ -185,9 +185,9 @@ namespace Ralrorex.GUI.Panels.Settings
     {
       builder.OpenRegion(sequence);
       builder.OpenComponent<NewInputNumber>(0);
-      builder.AddAttribute(1, "Min", (object)0);
-      builder.AddAttribute(2, "Max", (object)max);
-      builder.AddAttribute(3, "Value", (object)value);
+      builder.AddAttribute(1, "Min", 0);
+      builder.AddAttribute(2, "Max", max);
+      builder.AddAttribute(3, "Value", value);
       builder.AddAttribute(4, "ValueChanged", EventCallback.Factory.Create<int>(this, new Action<int>(newValue =>
       {
         setValue(newValue);
@@ -218,7 +218,7 @@ namespace Ralrorex.GUI.Panels.Settings
       // With null, no Disabled attribute is passed, so the button keeps its own default.
       if (disabled.HasValue)
         builder.AddAttribute(1, "Disabled", disabled.Value);
-      builder.AddAttribute(2, "Type", (object)style);
+      builder.AddAttribute(2, "Type", style);
       builder.AddAttribute(3, "OnClick", onClick);
       builder.AddAttribute(4, "ChildContent", (RenderFragment)(childBuilder => childBuilder.AddContent(0, Text(textId))));
       builder.CloseComponent();
