@@ -173,7 +173,6 @@ namespace JBlazor
         /// <returns>Vrátí nastavený logger.</returns>
         public Logger ConfigureNLog()
         {            
-            string workFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             // The log folder is "log" beside the executable's parent folder, for example
             // "<root>/app/prog.exe" logs to "<root>/log". This matches PathConfig.LogFolder when
             // the exe is in "<root>/app". The Folder setting is not used here.

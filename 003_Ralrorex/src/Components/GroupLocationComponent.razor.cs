@@ -528,7 +528,6 @@ namespace Ralrorex.Components
                     // event, because mousePoint is updated only after this block.
                     if (GroupLocationObject.Group.ContainsDali && mouseDownButtonOn && Math.Abs(mousePointStart.X - mousePoint.X) > 1 * 10)
                     {
-                        var sign = Math.Sign(mousePointStart.X - mousePoint.X);
                         // Swipe step. Start minus last point is positive when the pointer went
                         // left, which lowers the level. Example: start X 200, last point 185,
                         // value 50 → 40. The result is clamped to 10..100, so a swipe never
@@ -565,7 +564,6 @@ namespace Ralrorex.Components
                 {
                     if (GroupLocationObject.Group.ContainsDali && mouseDownButtonOn && Math.Abs(mousePointStart.X - mousePoint.X) > 1 * 10)
                     {
-                        var sign = Math.Sign(mousePointStart.X - mousePoint.X);
                         value = Math.Max(10, Math.Min(100, value - Math.Sign(mousePointStart.X - mousePoint.X) * 10));
                         mousePointStart = new PointF(Convert.ToSingle(e.Touches[0].ScreenX), Convert.ToSingle(e.Touches[0].ScreenY));
                         moved = true;

@@ -37,7 +37,6 @@ namespace Ralrorex.Pages
         }
         public async Task<IActionResult> OnGetAsync(string paramDeviceId)
         {
-            string returnUrl = Url.Content("~/");
             await _signInManager.SignOutAsync();
             var clientDevice = _clientDeviceManager.GetClientDevice(paramDeviceId);
             IdentityUser user = await _userManager.FindByNameAsync(clientDevice.UserName);

@@ -291,7 +291,6 @@ namespace Ralrorex.GUI.Panels.Calendar
             // then lies in the previous year.
             int daysOffset = DayOfWeek.Thursday - jan1.DayOfWeek;
             DateTime firstThursday = jan1.AddDays(daysOffset);
-            var cal = System.Globalization.CultureInfo.CurrentCulture.Calendar;
             int firstWeek = GetIso8601WeekOfYear(firstThursday);
             int weekNum = weekOfYear;
             // If firstThursday is in week 1 (always so when January 1 falls on Monday to Thursday
