@@ -585,9 +585,9 @@ namespace Ralrorex.GUI.Panels.Settings
         {
             //Poloha v pamati
             newFile = fileEntry.Name;
-            // Keeps the loaded MemoryStream of a .jpg, .png or .gif for AddFile or SaveFile to copy from. The extension
-            // keeps its dot and original case, e.g. "photo.JPG" gives ".JPG". A name without an
-            // extension gives an empty string.
+            // Keeps the loaded MemoryStream of a .jpg, .png or .gif for AddFile or SaveFile to copy
+            // from. The extension keeps its dot and original case, e.g. "photo.JPG" gives ".JPG". A
+            // name without an extension gives an empty string.
             stream = memoryStream;
             streamFileType = System.IO.Path.GetExtension(fileEntry.Name);
             if (!new[] { ".jpg", ".png", ".gif" }.Contains(streamFileType.ToLower()))
