@@ -51,13 +51,13 @@ namespace Ralrorex.Tests
 
             var page = new LoginModel(Services.GetRequiredService<SignInManager<IdentityUser>>(), tokens, Services.GetRequiredService<UserManager<IdentityUser>>(), ControlPanel, null, Devices, Services.GetRequiredService<UserExtensionManager>());
             Request(page);
-            IActionResult result = page.OnGetAsync("anna", "wrong", "device-a").Result;
+            IActionResult result = page.OnPostAsync("anna", "wrong", "device-a").Result;
             Assert.Equal("/", Assert.IsType<LocalRedirectResult>(result).Url);
             Assert.Equal("Guest", Devices.GetClientDevice("device-a").UserName);
             Assert.DoesNotContain(".AspNetCore.Identity.Application", page.HttpContext.Response.Headers.SetCookie.ToString());
 
             Request(page);
-            page.OnGetAsync("anna", "Secret-1", "device-a").Wait();
+            page.OnPostAsync("anna", "Secret-1", "device-a").Wait();
             Assert.Equal("anna", Devices.GetClientDevice("device-a").UserName);
             Assert.Contains(".AspNetCore.Identity.Application", page.HttpContext.Response.Headers.SetCookie.ToString());
 
@@ -70,6 +70,24 @@ namespace Ralrorex.Tests
             Request(page);
             page.OnGetAsync(token, "", "device-l").Wait();
             Assert.Equal("Guest", Devices.GetClientDevice("device-l").UserName);
+        }
+
+        /// <summary>
+        /// The sign-in dialog hands a correct password to the page in a form post, never in the
+        /// URL.
+        /// </summary>
+        [Fact]
+        public void SignInDialogPostsThePasswordOutsideTheUrl()
+        {
+            AddUser("anna", "User");
+            IRenderedComponent<Login> login = RenderPanel<Login>();
+            login.InvokeAsync(() => login.Instance.Show()).Wait();
+            login.FindAll("input")[0].Input("anna");
+            login.FindAll("input")[1].Input("Secret-1");
+            ClickButton(login, 167);
+
+            login.WaitForAssertion(() => Assert.Equal(new object[] { "anna", "Secret-1", "device-1" }, JSInterop.VerifyInvoke("postLogin").Arguments));
+            Assert.DoesNotContain("Secret-1", Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
         }
 
         [Fact]

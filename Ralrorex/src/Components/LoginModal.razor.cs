@@ -204,10 +204,7 @@ namespace Ralrorex.Components
             if (authCorrect)
             {
                 loginError = false;
-                navigationManager.NavigateTo($"/Login?" +
-                    $"paramUsername={Web.HttpUtility.UrlEncode(loginName)}&" +
-                    $"paramPassword={Web.HttpUtility.UrlEncode(password)}&" +
-                    $"paramDeviceId={Web.HttpUtility.UrlEncode(ClientDevice.DeviceId)}", forceLoad: true);
+                await jsRuntime.InvokeVoidAsync("postLogin", loginName, password, ClientDevice.DeviceId);
             }
             else
             {

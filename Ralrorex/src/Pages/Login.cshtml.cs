@@ -44,7 +44,11 @@ namespace Ralrorex.Pages
 
         public string ReturnUrl { get; set; }
 
-        public async Task<IActionResult> OnGetAsync(string paramUsername, string paramPassword, string paramDeviceId)
+        /// <summary>
+        /// A GET carries the kiosk's auto-login token. A password is taken only from a posted
+        /// form (OnPostAsync), so it never stands in a URL.
+        /// </summary>
+        public async Task<IActionResult> OnGetAsync(string paramUsername, [FromForm] string paramPassword, string paramDeviceId)
         {
             string returnUrl = Url.Content("~/");
 
@@ -100,6 +104,11 @@ namespace Ralrorex.Pages
             }
 
             return LocalRedirect(returnUrl);
+        }
+
+        public Task<IActionResult> OnPostAsync(string paramUsername, [FromForm] string paramPassword, string paramDeviceId)
+        {
+            return OnGetAsync(paramUsername, paramPassword, paramDeviceId);
         }
 
         private async Task<string> GetUserInfo(IdentityUser user)

@@ -96,3 +96,26 @@ function downloadFile(fileName, url) {
     link.click();
     link.remove();
 }
+
+// Signs in by a form post to the Login page, so the password travels in the request body and
+// never in a URL (history, server and proxy logs). The page's antiforgery token goes with it.
+function postLogin(userName, password, deviceId) {
+    var form = document.createElement('form');
+    form.method = 'post';
+    form.action = 'Login';
+    var fields = {
+        paramUsername: userName,
+        paramPassword: password,
+        paramDeviceId: deviceId,
+        __RequestVerificationToken: document.querySelector('input[name="__RequestVerificationToken"]').value
+    };
+    for (var name in fields) {
+        var input = document.createElement('input');
+        input.type = 'hidden';
+        input.name = name;
+        input.value = fields[name];
+        form.appendChild(input);
+    }
+    document.body.appendChild(form);
+    form.submit();
+}

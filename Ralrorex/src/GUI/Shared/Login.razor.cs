@@ -145,8 +145,7 @@ namespace Ralrorex.GUI.Shared
             if (passwordSignIn)
             {
                 loginError = false;
-                navigationManager.NavigateTo("/Login?paramUsername=" + HttpUtility.UrlEncode(loginName) + "&paramPassword=" + HttpUtility.UrlEncode(password) +
-                    "&paramDeviceId=" + HttpUtility.UrlEncode(ClientDevice.DeviceId), true);
+                await jsRuntime.InvokeVoidAsync("postLogin", loginName, password, ClientDevice.DeviceId);
             }
             else
             {
