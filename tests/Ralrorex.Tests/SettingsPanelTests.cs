@@ -63,6 +63,32 @@ namespace Ralrorex.Tests
         }
 
         /// <summary>
+        /// With the backup and update folders unusable, the data download and the update each
+        /// report their failure, and the download button is usable again.
+        /// </summary>
+        [Fact]
+        public void FailedDataDownloadAndUpdateAreReported()
+        {
+            foreach (string folder in new[] { PathConfig.BackupFolder, PathConfig.UpdateFolder })
+            {
+                Directory.Delete(folder, true);
+                File.WriteAllText(folder, "");
+            }
+            var notifications = Services.GetRequiredService<JBlazor.NotificationState>();
+            IRenderedComponent<IComponent> settings = RenderPanel<Settings>();
+            settings.FindAll(".setting > .header")[1].Click();
+
+            ClickButton(settings, 249);
+            settings.WaitForAssertion(() => Assert.Contains(notifications.Notifications.Values, n => n.Text == "Proces zálohování selhal."));
+            settings.WaitForAssertion(() => Assert.DoesNotContain("_new-disabled", settings.FindAll("._new-button")[0].ClassName));
+
+            ClickButton(settings, 250);
+            settings.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 1 }, "update.zip"));
+            settings.WaitForAssertion(() => ClickButton(settings, 284));
+            settings.WaitForAssertion(() => Assert.Contains(notifications.Notifications.Values, n => n.Text == "Aktualizace selhala!"));
+        }
+
+        /// <summary>
         /// The live log shows the newest log file and stays quiet until it is written (reading it
         /// must not raise the watcher again).
         /// </summary>

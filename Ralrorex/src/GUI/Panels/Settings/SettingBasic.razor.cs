@@ -229,41 +229,49 @@ namespace Ralrorex.GUI.Panels.Settings
             StateHasChanged();
             notificationState.AddNotification("Zahajuji vytváření zálohy dat...", NotificationStyle.Info, 2000);
 
-            string datetime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string filename = "backup-data_" + datetime + ".zip";
-            string zipFile = Path.Combine(pathConfig.BackupFolder, filename);
-            string sourceDir = Path.Combine(pathConfig.BackupFolder, "temp-backup-data_" + datetime);
-            string tempFolder = Path.Combine(pathConfig.WebRootFolder, "temp");
-            string outputFolder = Path.Combine(tempFolder, filename);
+            try
+            {
+                string datetime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                string filename = "backup-data_" + datetime + ".zip";
+                string zipFile = Path.Combine(pathConfig.BackupFolder, filename);
+                string sourceDir = Path.Combine(pathConfig.BackupFolder, "temp-backup-data_" + datetime);
+                string tempFolder = Path.Combine(pathConfig.WebRootFolder, "temp");
+                string outputFolder = Path.Combine(tempFolder, filename);
 
-            if(!Directory.Exists(sourceDir))
-                Directory.CreateDirectory(sourceDir);
-            if (!Directory.Exists(tempFolder))
-                Directory.CreateDirectory(tempFolder);
-            else
-                foreach (string filepath in Directory.GetFiles(tempFolder, "backup-data_*.zip", SearchOption.TopDirectoryOnly))
-                {
-                    try
+                if(!Directory.Exists(sourceDir))
+                    Directory.CreateDirectory(sourceDir);
+                if (!Directory.Exists(tempFolder))
+                    Directory.CreateDirectory(tempFolder);
+                else
+                    foreach (string filepath in Directory.GetFiles(tempFolder, "backup-data_*.zip", SearchOption.TopDirectoryOnly))
                     {
-                        File.Delete(filepath);
+                        try
+                        {
+                            File.Delete(filepath);
+                        }
+                        catch (Exception e)
+                        {
+                            LogManager.GetCurrentClassLogger().Debug("Can't delete file " + filepath + " - " + e.Message);
+                        }
                     }
-                    catch (Exception e)
-                    {
-                        LogManager.GetCurrentClassLogger().Debug("Can't delete file " + filepath + " - " + e.Message);
-                    }
-                }
 
-            IOExtension.CopyDir(pathConfig.ConfigFolder, Path.Combine(sourceDir, "config"));
-            IOExtension.CopyDir(pathConfig.DataFolder, Path.Combine(sourceDir, "data"));
-            IOExtension.CopyDir(pathConfig.LogFolder, Path.Combine(sourceDir, "log"));
+                IOExtension.CopyDir(pathConfig.ConfigFolder, Path.Combine(sourceDir, "config"));
+                IOExtension.CopyDir(pathConfig.DataFolder, Path.Combine(sourceDir, "data"));
+                IOExtension.CopyDir(pathConfig.LogFolder, Path.Combine(sourceDir, "log"));
 
-            notificationState.AddNotification("Vytvářím archiv zálohy dat...", NotificationStyle.Info, 2000);
-            ZipFile.CreateFromDirectory(sourceDir, zipFile);
-            Directory.Delete(sourceDir, true);
-            File.Copy(zipFile, outputFolder);
+                notificationState.AddNotification("Vytvářím archiv zálohy dat...", NotificationStyle.Info, 2000);
+                ZipFile.CreateFromDirectory(sourceDir, zipFile);
+                Directory.Delete(sourceDir, true);
+                File.Copy(zipFile, outputFolder);
 
-            notificationState.AddNotification("Publikuji soubor dat...", NotificationStyle.Success, 2000);
-            await js.InvokeVoidAsync("downloadFile", new object[2] { filename, "temp/" + filename });
+                notificationState.AddNotification("Publikuji soubor dat...", NotificationStyle.Success, 2000);
+                await js.InvokeVoidAsync("downloadFile", new object[2] { filename, "temp/" + filename });
+            }
+            catch (Exception e)
+            {
+                notificationState.AddNotification("Proces zálohování selhal.", NotificationStyle.Error, 2000);
+                logger.Error("PanelSettings.DownloadData(): " + e.Message);
+            }
 
             cantDownload = false;
             StateHasChanged();
@@ -391,6 +399,7 @@ namespace Ralrorex.GUI.Panels.Settings
                 }
                 catch (Exception e)
                 {
+                    notificationState.AddNotification("Aktualizace selhala!", NotificationStyle.Error, 2000);
                     logger.Error("PanelSettings.StartActualization(): Can't save actualization file - " + e.Message);
                 }
             }
@@ -437,7 +446,7 @@ namespace Ralrorex.GUI.Panels.Settings
                             script += "echo copying new app data...\n";
                             script += "cp -rf /srv/ralrorex/update/app/. /srv/ralrorex/app\n";
                             script += "echo rights at new app data...\n";
-                            script += "chmod 777 /srv/ralrorex/app/Ralrorex\n";
+                            script += "chmod 755 /srv/ralrorex/app/Ralrorex\n";
                             script += "mkdir /srv/ralrorex/app/wwwroot/data/plans\n";
                         }
 
@@ -458,7 +467,7 @@ namespace Ralrorex.GUI.Panels.Settings
                         File.WriteAllText(Path.Combine(pathConfig.UpdateFolder, "update.sh"), script);
 
                         logger.Info("changing permissions on script");
-                        System.Diagnostics.Process processChmod = ExecuteCommand("chmod 777 /srv/ralrorex/update/update.sh", true);
+                        System.Diagnostics.Process processChmod = ExecuteCommand("chmod 755 /srv/ralrorex/update/update.sh", true);
                         do
                         {
                         } while (!processChmod.HasExited);
@@ -493,7 +502,7 @@ namespace Ralrorex.GUI.Panels.Settings
 
                 File.WriteAllText(Path.Combine(pathConfig.UpdateFolder, "update.sh"), script);
 
-                System.Diagnostics.Process processChmod = ExecuteCommand("chmod 777 /srv/ralrorex/update/update.sh", true);
+                System.Diagnostics.Process processChmod = ExecuteCommand("chmod 755 /srv/ralrorex/update/update.sh", true);
                 do
                 {
                 } while (!processChmod.HasExited);
