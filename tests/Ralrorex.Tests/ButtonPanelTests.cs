@@ -39,6 +39,38 @@ namespace Ralrorex.Tests
         }
 
         /// <summary>
+        /// A tap gives a touch and then the mouse press a browser adds; the actions run once. The
+        /// group is switched off in between, so a second run would switch it on again.
+        /// </summary>
+        [Fact]
+        public void ATapRunsTheActionsOnce()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.Find(".buttons-button-uppper").TouchStart();
+            Assert.Equal(PowerState.ON, group.Power);
+            group.Power = PowerState.OFF;
+            buttons.Find(".buttons-button-uppper").MouseDown();
+
+            Assert.Equal(PowerState.OFF, group.Power);
+        }
+
+        /// <summary>
+        /// A pair added in edit mode has never been shown outside it, so it has no animation; a
+        /// press on it still runs the actions.
+        /// </summary>
+        [Fact]
+        public void InEditModeANewPairsButtonRunsItsActions()
+        {
+            IRenderedComponent<IComponent> buttons = RenderPanel<Buttons>();
+            buttons.InvokeAsync(() => Device.Context.RaiseAction(Context.Action.ButtonsStartEdit));
+            buttons.Find(".buttons-new-button").Click();
+            panel.ButtonGroups.Values.Single(g => g.Order == 1).UpperButton.Actions.Add(panel.ButtonGroups.Values.Single(g => g.Order == 0).UpperButton.Actions[0]);
+            buttons.FindAll(".buttons-button-uppper")[1].MouseDown();
+
+            Assert.Equal(PowerState.ON, group.Power);
+        }
+
+        /// <summary>
         /// A pair added after the first one and the first one deleted: the one left is saved
         /// with order 0.
         /// </summary>

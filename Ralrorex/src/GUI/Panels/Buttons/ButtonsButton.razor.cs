@@ -41,9 +41,9 @@ namespace Ralrorex.GUI.Panels.Buttons
 		private System.Drawing.PointF upperLocation = new System.Drawing.PointF();
 		private System.Drawing.PointF lowerLocation = new System.Drawing.PointF();
 		/// <summary>
-		/// True when the last press on a button was a mouse press; see UpperButtonClick.
+		/// False from a touch press until the next mouse press; see UpperButtonClick.
 		/// </summary>
-		private bool mouseDown = false;
+		private bool mouseDown = true;
 		private bool isTouch = false;
 		private bool isMoving = false;
 		/// <summary>
@@ -519,14 +519,15 @@ namespace Ralrorex.GUI.Panels.Buttons
 
 		private void UpperButtonClick(bool mouse)
 		{
-			// A mouse press always runs the actions. A touch runs them only when the last press
-			// seen here was not a mouse press, and mouseDown records which kind came last. A
-			// button with no actions does nothing. Actions run sorted by Order.
-			if (((!mouse && !mouseDown) | mouse) && ButtonGroup.UpperButton.Actions.Count > 0)
+			// A touch always runs the actions. A mouse press runs them unless a touch came just
+			// before it: browsers follow a tap with an emulated mousedown, which must not run them
+			// again. A button with no actions does nothing. Actions run sorted by Order. The
+			// animation is rendered only outside edit mode, so in edit mode there may be none.
+			if ((!mouse | mouseDown) && ButtonGroup.UpperButton.Actions.Count > 0)
 			{
 				controlPanel.ExecuteActions((ButtonGroup.UpperButton.Actions.OrderBy(a => a.Order).ToList()));
 				ActionRaised?.Invoke();
-				buttonsActionAnimationUpper.Show();
+				buttonsActionAnimationUpper?.Show();
 			}
 			mouseDown = mouse;
 		}
@@ -538,11 +539,11 @@ namespace Ralrorex.GUI.Panels.Buttons
 
 		private void LowerButtonClick(bool mouse)
 		{
-			if (((!mouse && !mouseDown) | mouse) && ButtonGroup.LowerButton.Actions.Count > 0)
+			if ((!mouse | mouseDown) && ButtonGroup.LowerButton.Actions.Count > 0)
 			{
 				controlPanel.ExecuteActions((ButtonGroup.LowerButton.Actions.OrderBy(a => a.Order).ToList()));
 				ActionRaised?.Invoke();
-				buttonsActionAnimationLower.Show();
+				buttonsActionAnimationLower?.Show();
 			}
 			mouseDown = mouse;
 		}
