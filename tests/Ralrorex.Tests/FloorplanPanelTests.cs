@@ -78,9 +78,13 @@ namespace Ralrorex.Tests
     {
         private void SavePlanImage()
         {
+            File.WriteAllBytes(Path.Combine(paths.FilesFolder, "plan.png"), PlanImage());
+        }
+
+        private static byte[] PlanImage()
+        {
             using (SKBitmap image = new SKBitmap(200, 100))
-            using (FileStream file = File.Create(Path.Combine(paths.FilesFolder, "plan.png")))
-                image.Encode(file, SKEncodedImageFormat.Png, 100);
+                return image.Encode(SKEncodedImageFormat.Png, 100).ToArray();
         }
 
         [Fact]
@@ -165,6 +169,29 @@ namespace Ralrorex.Tests
 
             icon.MouseDown();
             cut.WaitForAssertion(() => Assert.Equal("visibility: hidden;", cut.Find(".floorplan-group-dali-value").ParentElement.GetAttribute("style")));
+        }
+
+        /// <summary>
+        /// A floorplan added without a file, after one added with an upload, gets the placeholder
+        /// image and not an empty file.
+        /// </summary>
+        [Fact]
+        public void FloorplanAddedWithoutAFileAfterAnUploadGetsThePlaceholder()
+        {
+            Start();
+            var cut = Render<GUI.Panels.Floorplans.Floorplan>(p => p.Add(f => f.Groups, true));
+            foreach (string name in new[] { "Ground", "Roof" })
+            {
+                cut.InvokeAsync(() => device.Context.RaiseAction(Context.Action.FloorplanAdd)).Wait();
+                cut.FindAll("._new-modal input").First().Input(name);
+                if (name == "Ground")
+                    cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromBinary(PlanImage(), "plan.png"));
+                cut.WaitForAssertion(() => Assert.DoesNotContain("_new-disabled", cut.FindAll("._new-modal-buttons ._new-button").First().ClassName));
+                cut.FindAll("._new-modal-buttons ._new-button").First().Click();
+                cut.WaitForAssertion(() => Assert.Contains(controlPanel.Floorplans, f => f.Name == name));
+            }
+
+            Assert.Equal("noimage.png", Reloaded().Floorplans.Single(f => f.Name == "Roof").File);
         }
 
         /// <summary>

@@ -349,10 +349,11 @@ namespace Ralrorex.GUI.Panels.Floorplans
         {
             if (action == Context.Action.FloorplanAdd)
             {
-                // Each add starts from an empty name and the placeholder image, so a cancelled
-                // upload leaves the placeholder.
+                // Each add starts from an empty name, the placeholder image and no uploaded
+                // stream, so a cancelled upload, or none, leaves the placeholder.
                 this.newFloorplanName = "";
                 this.newFloorplanFile = "noimage.png";
+                this.stream = null;
                 this.addFloorplan.Show();
             }
             else if (action == Context.Action.FloorplanEdit)
