@@ -624,11 +624,10 @@ namespace Ralrorex.Components
                             File.Delete(Path.Combine(folderFiles, fileName));
                         }
 
-                        // The stored name is a new GUID plus the last three characters of the
-                        // upload's MIME type, so "image/png" gives "<guid>.png" and "image/jpeg"
-                        // gives "<guid>.peg"; the original file name is kept only for display in
-                        // modalAddFileName.
-                        fileName = Guid.NewGuid().ToString() + '.' + file.Type.Substring(file.Type.Length - 3, 3);
+                        // The stored name is a new GUID plus the upload's lowercased extension,
+                        // so "Plan.JPEG" gives "<guid>.jpeg"; the original file name is kept only
+                        // for display in modalAddFileName.
+                        fileName = Guid.NewGuid().ToString() + Path.GetExtension(file.Name).ToLower();
                         using (FileStream newFile = File.Create(Path.Combine(folderFiles, fileName)))
                         {
                             await stream.CopyToAsync(newFile);
