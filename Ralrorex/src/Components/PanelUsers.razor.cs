@@ -47,10 +47,11 @@ namespace Ralrorex.Components
         private bool verticalCenter = false;
         private bool horizontalCenter = false;
 
-        private IList<IdentityUser> admins;
-        private IList<IdentityUser> powerusers;
-        private IList<IdentityUser> users;
-        private IList<IdentityUser> kiosks;
+        // Empty until GetUsers has loaded them, so a render before that shows no rows.
+        private IList<IdentityUser> admins = new List<IdentityUser>();
+        private IList<IdentityUser> powerusers = new List<IdentityUser>();
+        private IList<IdentityUser> users = new List<IdentityUser>();
+        private IList<IdentityUser> kiosks = new List<IdentityUser>();
         private IdentityUser selectedUser;
         private string loginName = "";
         private string password = "";
