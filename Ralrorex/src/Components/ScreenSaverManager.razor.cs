@@ -49,7 +49,7 @@ namespace Ralrorex.Components
 
     private string[] files = new string[] { };
 
-    protected override async void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
       numberFormat = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
       // With a space as group separator, sizes read e.g. "1 228 kB".
@@ -306,6 +306,9 @@ namespace Ralrorex.Components
           notificationState.AddNotification("Soubor obrázku neexistuje", NotificationStyle.Warning, 2000);
         }
         files = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly);
+        // The listing comes in no set order; sorted, each file moves only onto a number that is
+        // free by then.
+        Array.Sort(files);
         // přejmenování všech souborů
         string newFilename;
         // Renumbering keeps the names in the form 0000, 0001, ... so that File_Changed can use the
