@@ -120,7 +120,8 @@ namespace Ralrorex.GUI.Panels.Settings
     {
       if (e.Name != "log-actual.log" && e.Name != "log-yesterday.log")
       {
-        ReadLogFile(e.FullPath);
+        // The list is refilled on the renderer's thread, so a render never reads it half-filled.
+        this.InvokeAsync(() => ReadLogFile(e.FullPath));
         this.notificationState.AddNotification("Nový záznam logu přidán", NotificationStyle.Info, 2000);
       }
     }
@@ -142,8 +143,7 @@ namespace Ralrorex.GUI.Panels.Settings
         }
       }
 
-      // InvokeAsync moves the re-render onto the component's dispatcher, because this method also
-      // runs from the watcher callback.
+      // InvokeAsync queues the re-render on the component's dispatcher.
       this.InvokeAsync(() =>
       {
         this.StateHasChanged();
