@@ -245,6 +245,13 @@ namespace Ralrorex
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IServiceProvider serviceProvider)
         {
+            // Takes the client address and scheme from the X-Forwarded-For and X-Forwarded-Proto
+            // headers when running behind a proxy. It comes first, so that HSTS and every later
+            // step see the client's scheme and address.
+            app.UseForwardedHeaders(new ForwardedHeadersOptions
+            {
+                ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto
+            });
 
             if (env.IsDevelopment())
             {
@@ -276,13 +283,6 @@ namespace Ralrorex
             app.UseStaticFiles();
 
             app.UseRouting();
-
-            // Takes the client address and scheme from the X-Forwarded-For and X-Forwarded-Proto
-            // headers when running behind a proxy.
-            app.UseForwardedHeaders(new ForwardedHeadersOptions
-            {
-                ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto
-            });
 
             app.UseAuthentication();
             app.UseAuthorization();
