@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using Blazorise;
@@ -91,6 +92,58 @@ namespace Ralrorex.Tests
             cut.FindAll("button").First(b => b.TextContent == "Přidat prvek").Click();
             Assert.Contains("Přidání prvku", cut.Markup);
         }
+
+        /// <summary>
+        /// An image uploaded while editing a plan replaces the plan's own only when the edit is
+        /// saved; a cancelled edit removes the upload and keeps the plan's image.
+        /// </summary>
+        [Fact]
+        public void PanelFloorplans_EditReplacesThePlansImageOnlyWhenSaved()
+        {
+            Services.AddSingleton<Microsoft.AspNetCore.Hosting.IHostingEnvironment>(new WebRoot { WebRootPath = PathConfig.WebRootFolder });
+            JSInterop.Setup<int[]>("getCanvasSize", _ => true).SetResult(new[] { 800, 600 });
+            Directory.CreateDirectory(Path.Combine(PathConfig.WebRootFolder, "data"));
+            File.WriteAllBytes(Path.Combine(PathConfig.WebRootFolder, "data", "noimage.png"), FloorplanPanelTests.PlanImage());
+            // PanelFloorplans keeps plan images in data/files beside the running executable's folder.
+            string folderFiles = Directory.CreateDirectory(Path.Combine(Directory.GetParent(Path.GetDirectoryName(Environment.ProcessPath)).FullName, "data/files")).FullName;
+            string image = Guid.NewGuid() + ".png";
+            File.WriteAllBytes(Path.Combine(folderFiles, image), FloorplanPanelTests.PlanImage());
+            ControlPanel.AddFloorplan(new Floorplan("Plan", "", image));
+            AddAuthorization().SetAuthorized("admin").SetRoles("Admin");
+            var cut = Render<PanelFloorplans>(p => p.AddCascadingValue("ClientDevice", Device));
+
+            string Upload()
+            {
+                cut.FindAll(".floorplan-right-panel-btn").First(d => d.TextContent == "Upravit rozložení").Click();
+                string[] before = Directory.GetFiles(folderFiles);
+                cut.FindComponents<Microsoft.AspNetCore.Components.Forms.InputFile>().Last().UploadFiles(InputFileContent.CreateFromBinary(FloorplanPanelTests.PlanImage(), "new.png"));
+                cut.WaitForAssertion(() => Assert.Contains("úspěšně nahrán", cut.Markup));
+                return Path.GetFileName(Directory.GetFiles(folderFiles).Except(before).Single());
+            }
+
+            string cancelled = Upload();
+            cut.FindAll("button").Last(b => b.TextContent == "Storno").Click();
+            Assert.True(File.Exists(Path.Combine(folderFiles, image)));
+            Assert.False(File.Exists(Path.Combine(folderFiles, cancelled)));
+
+            string saved = Upload();
+            cut.FindAll("button").First(b => b.TextContent == "Upravit rozložení").Click();
+            Assert.False(File.Exists(Path.Combine(folderFiles, image)));
+            Assert.Equal(saved, ControlPanel.Floorplans.Single().File);
+            File.Delete(Path.Combine(folderFiles, saved));
+        }
+
+#pragma warning disable 618
+        private class WebRoot : Microsoft.AspNetCore.Hosting.IHostingEnvironment
+        {
+            public string EnvironmentName { get; set; }
+            public string ApplicationName { get; set; }
+            public string WebRootPath { get; set; }
+            public Microsoft.Extensions.FileProviders.IFileProvider WebRootFileProvider { get; set; }
+            public string ContentRootPath { get; set; }
+            public Microsoft.Extensions.FileProviders.IFileProvider ContentRootFileProvider { get; set; }
+        }
+#pragma warning restore 618
 
         [Fact]
         public void PanelUsers_NewUsersExtensionCarriesTheirName()

@@ -81,7 +81,7 @@ namespace Ralrorex.Tests
             File.WriteAllBytes(Path.Combine(paths.FilesFolder, "plan.png"), PlanImage());
         }
 
-        private static byte[] PlanImage()
+        internal static byte[] PlanImage()
         {
             using (SKBitmap image = new SKBitmap(200, 100))
                 return image.Encode(SKEncodedImageFormat.Png, 100).ToArray();

@@ -215,6 +215,11 @@ namespace Ralrorex.Components
             builder.OpenRegion(41);
             RenderFloorplanModal(builder, "Úprava rozložení", "Upravit rozložení", EditFloorplan, () =>
             {
+                // An image uploaded in this dialog is removed; the plan keeps its own.
+                if (!string.IsNullOrEmpty(fileName) && fileName != GetFloorplan(selectedValue)?.File && File.Exists(Path.Combine(folderFiles, fileName)))
+                {
+                    File.Delete(Path.Combine(folderFiles, fileName));
+                }
                 modalEditFloorplan.Hide();
             }, value => modalEditFloorplan = (Modal)value);
             builder.CloseRegion();
@@ -523,8 +528,8 @@ namespace Ralrorex.Components
             }
 
             // Starts from the plan's current file, so saving without a new upload keeps the
-            // existing image. An upload then replaces fileName and deletes the previous file from
-            // folderFiles.
+            // existing image. An upload then replaces fileName; the plan's previous image is deleted
+            // from folderFiles only when the edit is saved.
             fileName = floorplan.File;
 
             modalAddFileName = floorplan.File;
@@ -551,6 +556,10 @@ namespace Ralrorex.Components
         private void EditFloorplan()
         {
             Floorplan floorplan = GetFloorplan(selectedValue);
+            if (!string.IsNullOrEmpty(floorplan.File) && floorplan.File != fileName && File.Exists(Path.Combine(folderFiles, floorplan.File)))
+            {
+                File.Delete(Path.Combine(folderFiles, floorplan.File));
+            }
             floorplan.Name = modalAddName;
             floorplan.File = fileName;
 
@@ -618,8 +627,8 @@ namespace Ralrorex.Components
 
                         // Each new upload replaces the file from the previous upload in this
                         // dialog, so at most one pending file per open dialog remains in
-                        // folderFiles.
-                        if (!string.IsNullOrEmpty(fileName) && File.Exists(Path.Combine(folderFiles, fileName)))
+                        // folderFiles. The selected plan's own image stays until an edit is saved.
+                        if (!string.IsNullOrEmpty(fileName) && fileName != GetFloorplan(selectedValue)?.File && File.Exists(Path.Combine(folderFiles, fileName)))
                         {
                             File.Delete(Path.Combine(folderFiles, fileName));
                         }
