@@ -215,11 +215,7 @@ namespace Ralrorex.Components
             builder.OpenRegion(41);
             RenderFloorplanModal(builder, "Úprava rozložení", "Upravit rozložení", EditFloorplan, () =>
             {
-                // An image uploaded in this dialog is removed; the plan keeps its own.
-                if (!string.IsNullOrEmpty(fileName) && fileName != GetFloorplan(selectedValue)?.File && File.Exists(Path.Combine(folderFiles, fileName)))
-                {
-                    File.Delete(Path.Combine(folderFiles, fileName));
-                }
+                DeleteUpload();
                 modalEditFloorplan.Hide();
             }, value => modalEditFloorplan = (Modal)value);
             builder.CloseRegion();
@@ -575,13 +571,22 @@ namespace Ralrorex.Components
         /// </summary>
         private void CancelFloorplan()
         {
-            if (!string.IsNullOrEmpty(fileName) && File.Exists(Path.Combine(folderFiles, fileName)))
-            {
-                File.Delete(Path.Combine(folderFiles, fileName));
-            }
+            DeleteUpload();
             fileName = "";
 
             modalAddFloorplan.Hide();
+        }
+
+        /// <summary>
+        /// Deletes the image uploaded in the open dialog. The selected plan's own image stays until
+        /// an edit is saved.
+        /// </summary>
+        private void DeleteUpload()
+        {
+            if (!string.IsNullOrEmpty(fileName) && fileName != GetFloorplan(selectedValue)?.File && File.Exists(Path.Combine(folderFiles, fileName)))
+            {
+                File.Delete(Path.Combine(folderFiles, fileName));
+            }
         }
 
         /// <summary>
@@ -627,11 +632,8 @@ namespace Ralrorex.Components
 
                         // Each new upload replaces the file from the previous upload in this
                         // dialog, so at most one pending file per open dialog remains in
-                        // folderFiles. The selected plan's own image stays until an edit is saved.
-                        if (!string.IsNullOrEmpty(fileName) && fileName != GetFloorplan(selectedValue)?.File && File.Exists(Path.Combine(folderFiles, fileName)))
-                        {
-                            File.Delete(Path.Combine(folderFiles, fileName));
-                        }
+                        // folderFiles.
+                        DeleteUpload();
 
                         // The stored name is a new GUID plus the upload's lowercased extension,
                         // so "Plan.JPEG" gives "<guid>.jpeg"; the original file name is kept only
